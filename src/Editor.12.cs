@@ -1,0 +1,293 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+
+namespace DirtyRaster;
+
+internal sealed partial class Editor : Form {
+	/// <summary>
+	/// Runs the preview modally and returns three things: the frame indices to recover (empty when
+	/// the dialog is closed without a recover button), whether state names go into page titles, and
+	/// a copy of the per-frame holds.
+	/// </summary>
+	private ValueTuple<int[], bool, int[]> ShowFireworksPreview(string title, List<Bitmap> frames, int rate, FireworksFrameSettings[]? settings, int? sourcePlays, bool[] recoverable, Action<Form, int[], int, int[], FireworksExportFormat, FireworksExportOptions> exportFrames, bool projectPreview = false) {
+		using Form window = new() {
+			Text = title, StartPosition = FormStartPosition.CenterParent,
+			ClientSize = new(Math.Max(640, frames[0].Width), frames[0].Height + (projectPreview ? 72 : 138)),
+			MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false,
+		};
+		using PictureBox view = new() { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.White };
+		using FlowLayoutPanel controls = new() { Dock = DockStyle.Bottom, Height = projectPreview ? 70 : 136, AutoScroll = true };
+		using Button play = new() { Text = "Play" };
+		using NumericUpDown position = new() { Minimum = 1, Maximum = frames.Count, Value = 1, Width = 64, AccessibleName = "Frame" };
+		using Label stateName = new() { Width = 134, Height = 24, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft };
+		using NumericUpDown speed = new() { Minimum = 1, Maximum = 24, Value = rate, Width = 54, AccessibleName = "Frames per second" };
+		using NumericUpDown hold = new() { Minimum = 0, Maximum = 655350, Width = 68, AccessibleName = "Frame hold in milliseconds (0 uses FPS)" };
+		int[] scales = [25, 50, 75, 100, 150, 200];
+		using ComboBox exportScale = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 66, AccessibleName = "Export scale" };
+		exportScale.Items.AddRange([.. scales.Select(percent => $"{percent}%")]);
+		exportScale.SelectedIndex = Array.IndexOf(scales, 100);
+		using NumericUpDown plays = new() { Minimum = 0, Maximum = 65536, Width = 68, AccessibleName = "Export plays (0 loops forever)" };
+		using NumericUpDown from = new() { Minimum = 1, Maximum = frames.Count, Value = 1, Width = 54, AccessibleName = projectPreview ? "First preview page" : "First export frame" };
+		using NumericUpDown through = new() { Minimum = 1, Maximum = frames.Count, Value = frames.Count, Width = 54, AccessibleName = projectPreview ? "Last preview page" : "Last export frame" };
+		using CheckBox trim = new() { Text = "Trim transparent margins", AutoSize = true };
+		using NumericUpDown padding = new() { Minimum = 0, Maximum = 256, Width = 55, Enabled = false, AccessibleName = "Trim padding in pixels" };
+		trim.CheckedChanged += (_, _) => padding.Enabled = trim.Checked;
+		using CheckBox previewRange = new() { Text = "Preview export range", AutoSize = true, Checked = projectPreview };
+		using CheckBox limitPreview = new() { Text = "Use export play count in preview", AutoSize = true, Checked = projectPreview };
+		using Button useSource = new() { Text = "Use source loop count", AutoSize = true };
+		using CheckBox skipHidden = new() { Text = "Skip hidden source states", AutoSize = true };
+		using Button useDelays = new() { Text = projectPreview ? "Use saved delays" : "Use source delays", AutoSize = true };
+		using Button recover = new() { Text = "Recover this frame", AutoSize = true, DialogResult = DialogResult.OK, Enabled = recoverable[0] };
+		// Indices of recoverable frames, used by Recover all and its count.
+		int[] supported = [.. Enumerable.Range(0, recoverable.Length).Where(i => recoverable[i])];
+		using Button export = new() { Text = "Export PNG sequence", AutoSize = true };
+		using Button exportGif = new() { Text = "Export animated GIF", AutoSize = true };
+		using Button exportApng = new() { Text = "Export animated PNG", AutoSize = true };
+		using ComboBox compression = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 112, AccessibleName = "APNG compression" };
+		compression.Items.AddRange(["Smallest file", "Faster export"]);
+		compression.SelectedIndex = 0;
+		using Button recoverRange = new() { AutoSize = true, DialogResult = DialogResult.Retry, Visible = false };
+		using Button recoverAll = new() { Text = $"Recover all supported frames ({supported.Length})", AutoSize = true, DialogResult = DialogResult.Yes };
+		using Button close = new() { Text = "Close", DialogResult = DialogResult.Cancel };
+		using System.Windows.Forms.Timer timer = new();
+		// A hold of 0 means the frame is timed by FPS. Project previews start from the saved
+		// delays, so settings must be non-null there.
+		int[] holds = projectPreview ? settings!.Select(frame => frame.Delay).ToArray() : new int[frames.Count];
+		int completedPlays = 0;
+		// When set, the next tick jumps to the first visible frame in range instead of advancing,
+		// and that jump never counts as a completed play.
+		bool startAtFirst = true;
+		controls.Controls.AddRange([play, new Label { Text = $"Frame (1–{frames.Count})", AutoSize = true }, position]);
+		if (settings?.Any(frame => frame.Name != null) is true) controls.Controls.Add(stateName);
+		controls.Controls.AddRange([new Label { Text = "FPS", AutoSize = true }, speed, new Label { Text = "Hold (ms, 0 uses FPS)", AutoSize = true }, hold]);
+		if (settings?.Any(frame => frame.Delay > 0) is true) {
+			controls.Controls.Add(useDelays);
+			useDelays.Click += UseDelays;
+		}
+		if (settings?.Any(frame => !frame.Visible) is true) controls.Controls.Add(skipHidden);
+		using CheckBox pageTitles = new() { Text = "Include state names in page titles", AutoSize = true };
+		using CheckBox nameFiles = new() { Text = projectPreview ? "Include page titles in PNG filenames" : "Include state names in PNG filenames", AutoSize = true };
+		if (projectPreview) {
+			controls.Controls.AddRange([new Label { Text = "Preview pages", AutoSize = true }, from, new Label { Text = "through", AutoSize = true }, through,
+				new Label { Text = "Plays (0 = forever)", AutoSize = true }, plays, new Label { Text = "Export scale", AutoSize = true }, exportScale, trim,
+				new Label { Text = "Padding (px)", AutoSize = true }, padding, new Label { Text = "APNG compression", AutoSize = true }, compression, nameFiles,
+				export, exportGif, exportApng, close]);
+			plays.AccessibleName = "Animation plays (0 loops forever)";
+		} else {
+			if (settings?.Any(frame => !string.IsNullOrWhiteSpace(frame.Name)) is true) controls.Controls.Add(pageTitles);
+			controls.Controls.Add(recover);
+			// Recover all appears only when it would recover more than one frame.
+			if (supported.Length > 1) controls.Controls.Add(recoverAll);
+			controls.Controls.Add(recoverRange);
+			controls.Controls.AddRange([new Label { Text = "Export frames", AutoSize = true }, from, new Label { Text = "through", AutoSize = true }, through, previewRange,
+				new Label { Text = "Export scale", AutoSize = true }, exportScale, new Label { Text = "Export plays (0 = forever)", AutoSize = true }, plays, limitPreview]);
+			if (sourcePlays is int source) {
+				useSource.Click += (_, _) => {
+					// Clamped to the control's maximum of 65536.
+					plays.Value = Math.Min(source, (int)plays.Maximum);
+					limitPreview.Checked = true;
+				};
+				controls.Controls.Add(useSource);
+			}
+			if (settings?.Any(frame => frame.Name != null) is true) controls.Controls.Add(nameFiles);
+			controls.Controls.AddRange([trim, new Label { Text = "Padding (px)", AutoSize = true }, padding, new Label { Text = "APNG compression", AutoSize = true }, compression, export, exportGif, exportApng, close]);
+		}
+		window.Controls.Add(view);
+		window.Controls.Add(controls);
+		window.CancelButton = close;
+		view.Image = frames[0];
+		stateName.Text = FireworksFrameName(settings, 0) ?? "";
+		hold.Value = holds[0];
+		int CurrentIndex() => (int)position.Value - 1;
+		int[] RangeIndices() => FireworksRangeRecoveryIndices((int)from.Value, (int)through.Value, settings, recoverable);
+		void SelectRange() {
+			// Keeps through >= from. FireworksExportIndices would get a negative count otherwise.
+			if (from.Value > through.Value) through.Value = from.Value;
+			recoverRange.Text = $"Recover frames {from.Value}–{through.Value}";
+			// Shown only for a multi-frame range that holds at least one recoverable frame. from
+			// is 1-based, so from=2, through=4 checks indices 1–3.
+			recoverRange.Visible = from.Value != through.Value && Enumerable.Range((int)from.Value - 1, (int)through.Value - (int)from.Value + 1).Any(index => recoverable[index]);
+		}
+		SelectRange();
+		void UseDelays(object? _, EventArgs __) {
+			for (int index = 0; index < holds.Length; index += 1) holds[index] = settings![index].Delay;
+			hold.Value = holds[CurrentIndex()];
+			completedPlays = 0;
+		}
+		void Play(object? _, EventArgs __) {
+			if (!timer.Enabled) {
+				// Pressing Play on the last frame starts again from frame 1.
+				if (position.Value == frames.Count) position.Value = 1;
+				completedPlays = 0;
+				startAtFirst = true;
+				timer.Interval = FireworksFrameInterval((int)speed.Value, holds[CurrentIndex()]);
+				timer.Start();
+				play.Text = "Pause";
+			} else {
+				timer.Stop();
+				play.Text = "Play";
+			}
+		}
+		void Tick(object? _, EventArgs __) {
+			int current = CurrentIndex();
+			bool restart = startAtFirst;
+			startAtFirst = false;
+			int first = previewRange.Checked ? (int)from.Value - 1 : 0, last = previewRange.Checked ? (int)through.Value - 1 : frames.Count - 1;
+			// Passing -1 makes NextFireworksFrame treat the position as just before the range, so
+			// the first visible frame in range is chosen.
+			int next = NextFireworksFrame(restart ? -1 : current, frames.Count, skipHidden.Checked ? settings : null, first, last);
+			// A result of -1 means no frame in the range is visible. The play limit is checked
+			// only on ordinary advances.
+			if (next < 0 || !restart && limitPreview.Checked && FireworksPlaybackFinished(current, next, (int)plays.Value, ref completedPlays)) {
+				timer.Stop();
+				play.Text = "Play";
+				return;
+			}
+			position.Value = next + 1;
+			timer.Interval = FireworksFrameInterval((int)speed.Value, holds[next]);
+		}
+		void ShowFrame(object? _, EventArgs __) {
+			view.Image = frames[CurrentIndex()];
+			stateName.Text = FireworksFrameName(settings, CurrentIndex()) ?? "";
+			hold.Value = holds[CurrentIndex()];
+			recover.Enabled = recoverable[CurrentIndex()];
+		}
+		void RestartPlayback(object? _, EventArgs __) {
+			completedPlays = 0;
+			startAtFirst = true;
+		}
+		void LimitPreview(object? _, EventArgs __) => completedPlays = 0;
+		position.ValueChanged += ShowFrame;
+		timer.Tick += Tick;
+		limitPreview.CheckedChanged += LimitPreview;
+		plays.ValueChanged += (_, _) => {
+			// 0 plays loops forever, so limiting the preview by it is switched off.
+			if (plays.Value == 0) limitPreview.Checked = false;
+			completedPlays = 0;
+		};
+		previewRange.CheckedChanged += (_, _) => RestartPlayback(null, EventArgs.Empty);
+		from.ValueChanged += (_, _) => {
+			SelectRange();
+			LimitPreview(null, EventArgs.Empty);
+		};
+		through.ValueChanged += (_, _) => {
+			SelectRange();
+			LimitPreview(null, EventArgs.Empty);
+		};
+		skipHidden.CheckedChanged += RestartPlayback;
+		speed.ValueChanged += (_, _) => {
+			// Gives an FPS interval even when the current frame has a hold. At 24 FPS, 1000/24 ≈
+			// 41.67 rounds to 42 ms. Max keeps the interval at least 1.
+			timer.Interval = Math.Max(1, (int)Math.Round(1000d / (double)speed.Value));
+			completedPlays = 0;
+		};
+		hold.ValueChanged += (_, _) => {
+			holds[CurrentIndex()] = (int)hold.Value;
+			// Setting the hold to 0 leaves the running interval as it is until the next tick
+			// recomputes it.
+			if (timer.Enabled && hold.Value > 0) timer.Interval = (int)hold.Value;
+		};
+		play.Click += Play;
+		// The export range ignores recoverability. Hidden frames are dropped only when Skip hidden
+		// is checked. A single-frame APNG always gets 1 play.
+		void ExportFormat(FireworksExportFormat format) => exportFrames(window, FireworksExportIndices((int)from.Value, (int)through.Value, skipHidden.Checked ? settings : null), (int)speed.Value, holds, format, new(
+			trim.Checked,
+			(int)padding.Value,
+			scales[exportScale.SelectedIndex],
+			format is FireworksExportFormat.Apng && from.Value == through.Value ? 1 : (int)plays.Value,
+			compression.SelectedIndex,
+			nameFiles.Checked));
+		export.Click += (_, _) => ExportFormat(FireworksExportFormat.Png);
+		exportGif.Click += (_, _) => ExportFormat(FireworksExportFormat.Gif);
+		exportApng.Click += (_, _) => ExportFormat(FireworksExportFormat.Apng);
+		DialogResult result = window.ShowDialog(this);
+		timer.Stop();
+		// Detaches the displayed bitmap, which comes from the caller's list and is not disposed
+		// here.
+		view.Image = null;
+		// OK yields the current frame only if it is recoverable. The holds are copied, so the
+		// caller does not share the array edited by the dialog.
+		return (result switch {
+			DialogResult.Retry => RangeIndices(),
+			DialogResult.OK => recoverable[CurrentIndex()] ? [CurrentIndex()] : [],
+			DialogResult.Yes => supported,
+			_ => []
+		}, pageTitles.Checked, [.. holds]);
+	}
+
+	internal static int[] FireworksRangeRecoveryIndices(int first, int last, FireworksFrameSettings[]? settings, IReadOnlyList<bool> recoverable) =>
+		FireworksExportIndices(first, last, settings).Where(index => recoverable[index]).ToArray();
+
+	/// <summary>
+	/// first and last are 1-based and inclusive. For example, 2..4 gives indices 1, 2, 3. With null
+	/// settings every frame is kept.
+	/// </summary>
+	internal static int[] FireworksExportIndices(int first, int last, FireworksFrameSettings[]? settings) =>
+		Enumerable.Range(first - 1, last - first + 1).Where(index => settings == null || settings[index].Visible).ToArray();
+
+	/// <summary>
+	/// Steps cyclically within [first, end]. A current outside that span counts as the last slot,
+	/// so the search starts at first. For example, first=2, end=5, current=5 gives 2. Returns -1
+	/// when no frame in the span is visible.
+	/// </summary>
+	internal static int NextFireworksFrame(int current, int count, FireworksFrameSettings[]? settings, int first = 0, int? last = null) {
+		int end = last ?? count - 1, total = end - first + 1;
+		int start = current >= first && current <= end ? current - first : total - 1;
+		for (int offset = 1; offset <= total; offset += 1) {
+			int index = first + (start + offset) % total;
+			if (settings == null || settings[index].Visible) return index;
+		}
+		return -1;
+	}
+
+	/// <summary>
+	/// A play counts as finished when playback wraps (next &lt;= current). With a single visible
+	/// frame, every tick wraps. A limit of 0 or less never finishes. With limit 2, the second wrap
+	/// returns true.
+	/// </summary>
+	internal static bool FireworksPlaybackFinished(int current, int next, int limit, ref int completedPlays) {
+		if (limit <= 0 || next > current) return false;
+		return ++completedPlays >= limit;
+	}
+
+	/// <summary>
+	/// A hold of 0 or less falls back to FPS. For example, 24 FPS gives 42 ms.
+	/// </summary>
+	internal static int FireworksFrameInterval(int fps, int hold) =>
+		hold <= 0 ? (int)Math.Round(1000d / fps, MidpointRounding.AwayFromZero) : hold;
+
+	private void ChooseFireworksSymbolFrame() {
+		if (Doc?.FireworksSource is not byte[] source) { status.Text = "Open the retained Fireworks PNG page first."; return; }
+		FireworksPage[] pages = FireworksPng.ReadNames(source, -1).Item3;
+		(FireworksPage page, int index)[] choices = pages.Select((page, index) => (page, index)).Where(entry => entry.page.Frames > 0).ToArray();
+		if (choices.Length == 0) { status.Text = "No supported embedded Fireworks symbols were found."; return; }
+		using Options options = new(this, "Recover Fireworks symbol frame");
+		using ComboBox symbol = new() { DropDownStyle = ComboBoxStyle.DropDownList };
+		using NumericUpDown frame = new() { Minimum = 1 };
+		foreach ((FireworksPage page, int _) in choices) symbol.Items.Add($"{page.Name} ({page.Frames} frames)");
+		// Attached before the selection is set, so Maximum already fits the first symbol.
+		symbol.SelectedIndexChanged += (_, _) => frame.Maximum = choices[symbol.SelectedIndex].page.Frames;
+		symbol.SelectedIndex = 0;
+		options.Field("Embedded symbol", symbol);
+		options.Field("Frame", frame);
+		// A delay of 0 is passed on as no delay.
+		NumericUpDown delay = options.Number("Frame delay (ms, 0 leaves unset)", 0, 0, 655350);
+		if (!options.Apply(this)) return;
+		// The frame is converted to a 0-based index.
+		RecoverFireworksSymbolFrame(source, choices[symbol.SelectedIndex].index, (int)frame.Value - 1, (int)delay.Value);
+	}
+
+	private void RecoverFireworksSymbolFrame(byte[] source, int symbolIndex, int frameIndex, int delay) {
+		// ElementAtOrDefault gives null when the symbol index is not present for this frame.
+		FireworksPage? recovered = FireworksPng.ReadNames(source, frameIndex).Item3.ElementAtOrDefault(symbolIndex);
+		// A frame with neither text nor outlines adds no page.
+		if (recovered == null || recovered.Text.Length + recovered.Outlines.Length == 0) { status.Text = "No supported objects were found in this symbol frame."; return; }
+		AddFireworksRecoveryPage(recovered, [.. recovered.Text.Cast<IFireworksObject>(), .. recovered.Outlines], $" - frame {frameIndex + 1}", delay > 0 ? delay : null);
+	}
+
+	private void AddFireworksObjectPage(FireworksPage recovered) =>
+		AddFireworksRecoveryPage(recovered, [.. recovered.Text.Cast<IFireworksObject>(), .. recovered.Outlines], " - objects");
+}
