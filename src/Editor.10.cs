@@ -35,7 +35,7 @@ sealed partial class Editor : Form
         // Picking any tool other than Polygon drops unfinished polygons in every open session, not
         // only the current one.
         if (name != "Polygon") foreach (var session in sessions) session.Surface.CancelPolygon();
-        tool = name; foreach (var (key, button) in toolButtons) { bool selected = key == name; button.BackColor = selected ? Accent : WorkInk; button.ForeColor = selected ? WorkInk : Paper; button.Image = selected ? toolImages[key].On : toolImages[key].Off; } RefreshInspector();
+        tool = name; foreach (var (key, button) in toolButtons) { bool selected = key == name; button.BackColor = selected ? Accent : WorkInk; button.ForeColor = selected ? WorkInk : Paper; button.Image = selected ? toolImages[key].Dim : toolImages[key].Image; } RefreshInspector();
     }
     void RefreshInspector()
     {

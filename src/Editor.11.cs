@@ -262,7 +262,7 @@ internal sealed partial class Editor: Form{
         RecoverFireworksPageFrame(source,choices[pages.SelectedIndex].index,frame.SelectedIndex,
             useStateNames.Checked);
     }
-    private void RecoverFireworksPageFrame(byte[] source,int pageIndex,int frameIndex,bool useStateNames){
+    private void RecoverFireworksPageFrame(byte[] source,int pageIndex,int frameIndex,bool useStateNames=false){
         // Pages are read again for the chosen frame. ElementAtOrDefault yields null if pageIndex
         // is out of range.
         var recovered=FireworksPng.ReadNames(source,null,frameIndex).Pages.ElementAtOrDefault(pageIndex);

@@ -194,13 +194,13 @@ internal sealed partial class Editor : Form {
 		// The export range ignores recoverability. Hidden frames are dropped only when Skip hidden
 		// is checked. A single-frame APNG always gets 1 play.
 		void ExportFormat(FireworksExportFormat format) => exportFrames(window, FireworksExportIndices((int)from.Value, (int)through.Value, skipHidden.Checked ? settings : null), (int)speed.Value, holds, format, new(
-			trim.Checked,
-			(int)padding.Value,
-			scales[exportScale.SelectedIndex],
-			format is FireworksExportFormat.Apng && from.Value == through.Value ? 1 : (int)plays.Value,
-			compression.SelectedIndex,
-			nameFiles.Checked));
-		export.Click += (_, _) => ExportFormat(FireworksExportFormat.Png);
+			Trim: trim.Checked,
+			Padding: (int)padding.Value,
+			Percent: scales[exportScale.SelectedIndex],
+			Plays: format is FireworksExportFormat.Apng && from.Value == through.Value ? 1 : (int)plays.Value,
+			OptimizePng: compression.SelectedIndex == 0,
+			NameFiles: nameFiles.Checked));
+		export.Click += (_, _) => ExportFormat(FireworksExportFormat.PngSequence);
 		exportGif.Click += (_, _) => ExportFormat(FireworksExportFormat.Gif);
 		exportApng.Click += (_, _) => ExportFormat(FireworksExportFormat.Apng);
 		DialogResult result = window.ShowDialog(this);

@@ -290,61 +290,12 @@ internal sealed partial class Editor : Form
         // ToArray runs every bounds offset and mask copy here, before the checkpoint, so an
         // OverflowException from OffsetLayerBounds leaves all layers unchanged and takes no undo
         // checkpoint.
-        var targets = members.Select(member =>
-        {
-            SD.Rectangle bounds = OffsetLayerBounds(member.Bounds, dx, dy);
-            var masks = member.GroupMasks;
-            if (masks is not null)
-            {
-                masks = (GroupRasterMask[])masks.Clone();
-                var ids = member.GroupIds!;
-                // Only this level and deeper levels move with the group. Masks of enclosing groups
-                // stay where they are.
-                for (int k = index; k < masks.Length; k++)
-                {
-                    if (masks[k] is not { } mask) continue;
-                    // Masks are keyed by group id, so members that share one group mask get the
-                    // same moved instance and each shared mask is translated once.
-                    if (!movedMasks.TryGetValue(ids[k], out var movedMask))
-                    {
-                        // Preserve each shared mask exactly once.
-                        var copiedAreas = mask.Areas.Select(area =>
-                        {
-                            int x = area.Left + (int)dx;
-                            int y = area.Top + (int)dy;
-                            // Areas are clipped at the right and bottom canvas edges. An area
-                            // pushed fully past an edge gets zero width or height and an empty
-                            // sample buffer.
-                            int width = Math.Max(0, Math.Min(area.Width, session.Doc.Width - x));
-                            int height = Math.Max(0, Math.Min(area.Height, session.Doc.Height - y));
-                            byte[] samples = new byte[(long)width * height];
-                            for (int row = 0; row < height; row++)
-                            {
-                                int destination = checked(row * width);
-                                int source = checked((y - bounds.Y + row) * area.Width + x - bounds.X);
-                                Array.Copy(area.Samples, source, samples, destination, width);
-                            }
-                            return area with { Left = x, Top = y, Width = width, Height = height, Samples = samples };
-                        });
-                        movedMask = GroupRasterMask.Sparse(copiedAreas, mask.Disabled,
-                            mask.Opacity, mask.Feather) with { Domain = mask.Domain.Translated(dx, dy) };
-                        movedMasks[ids[k]] = movedMask;
-                    }
-                    masks[k] = movedMask;
-                }
-            }
-            return new
-            {
-                Layer = member,
-                Bounds = bounds,
-                Masks = masks,
-            };
-        }).ToArray();
+        var targets = members.Select(new GroupMaskOffset { index = index, movedMasks = movedMasks, dx = dx, dy = dy }.Offset).ToArray();
         session.Checkpoint();
-        foreach (var item in targets)
+        foreach (var (member, bounds, masks) in targets)
         {
-            item.Layer.Bounds = item.Bounds;
-            item.Layer.GroupMasks = item.Masks;
+            member.Bounds = bounds;
+            member.GroupMasks = masks;
         }
         RefreshUI();
     }

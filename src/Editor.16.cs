@@ -62,12 +62,14 @@ internal sealed partial class Editor : Form
     /// </summary>
     private static int ToChannel(double value, ref ToneOffset a) => (int)Math.Round((value + a.baseValue) * 255);
 
-    private ToolStripMenuItem AddMenu(string name)
+    private struct ToneOffset { public double baseValue; }
+
+    private new ToolStripMenuItem Menu(string name)
     {
         var menu = new ToolStripMenuItem(name); this.menu.Items.Add(menu); return menu;
     }
 
-    private void AddCommand(ToolStripMenuItem group, string caption, Action command, Keys keys = 0)
+    private void Entry(ToolStripMenuItem group, string caption, Action command, Keys keys = 0)
     {
         var item = new ToolStripMenuItem(caption) { ShortcutKeys = keys };
         item.Click += (_, _) => Run(command);

@@ -7,6 +7,11 @@ internal sealed partial class Editor : Form
 {
 	private sealed partial record Settings
 	{
+		private string qe = Format;
+		private int qf = Quality;
+		private int qg = Ink;
+		private bool qh = WheelZoom;
+
 		public string Format
 		{
 			get => qe;

@@ -630,8 +630,8 @@ partial class Editor
         // The parent level also contains the moving group, so only the sibling group at level 2
         // may be offered as a reference.
         var references=GroupAlignmentReferences(g,g.Doc.Layers.Skip(3).ToArray());
-        Check(references!=null&&references.Length==1&&ReferenceEquals(references[0].use,pair[0])
-            &&references[0].level==1&&references[0].target==2,
+        Check(references!=null&&references.Length==1&&ReferenceEquals(references[0].Layer,pair[0])
+            &&references[0].Index==1&&references[0].Depth==2,
             "Group reference choices included an overlapping group or omitted the sibling.");
         // Level 1 is the shared parent, which overlaps the moving group, so this request must
         // leave everything in place.

@@ -13,7 +13,7 @@ internal sealed partial class Editor : Form
     {
         OpenPath(png);
         var source = Current.Doc.FireworksSource;
-        var pages = FireworksPng.ReadNames(source).pages;
+        var pages = FireworksPng.ReadNames(source).Pages;
         AddFireworksOutlinePage(pages.Single(page => page.Name == "a"));
         var doc = Current.Doc;
         bool wide = Environment.GetEnvironmentVariable("DIRTY_RASTER_FIREWORKS_WIDE_CLOSED") == "1";
@@ -46,7 +46,7 @@ internal sealed partial class Editor : Form
     {
         OpenPath(png);
         var source = Current.Doc.FireworksSource;
-        var pages = FireworksPng.ReadNames(source).pages;
+        var pages = FireworksPng.ReadNames(source).Pages;
         AddFireworksOutlinePage(pages.Single(page => page.Name == "Global Assets and Styles"));
         bool wide = Environment.GetEnvironmentVariable("DIRTY_RASTER_FIREWORKS_WIDE_OUTLINE") == "1";
         var bounds = wide ? new Rectangle(87, 214, 14, 10) : new Rectangle(91, 218, 5, 2);
@@ -79,7 +79,7 @@ internal sealed partial class Editor : Form
     {
         OpenPath(png);
         var source = Current.Doc.FireworksSource;
-        var pages = FireworksPng.ReadNames(source).pages;
+        var pages = FireworksPng.ReadNames(source).Pages;
         AddFireworksOutlinePage(pages.Single(page => page.Name == "New releases"));
         void VerifyGradient(Picture doc)
         {
@@ -180,7 +180,7 @@ internal sealed partial class Editor : Form
     {
         OpenPath(png);
         var source = Current.Doc.FireworksSource;
-        var pages = FireworksPng.ReadNames(source).pages;
+        var pages = FireworksPng.ReadNames(source).Pages;
         AddFireworksOutlinePage(pages.Single(page => page.Name == "Background"));
         void Verify()
         {

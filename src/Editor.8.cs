@@ -155,7 +155,7 @@ sealed partial class Editor : Form
     void ReverseGradientColors()
     {
         if (Active is not { Locked: false } layer || layer.Gradient is not { } gradient) return;
-        ChangeLayer(target => target.Gradient = gradient.ReversedColors(), false);
+        ChangeLayer(new GradientReversal { gradient = gradient }.Apply, false);
     }
     void FlipGradient(bool horizontal)
     {

@@ -116,6 +116,6 @@ internal ref partial struct FireworksPageReader
             underline,
             alignment,
             groups.ToArray(),
-            EditLocked: locked);
+            SourceLocked: locked);
     }
 }
