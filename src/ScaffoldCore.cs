@@ -38,15 +38,6 @@ internal sealed class Layer : IDisposable
   public static bool ValidCurveHandles(Point[]? vertices, Point?[]? handles) => throw new NotImplementedException();
   public static void AddPathEdge(GraphicsPath path, PointF from, PointF to, PointF? first, PointF? second) => throw new NotImplementedException();
 }
-internal static class Raster
-{
-  public static byte[] Read(Bitmap bitmap) => throw new NotImplementedException();
-  public static Bitmap FromBytes(Size size, byte[] bytes) => throw new NotImplementedException();
-  public static bool ValidSize(int width, int height) => throw new NotImplementedException();
-  public static Bitmap Scale(Image source, Size size) => throw new NotImplementedException();
-  public static Bitmap Map(Bitmap source, Func<int,int,int,int,int,(int R,int G,int B,int A)> map,
-                           Bitmap? mask = null, byte density = 255, int feather = 0) => throw new NotImplementedException();
-}
 internal static class BlendModes
 {
   public static string Normalize(string? mode) => throw new NotImplementedException();
