@@ -25,3 +25,4 @@ internal sealed partial class Editor : Form
     internal int ExportScalePercent => throw new NotImplementedException();
     internal string DescribeExport(Picture doc, long? bytes = null) => throw new NotImplementedException();
 }
+internal static class Program { [STAThread] static int Main(string[] args) => throw new NotImplementedException(); }

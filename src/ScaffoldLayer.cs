@@ -38,10 +38,3 @@ internal sealed class Layer : IDisposable
   public static bool ValidCurveHandles(Point[]? vertices, Point?[]? handles) => throw new NotImplementedException();
   public static void AddPathEdge(GraphicsPath path, PointF from, PointF to, PointF? first, PointF? second) => throw new NotImplementedException();
 }
-internal static class BlendModes
-{
-  public static string Normalize(string? mode) => throw new NotImplementedException();
-  public static string? FromPsd(string key) => throw new NotImplementedException();
-  public static void Draw(Bitmap target, Layer layer, Rectangle destination) => throw new NotImplementedException();
-}
-static partial class Psd { private static Bitmap BitmapFromPlanes(byte[][] planes, Size size, bool gray) => throw new NotImplementedException(); }

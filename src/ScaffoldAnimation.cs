@@ -26,8 +26,6 @@ internal sealed partial class Editor : Form
     internal static Size PaddedFireworksSize(Rectangle bounds, int padding) => throw new NotImplementedException();
     private static Rectangle? AnimationTrim(Size size, int[] indices, Func<int, Bitmap> render, int padding) => throw new NotImplementedException();
     private static Bitmap CropAnimationFrame(Bitmap frame, Rectangle? crop, int padding) => throw new NotImplementedException();
-    internal static Bitmap RenderFireworksPreview(FireworksPage page, int? percent = null) => throw new NotImplementedException();
-    internal static List<FireworksPage> AlignFireworksSymbolFrames(IReadOnlyList<FireworksPage> frames) => throw new NotImplementedException();
     private static void WritePngSequence(Stream output, int[] indices, int fps, int[] holds, Func<int, Bitmap> render, Func<int, string?> name, bool nameFiles, Rectangle? crop, int padding) => throw new NotImplementedException();
     internal static void WriteFireworksFrames(IReadOnlyList<FireworksPage> pages, int[] indices, int fps, int[] holds, Stream output, int percent = 50, bool trim = false, int padding = 0, bool nameFiles = false) => throw new NotImplementedException();
     internal static void WriteFireworksAnimation(IReadOnlyList<FireworksPage> pages, int[] indices, int fps, int[] holds, Stream output, bool apng, int plays, int percent = 100, bool trim = false, int padding = 0, bool optimize = true) => throw new NotImplementedException();
@@ -37,14 +35,4 @@ internal sealed partial class Editor : Form
     internal static string? FireworksFrameName(FireworksFrameSettings[]? settings, int index) => throw new NotImplementedException();
     internal static string FireworksFrameLabel(FireworksFrameSettings[]? settings, int index) => throw new NotImplementedException();
     internal static string FireworksFrameFile(int index, string? name) => throw new NotImplementedException();
-    internal static string FireworksRecoverySuffix(FireworksPage recovered, int frameIndex, bool useStateNames) => throw new NotImplementedException();
-    private void AddFireworksRecoveryPage(FireworksPage recovered, IEnumerable<IFireworksObject> objects, string suffix, int? delay = null) => throw new NotImplementedException();
-    private void AddFireworksRecoveryFrames(IReadOnlyList<FireworksPage> frames, int[] targets, bool useStateNames = false, int[]? holds = null) => throw new NotImplementedException();
-    private void AddFireworksPages(IReadOnlyList<FireworksPage> pages, bool namedLayers) => throw new NotImplementedException();
-    private void PreviewFireworksFrames(bool symbols) => throw new NotImplementedException();
-    private void ChooseFireworksPages() => throw new NotImplementedException();
-    private void InspectFireworksSource() => throw new NotImplementedException();
-    private void SaveFireworksSource() => throw new NotImplementedException();
 }
-internal static class DirtyFireworksCodec { internal static FireworksPage ReadPageFrame(string path, int frameIndex) => throw new NotImplementedException(); }
-internal static class Program { [STAThread] static int Main(string[] args) => throw new NotImplementedException(); }
