@@ -56,20 +56,20 @@ internal sealed partial class Editor : Form {
 		// A hold of 0 means the frame is timed by FPS. Project previews start from the saved
 		// delays, so settings must be non-null there.
 		int[] holds = projectPreview ? settings!.Select(frame => frame.Delay).ToArray() : new int[frames.Count];
-		int completedPlays = 0;
-		// When set, the next tick jumps to the first visible frame in range instead of advancing,
-		// and that jump never counts as a completed play.
-		bool startAtFirst = true;
 		controls.Controls.AddRange([play, new Label { Text = $"Frame (1–{frames.Count})", AutoSize = true }, position]);
 		if (settings?.Any(frame => frame.Name != null) is true) controls.Controls.Add(stateName);
 		controls.Controls.AddRange([new Label { Text = "FPS", AutoSize = true }, speed, new Label { Text = "Hold (ms, 0 uses FPS)", AutoSize = true }, hold]);
-		if (settings?.Any(frame => frame.Delay > 0) is true) {
-			controls.Controls.Add(useDelays);
-			useDelays.Click += UseDelays;
-		}
+		if (settings?.Any(frame => frame.Delay > 0) is true) controls.Controls.Add(useDelays);
 		if (settings?.Any(frame => !frame.Visible) is true) controls.Controls.Add(skipHidden);
 		using CheckBox pageTitles = new() { Text = "Include state names in page titles", AutoSize = true };
 		using CheckBox nameFiles = new() { Text = projectPreview ? "Include page titles in PNG filenames" : "Include state names in PNG filenames", AutoSize = true };
+		ExportDialog dialog = new() {
+			window = window, view = view, play = play, position = position, stateName = stateName, speed = speed, hold = hold, scales = scales,
+			exportScale = exportScale, plays = plays, from = from, through = through, trim = trim, padding = padding, previewRange = previewRange,
+			limitPreview = limitPreview, skipHidden = skipHidden, recover = recover, supported = supported, export = export, exportGif = exportGif,
+			exportApng = exportApng, compression = compression, recoverRange = recoverRange, recoverAll = recoverAll, timer = timer, holds = holds,
+			pageTitles = pageTitles, nameFiles = nameFiles, frames = frames, settings = settings, recoverable = recoverable, exportFrames = exportFrames,
+		};
 		if (projectPreview) {
 			controls.Controls.AddRange([new Label { Text = "Preview pages", AutoSize = true }, from, new Label { Text = "through", AutoSize = true }, through,
 				new Label { Text = "Plays (0 = forever)", AutoSize = true }, plays, new Label { Text = "Export scale", AutoSize = true }, exportScale, trim,
@@ -85,11 +85,8 @@ internal sealed partial class Editor : Form {
 			controls.Controls.AddRange([new Label { Text = "Export frames", AutoSize = true }, from, new Label { Text = "through", AutoSize = true }, through, previewRange,
 				new Label { Text = "Export scale", AutoSize = true }, exportScale, new Label { Text = "Export plays (0 = forever)", AutoSize = true }, plays, limitPreview]);
 			if (sourcePlays is int source) {
-				useSource.Click += (_, _) => {
-					// Clamped to the control's maximum of 65536.
-					plays.Value = Math.Min(source, (int)plays.Maximum);
-					limitPreview.Checked = true;
-				};
+				// Clamped to the control's maximum of 65536.
+				useSource.Click += new PlayCountPreset { count = Math.Min(source, (int)plays.Maximum), dialog = dialog }.OnClick;
 				controls.Controls.Add(useSource);
 			}
 			if (settings?.Any(frame => frame.Name != null) is true) controls.Controls.Add(nameFiles);
@@ -98,111 +95,32 @@ internal sealed partial class Editor : Form {
 		window.Controls.Add(view);
 		window.Controls.Add(controls);
 		window.CancelButton = close;
-		view.Image = frames[0];
-		stateName.Text = FireworksFrameName(settings, 0) ?? "";
-		hold.Value = holds[0];
-		int CurrentIndex() => (int)position.Value - 1;
-		int[] RangeIndices() => FireworksRangeRecoveryIndices((int)from.Value, (int)through.Value, settings, recoverable);
-		void SelectRange() {
-			// Keeps through >= from. FireworksExportIndices would get a negative count otherwise.
-			if (from.Value > through.Value) through.Value = from.Value;
-			recoverRange.Text = $"Recover frames {from.Value}–{through.Value}";
-			// Shown only for a multi-frame range that holds at least one recoverable frame. from
-			// is 1-based, so from=2, through=4 checks indices 1–3.
-			recoverRange.Visible = from.Value != through.Value && Enumerable.Range((int)from.Value - 1, (int)through.Value - (int)from.Value + 1).Any(index => recoverable[index]);
-		}
-		SelectRange();
-		void UseDelays(object? _, EventArgs __) {
+		useDelays.Click += (_, _) => {
 			for (int index = 0; index < holds.Length; index += 1) holds[index] = settings![index].Delay;
-			hold.Value = holds[CurrentIndex()];
-			completedPlays = 0;
-		}
-		void Play(object? _, EventArgs __) {
-			if (!timer.Enabled) {
-				// Pressing Play on the last frame starts again from frame 1.
-				if (position.Value == frames.Count) position.Value = 1;
-				completedPlays = 0;
-				startAtFirst = true;
-				timer.Interval = FireworksFrameInterval((int)speed.Value, holds[CurrentIndex()]);
-				timer.Start();
-				play.Text = "Pause";
-			} else {
-				timer.Stop();
-				play.Text = "Play";
-			}
-		}
-		void Tick(object? _, EventArgs __) {
-			int current = CurrentIndex();
-			bool restart = startAtFirst;
-			startAtFirst = false;
-			int first = previewRange.Checked ? (int)from.Value - 1 : 0, last = previewRange.Checked ? (int)through.Value - 1 : frames.Count - 1;
-			// Passing -1 makes NextFireworksFrame treat the position as just before the range, so
-			// the first visible frame in range is chosen.
-			int next = NextFireworksFrame(restart ? -1 : current, frames.Count, skipHidden.Checked ? settings : null, first, last);
-			// A result of -1 means no frame in the range is visible. The play limit is checked
-			// only on ordinary advances.
-			if (next < 0 || !restart && limitPreview.Checked && FireworksPlaybackFinished(current, next, (int)plays.Value, ref completedPlays)) {
-				timer.Stop();
-				play.Text = "Play";
-				return;
-			}
-			position.Value = next + 1;
-			timer.Interval = FireworksFrameInterval((int)speed.Value, holds[next]);
-		}
-		void ShowFrame(object? _, EventArgs __) {
-			view.Image = frames[CurrentIndex()];
-			stateName.Text = FireworksFrameName(settings, CurrentIndex()) ?? "";
-			hold.Value = holds[CurrentIndex()];
-			recover.Enabled = recoverable[CurrentIndex()];
-		}
-		void RestartPlayback(object? _, EventArgs __) {
-			completedPlays = 0;
-			startAtFirst = true;
-		}
-		void LimitPreview(object? _, EventArgs __) => completedPlays = 0;
-		position.ValueChanged += ShowFrame;
-		timer.Tick += Tick;
-		limitPreview.CheckedChanged += LimitPreview;
+			hold.Value = holds[dialog.CurrentFrame()];
+			dialog.completedPlays = 0;
+		};
 		plays.ValueChanged += (_, _) => {
 			// 0 plays loops forever, so limiting the preview by it is switched off.
 			if (plays.Value == 0) limitPreview.Checked = false;
-			completedPlays = 0;
+			dialog.completedPlays = 0;
 		};
-		previewRange.CheckedChanged += (_, _) => RestartPlayback(null, EventArgs.Empty);
-		from.ValueChanged += (_, _) => {
-			SelectRange();
-			LimitPreview(null, EventArgs.Empty);
-		};
-		through.ValueChanged += (_, _) => {
-			SelectRange();
-			LimitPreview(null, EventArgs.Empty);
-		};
-		skipHidden.CheckedChanged += RestartPlayback;
-		speed.ValueChanged += (_, _) => {
-			// Gives an FPS interval even when the current frame has a hold. At 24 FPS, 1000/24 ≈
-			// 41.67 rounds to 42 ms. Max keeps the interval at least 1.
-			timer.Interval = Math.Max(1, (int)Math.Round(1000d / (double)speed.Value));
-			completedPlays = 0;
-		};
-		hold.ValueChanged += (_, _) => {
-			holds[CurrentIndex()] = (int)hold.Value;
-			// Setting the hold to 0 leaves the running interval as it is until the next tick
-			// recomputes it.
-			if (timer.Enabled && hold.Value > 0) timer.Interval = (int)hold.Value;
-		};
-		play.Click += Play;
-		// The export range ignores recoverability. Hidden frames are dropped only when Skip hidden
-		// is checked. A single-frame APNG always gets 1 play.
-		void ExportFormat(FireworksExportFormat format) => exportFrames(window, FireworksExportIndices((int)from.Value, (int)through.Value, skipHidden.Checked ? settings : null), (int)speed.Value, holds, format, new(
-			Trim: trim.Checked,
-			Padding: (int)padding.Value,
-			Percent: scales[exportScale.SelectedIndex],
-			Plays: format is FireworksExportFormat.Apng && from.Value == through.Value ? 1 : (int)plays.Value,
-			OptimizePng: compression.SelectedIndex == 0,
-			NameFiles: nameFiles.Checked));
-		export.Click += (_, _) => ExportFormat(FireworksExportFormat.PngSequence);
-		exportGif.Click += (_, _) => ExportFormat(FireworksExportFormat.Gif);
-		exportApng.Click += (_, _) => ExportFormat(FireworksExportFormat.Apng);
+		position.ValueChanged += (_, _) => dialog.ShowFrame();
+		timer.Tick += dialog.OnTick;
+		play.Click += dialog.OnPlayClick;
+		limitPreview.CheckedChanged += dialog.OnPreviewOptionChanged;
+		previewRange.CheckedChanged += dialog.OnPreviewOptionChanged;
+		from.ValueChanged += dialog.OnFromChanged;
+		through.ValueChanged += dialog.OnThroughChanged;
+		skipHidden.CheckedChanged += dialog.OnExportRangeChanged;
+		speed.ValueChanged += dialog.OnSpeedChanged;
+		hold.ValueChanged += dialog.OnHoldChanged;
+		export.Click += dialog.OnExportClick;
+		exportGif.Click += dialog.OnExportGifClick;
+		exportApng.Click += dialog.OnExportApngClick;
+		dialog.ShowFrame();
+		dialog.RefreshPlayback();
+		dialog.UpdateExportButtons();
 		DialogResult result = window.ShowDialog(this);
 		timer.Stop();
 		// Detaches the displayed bitmap, which comes from the caller's list and is not disposed
@@ -211,8 +129,8 @@ internal sealed partial class Editor : Form {
 		// OK yields the current frame only if it is recoverable. The holds are copied, so the
 		// caller does not share the array edited by the dialog.
 		return (result switch {
-			DialogResult.Retry => RangeIndices(),
-			DialogResult.OK => recoverable[CurrentIndex()] ? [CurrentIndex()] : [],
+			DialogResult.Retry => dialog.RecoverRangeIndices(),
+			DialogResult.OK => recoverable[dialog.CurrentFrame()] ? [dialog.CurrentFrame()] : [],
 			DialogResult.Yes => supported,
 			_ => []
 		}, pageTitles.Checked, [.. holds]);
@@ -258,6 +176,25 @@ internal sealed partial class Editor : Form {
 	/// </summary>
 	internal static int FireworksFrameInterval(int fps, int hold) =>
 		hold <= 0 ? (int)Math.Round(1000d / fps, MidpointRounding.AwayFromZero) : hold;
+
+	/// <summary>The trimmed state name of a frame, or null when it has none.</summary>
+	internal static string? FireworksFrameName(FireworksFrameSettings[]? settings, int index) =>
+		settings != null && index >= 0 && index < settings.Length && !string.IsNullOrWhiteSpace(settings[index].Name) ? settings[index].Name!.Trim() : null;
+
+	/// <summary>For example "Frame 3 - Tab 2", or "Frame 1" for a frame without a state name.</summary>
+	internal static string FireworksFrameLabel(FireworksFrameSettings[]? settings, int index) =>
+		FireworksFrameName(settings, index) is string name ? $"Frame {index + 1} - {name}" : $"Frame {index + 1}";
+
+	/// <summary>
+	/// "frame-003.png", or "frame-003-Tab 2.png" with a name. Path separators, reserved and control
+	/// characters become underscores, and outer dots and spaces go. The name is cut to 80
+	/// characters without splitting a surrogate pair.
+	/// </summary>
+	internal static string FireworksFrameFile(int index, string? name) {
+		string suffix = new string([.. (name ?? "").Select(c => char.IsControl(c) || "/\\:*?\"<>|".Contains(c) ? '_' : c)]).Trim(' ', '.');
+		if (suffix.Length > 80) suffix = suffix[..(char.IsHighSurrogate(suffix[79]) ? 79 : 80)].TrimEnd(' ', '.');
+		return suffix.Length == 0 ? $"frame-{index + 1:D3}.png" : $"frame-{index + 1:D3}-{suffix}.png";
+	}
 
 	private void ChooseFireworksSymbolFrame() {
 		if (Doc?.FireworksSource is not byte[] source) { status.Text = "Open the retained Fireworks PNG page first."; return; }

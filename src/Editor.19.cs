@@ -13,6 +13,47 @@ internal sealed partial class Editor : Form
 	/// <summary>Drives the animation export dialog: preview playback, export range and output.</summary>
 	private sealed partial class ExportDialog
 	{
+		public Form window;
+		public PictureBox view;
+		public Button play;
+		/// <summary>The shown frame, 1-based.</summary>
+		public NumericUpDown position;
+		public Label stateName;
+		public NumericUpDown speed;
+		public NumericUpDown hold;
+		public int[] scales;
+		public ComboBox exportScale;
+		public NumericUpDown plays;
+		/// <summary>The export range, 1-based and inclusive.</summary>
+		public NumericUpDown from;
+		public NumericUpDown through;
+		public CheckBox trim;
+		public NumericUpDown padding;
+		public CheckBox previewRange;
+		public CheckBox limitPreview;
+		public CheckBox skipHidden;
+		public Button recover;
+		/// <summary>Indices of recoverable frames, used by Recover all and its count.</summary>
+		public int[] supported;
+		public Button export;
+		public Button exportGif;
+		public Button exportApng;
+		public ComboBox compression;
+		public Button recoverRange;
+		public Button recoverAll;
+		public System.Windows.Forms.Timer timer;
+		/// <summary>Milliseconds per frame index; 0 times the frame by FPS.</summary>
+		public int[] holds;
+		public int completedPlays;
+		/// <summary>When set, the next limited or range preview starts at its first playable frame.</summary>
+		public bool startAtFirst = true;
+		public CheckBox pageTitles;
+		public CheckBox nameFiles;
+		public List<Bitmap> frames;
+		public FireworksFrameSettings[]? settings;
+		public bool[] recoverable;
+		public Action<Form, int[], int, int[], FireworksExportFormat, FireworksExportOptions> exportFrames;
+
 		/// <summary>Enables the export buttons and updates the range recovery button.</summary>
 		internal void UpdateExportButtons()
 		{
@@ -173,6 +214,93 @@ internal sealed partial class Editor : Form
 		internal int FrameInterval(int hold)
 		{
 			return FireworksFrameInterval((int)speed.Value, hold);
+		}
+
+		internal int CurrentFrame()
+		{
+			return (int)position.Value - 1;
+		}
+
+		/// <summary>
+		/// The export range ignores recoverability. Hidden frames are dropped only when Skip hidden
+		/// is checked.
+		/// </summary>
+		internal int[] ExportIndices()
+		{
+			return FireworksExportIndices((int)from.Value, (int)through.Value, skipHidden.Checked ? settings : null);
+		}
+
+		/// <summary>The recoverable frames of the export range. Hidden frames are always left out.</summary>
+		internal int[] RecoverRangeIndices()
+		{
+			return FireworksRangeRecoveryIndices((int)from.Value, (int)through.Value, settings, recoverable);
+		}
+
+		/// <summary>The frames playback may show: the export range when it is previewed, else all.</summary>
+		internal int[] PreviewFrames()
+		{
+			return previewRange.Checked ? ExportIndices() : FireworksExportIndices(1, frames.Count, skipHidden.Checked ? settings : null);
+		}
+
+		/// <summary>The first frame index of the list, or -1 when nothing is playable.</summary>
+		internal int FirstPlayable(int[] frames)
+		{
+			return frames.Length == 0 ? -1 : frames[0];
+		}
+
+		internal void ShowFrame()
+		{
+			int frame = CurrentFrame();
+			view.Image = frames[frame];
+			stateName.Text = FireworksFrameName(settings, frame) ?? "";
+			hold.Value = holds[frame];
+			recover.Enabled = recoverable[frame] && !timer.Enabled;
+			UpdateTiming();
+		}
+
+		/// <summary>Stops playback and gives back what OnPlayClick disabled.</summary>
+		internal void Pause()
+		{
+			timer.Stop();
+			play.Text = "Play";
+			position.Enabled = true;
+			recover.Enabled = recoverable[CurrentFrame()];
+			recoverAll.Enabled = true;
+			UpdateExportButtons();
+		}
+
+		/// <summary>Times the shown frame by its hold, or by FPS without one.</summary>
+		internal void UpdateTiming()
+		{
+			timer.Interval = FrameInterval(holds[CurrentFrame()]);
+		}
+
+		/// <summary>A changed preview counts its plays afresh from its first frame.</summary>
+		internal void UpdatePreview()
+		{
+			completedPlays = 0;
+			startAtFirst = true;
+			if (timer.Enabled && FirstPlayable(PreviewFrames()) < 0)
+			{
+				Pause();
+			}
+		}
+
+		internal void OnTick(object sender, EventArgs e)
+		{
+			int current = CurrentFrame();
+			int first = previewRange.Checked ? (int)from.Value - 1 : 0, last = previewRange.Checked ? (int)through.Value - 1 : frames.Count - 1;
+			int next = NextFireworksFrame(current, frames.Count, skipHidden.Checked ? settings : null, first, last);
+			// A result of -1 means no frame in the range is visible. A finished limited preview
+			// starts again from its first frame on the next Play.
+			if (next < 0 || limitPreview.Checked && FireworksPlaybackFinished(current, next, (int)plays.Value, ref completedPlays))
+			{
+				Pause();
+				completedPlays = 0;
+				startAtFirst = true;
+				return;
+			}
+			position.Value = next + 1;
 		}
 	}
 

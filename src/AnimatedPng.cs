@@ -1,0 +1,129 @@
+using System.Buffers.Binary;
+using System.IO.Compression;
+using System.IO.Hashing;
+
+namespace DirtyRaster;
+
+/// <summary>
+/// Writes an animated PNG: IHDR, acTL, then per frame an fcTL with the image in IDAT (frame 0,
+/// so plain PNG readers show it) or fdAT. Every frame covers the whole canvas.
+/// </summary>
+internal static class AnimatedPng
+{
+    /// <summary>
+    /// Disposes each frame bitmap and leaves the output open. plays is written as given, 0 loops
+    /// forever. optimize picks adaptive row filters and the stronger deflate level.
+    /// </summary>
+    public static void Write(Stream output, int width, int height, int count, Func<int, (Bitmap Image, int DelayMs)> frame, int plays, bool optimize)
+    {
+        output.Write([137, 80, 78, 71, 13, 10, 26, 10]);
+        var header = new byte[13];
+        BinaryPrimitives.WriteInt32BigEndian(header, width);
+        BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height);
+        header[8] = 8;
+        header[9] = 6;
+        Chunk(output, "IHDR", header);
+        var control = new byte[8];
+        BinaryPrimitives.WriteInt32BigEndian(control, count);
+        BinaryPrimitives.WriteInt32BigEndian(control.AsSpan(4), plays);
+        Chunk(output, "acTL", control);
+        int sequence = 0;
+        for (int index = 0; index < count; index++)
+        {
+            var (image, delay) = frame(index);
+            byte[] data;
+            var fcTL = new byte[26];
+            using (image)
+            {
+                data = Compress(image, optimize);
+                BinaryPrimitives.WriteInt32BigEndian(fcTL, sequence++);
+                BinaryPrimitives.WriteInt32BigEndian(fcTL.AsSpan(4), image.Width);
+                BinaryPrimitives.WriteInt32BigEndian(fcTL.AsSpan(8), image.Height);
+            }
+            // The delay is num/den seconds: milliseconds over 1000, or hundredths once the
+            // milliseconds no longer fit 16 bits (holds reach 655,350 ms).
+            bool fine = delay <= ushort.MaxValue;
+            BinaryPrimitives.WriteUInt16BigEndian(fcTL.AsSpan(20), (ushort)(fine ? Math.Max(0, delay) : Math.Min(ushort.MaxValue, (int)Math.Round(delay / 10d, MidpointRounding.AwayFromZero))));
+            BinaryPrimitives.WriteUInt16BigEndian(fcTL.AsSpan(22), (ushort)(fine ? 1000 : 100));
+            Chunk(output, "fcTL", fcTL);
+            if (index == 0)
+            {
+                Chunk(output, "IDAT", data);
+                continue;
+            }
+            var fdAT = new byte[data.Length + 4];
+            BinaryPrimitives.WriteInt32BigEndian(fdAT, sequence++);
+            data.CopyTo(fdAT, 4);
+            Chunk(output, "fdAT", fdAT);
+        }
+        Chunk(output, "IEND", []);
+    }
+
+    /// <summary>Length, type, data and the CRC-32 of type and data.</summary>
+    private static void Chunk(Stream output, string type, byte[] data)
+    {
+        var head = new byte[8];
+        var tail = new byte[4];
+        BinaryPrimitives.WriteInt32BigEndian(head, data.Length);
+        for (int i = 0; i < 4; i++) head[4 + i] = (byte)type[i];
+        var crc = new Crc32();
+        crc.Append(head.AsSpan(4));
+        crc.Append(data);
+        BinaryPrimitives.WriteUInt32BigEndian(tail, crc.GetCurrentHashAsUInt32());
+        output.Write(head);
+        output.Write(data);
+        output.Write(tail);
+    }
+
+    /// <summary>
+    /// RGBA scanlines, each led by its filter byte, in a zlib stream. The fast path uses filter
+    /// 0; the optimized one picks per row the filter with the smallest sum of signed bytes.
+    /// </summary>
+    private static byte[] Compress(Bitmap image, bool optimize)
+    {
+        var pixels = Raster.Read(image);
+        int stride = image.Width * 4;
+        // BGRA to RGBA.
+        for (int i = 0; i < pixels.Length; i += 4) (pixels[i], pixels[i + 2]) = (pixels[i + 2], pixels[i]);
+        using var memory = new MemoryStream();
+        using (var zlib = new ZLibStream(memory, optimize ? CompressionLevel.Optimal : CompressionLevel.Fastest, true))
+        {
+            var previous = new byte[stride];
+            var row = new byte[stride];
+            var filtered = new byte[stride + 1];
+            var best = new byte[stride + 1];
+            for (int y = 0; y < image.Height; y++)
+            {
+                Array.Copy(pixels, y * stride, row, 0, stride);
+                long smallest = long.MaxValue;
+                for (int type = 0; type < (optimize ? 5 : 1); type++)
+                {
+                    filtered[0] = (byte)type;
+                    long sum = 0;
+                    for (int x = 0; x < stride; x++)
+                    {
+                        int a = x >= 4 ? row[x - 4] : 0, b = previous[x], c = x >= 4 ? previous[x - 4] : 0;
+                        int predictor = type switch { 0 => 0, 1 => a, 2 => b, 3 => (a + b) / 2, _ => Paeth(a, b, c) };
+                        byte value = (byte)(row[x] - predictor);
+                        filtered[x + 1] = value;
+                        sum += Math.Abs((sbyte)value);
+                    }
+                    if (sum < smallest)
+                    {
+                        smallest = sum;
+                        filtered.CopyTo(best, 0);
+                    }
+                }
+                zlib.Write(best, 0, best.Length);
+                (previous, row) = (row, previous);
+            }
+        }
+        return memory.ToArray();
+    }
+
+    private static int Paeth(int a, int b, int c)
+    {
+        int p = a + b - c, pa = Math.Abs(p - a), pb = Math.Abs(p - b), pc = Math.Abs(p - c);
+        return pa <= pb && pa <= pc ? a : pb <= pc ? b : c;
+    }
+}
