@@ -76,8 +76,9 @@ internal static class AnimatedPng
     }
 
     /// <summary>
-    /// RGBA scanlines, each led by its filter byte, in a zlib stream. The fast path uses filter
-    /// 0; the optimized one picks per row the filter with the smallest sum of signed bytes.
+    /// RGBA scanlines, each led by its filter byte, in a zlib stream. The fast path uses filter 0.
+    /// The optimized one also tries per row the filter with the smallest sum of signed bytes and
+    /// keeps the smaller result, since the deflate level alone may be ignored (as Mono does).
     /// </summary>
     private static byte[] Compress(Bitmap image, bool optimize)
     {
@@ -85,40 +86,43 @@ internal static class AnimatedPng
         int stride = image.Width * 4;
         // BGRA to RGBA.
         for (int i = 0; i < pixels.Length; i += 4) (pixels[i], pixels[i + 2]) = (pixels[i + 2], pixels[i]);
-        using var memory = new MemoryStream();
-        using (var zlib = new ZLibStream(memory, optimize ? CompressionLevel.Optimal : CompressionLevel.Fastest, true))
+        byte[] Deflate(int filters)
         {
-            var previous = new byte[stride];
-            var row = new byte[stride];
-            var filtered = new byte[stride + 1];
-            var best = new byte[stride + 1];
-            for (int y = 0; y < image.Height; y++)
+            using var memory = new MemoryStream();
+            using (var zlib = new ZLibStream(memory, optimize ? CompressionLevel.Optimal : CompressionLevel.Fastest, true))
             {
-                Array.Copy(pixels, y * stride, row, 0, stride);
-                long smallest = long.MaxValue;
-                for (int type = 0; type < (optimize ? 5 : 1); type++)
+                var filtered = new byte[stride + 1];
+                var best = new byte[stride + 1];
+                for (int y = 0; y < image.Height; y++)
                 {
-                    filtered[0] = (byte)type;
-                    long sum = 0;
-                    for (int x = 0; x < stride; x++)
+                    long smallest = long.MaxValue;
+                    for (int type = 0; type < filters; type++)
                     {
-                        int a = x >= 4 ? row[x - 4] : 0, b = previous[x], c = x >= 4 ? previous[x - 4] : 0;
-                        int predictor = type switch { 0 => 0, 1 => a, 2 => b, 3 => (a + b) / 2, _ => Paeth(a, b, c) };
-                        byte value = (byte)(row[x] - predictor);
-                        filtered[x + 1] = value;
-                        sum += Math.Abs((sbyte)value);
+                        filtered[0] = (byte)type;
+                        long sum = 0;
+                        for (int x = 0, at = y * stride; x < stride; x++, at++)
+                        {
+                            int a = x >= 4 ? pixels[at - 4] : 0, b = y > 0 ? pixels[at - stride] : 0, c = x >= 4 && y > 0 ? pixels[at - stride - 4] : 0;
+                            int predictor = type switch { 0 => 0, 1 => a, 2 => b, 3 => (a + b) / 2, _ => Paeth(a, b, c) };
+                            byte value = (byte)(pixels[at] - predictor);
+                            filtered[x + 1] = value;
+                            sum += Math.Abs((int)(sbyte)value);
+                        }
+                        if (sum < smallest)
+                        {
+                            smallest = sum;
+                            filtered.CopyTo(best, 0);
+                        }
                     }
-                    if (sum < smallest)
-                    {
-                        smallest = sum;
-                        filtered.CopyTo(best, 0);
-                    }
+                    zlib.Write(best, 0, best.Length);
                 }
-                zlib.Write(best, 0, best.Length);
-                (previous, row) = (row, previous);
             }
+            return memory.ToArray();
         }
-        return memory.ToArray();
+        var plain = Deflate(1);
+        if (!optimize) return plain;
+        var adaptive = Deflate(5);
+        return adaptive.Length < plain.Length ? adaptive : plain;
     }
 
     private static int Paeth(int a, int b, int c)
