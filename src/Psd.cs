@@ -65,8 +65,14 @@ internal static partial class Psd
                     var entries = new Entry[count];
                     for (int i = 0; i < entries.Length; i++) entries[i] = ReadEntry(data, ref approximate);
                     long pixels = 0; var groups = new List<(Entry Entry, string Id, GroupRasterMask? Mask)>();
-                    foreach (var entry in entries)
+                    // Records and channel data run from the bottom layer up, and a group's closing
+                    // divider lies below its members while its folder record lies above them. The
+                    // channel data is sliced in file order, and the entries are then walked from the
+                    // top down, so each folder opens its group before its members.
+                    var slices = entries.Select(entry => entry.Channels.Select(channel => data.Take(channel.Length)).ToArray()).ToArray();
+                    for (int n = entries.Length - 1; n >= 0; n--)
                     {
+                        var entry = entries[n];
                         bool groupStart = entry.GroupMarker is 1 or 2;
                         if (groupStart)
                         {
@@ -91,12 +97,9 @@ internal static partial class Psd
                             if ((pixels += (imagePlane ? (long)rect.Width * rect.Height : 0) + (long)mask.Bounds.Width * mask.Bounds.Height) > PixelBudget) throw new InvalidDataException("PSD masks exceed the import pixel budget.");
                         }
                         byte[][] planes = new byte[required + 1][];
-                        foreach (var c in entry.Channels)
+                        foreach (var (c, slice) in entry.Channels.Zip(slices[n], (channel, slice) => (channel, slice)))
                         {
-                            // The slice is taken before any skip so that channels of skipped
-                            // entries are still consumed, keeping the reader on the next channel's
-                            // data.
-                            var channelData = new Reader(data.Take(c.Length));
+                            var channelData = new Reader(slice);
                             if (!imagePlane && !groupStart) continue;
                             // Mask samples use the mask bounds, not the layer bounds. With empty
                             // bounds the channel is consumed but the samples stay null.
@@ -143,8 +146,7 @@ internal static partial class Psd
                         }
                         else if (entry.GroupMarker == 0 && rect.Width > 0 && rect.Height > 0) approximate = true;
                     }
-                    // Layers were added in file order; reversing makes the last entry read the
-                    // first layer.
+                    // Layers were added from the top down; reversing puts the bottom layer first.
                     picture.Layers.Reverse();
                 }
             }
@@ -265,6 +267,16 @@ internal static partial class Psd
         if (samples != null) for (int y = intersection.Top; y < intersection.Bottom; y++) for (int x = intersection.Left; x < intersection.Right; x++)
         { var sample = samples[(y - mask.Bounds.Y) * mask.Bounds.Width + x - mask.Bounds.X]; byte value = (byte)(mask.Inverted ? 255 - sample : sample); int destination = ((y - layer.Y) * layer.Width + x - layer.X) * 4; raster[destination] = raster[destination + 1] = raster[destination + 2] = value; }
         return Raster.FromBytes(layer.Size, raster);
+    }
+
+    private static Bitmap BitmapFromPlanes(byte[][] planes, Size size, bool gray)
+    {
+        // Planes are red, green and blue (or one gray plane) followed by alpha. A missing colour
+        // plane reads as 0 and a missing alpha plane as opaque.
+        byte[] raster = new byte[size.Width * size.Height * 4]; byte[]? alpha = planes[^1];
+        for (int i = 0; i < raster.Length / 4; i++)
+        { for (int c = 0; c < 3; c++) raster[i * 4 + 2 - c] = planes[gray ? 0 : c]?[i] ?? 0; raster[i * 4 + 3] = alpha?[i] ?? 255; }
+        return Raster.FromBytes(size, raster);
     }
 
     private static byte[] Decode(Reader input, int compression, int width, int rows)
