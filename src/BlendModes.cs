@@ -86,7 +86,8 @@ internal static class BlendModes
         }
         using var result = Raster.FromBytes(area.Size, source);
         using var graphics = Graphics.FromImage(target);
-        graphics.CompositingMode = CompositingMode.SourceCopy;
+        // Mono's SourceCopy also clears what lies outside the drawn image unless it is clipped.
+        graphics.CompositingMode = CompositingMode.SourceCopy; graphics.SetClip(area);
         graphics.DrawImageUnscaled(result, area.Location);
     }
 

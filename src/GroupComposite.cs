@@ -19,8 +19,9 @@ static class GroupComposite
             using var clip = new Bitmap(tile.Width, tile.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             DrawRange(clip, tile, layers, 0, layers.Count, 0);
             // SourceCopy writes the tile exactly as rendered instead of blending it over what the
-            // target held before.
+            // target held before. The clip keeps Mono's SourceCopy from clearing the other tiles.
             using var g = Graphics.FromImage(target); g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
+            g.SetClip(new Rectangle(x, y, tile.Width, tile.Height));
             g.DrawImageUnscaled(clip, x, y);
         }
     }

@@ -140,9 +140,10 @@ public class ModelTests
             Assert.Equal(BaseColor.ToArgb(), flat.GetPixel(6, 3).ToArgb());
             Assert.InRange(flat.GetPixel(7, 3).G, 55, 57);
         }
-        // Columns 5 and 6 become 512 and 513, either side of the 512-pixel tile edge.
+        // Columns 4, 5 and 6 become 511, 512 and 513, either side of the 512-pixel tile edge.
         using var shifted = Grouped(507);
         using var tiled = shifted.Flatten();
+        Assert.Equal(flat.GetPixel(4, 3), tiled.GetPixel(511, 3));
         Assert.Equal(flat.GetPixel(5, 3), tiled.GetPixel(512, 3));
         Assert.Equal(flat.GetPixel(6, 3), tiled.GetPixel(513, 3));
     }
