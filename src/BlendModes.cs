@@ -65,6 +65,7 @@ internal static class BlendModes
         }
         byte[] backdrop = Raster.Read(target);
         string mode = layer.BlendMode;
+        double[] cs = new double[3], cb = new double[3];
         for (int y = 0; y < area.Height; y++)
         {
             for (int x = 0; x < area.Width; x++)
@@ -73,8 +74,7 @@ internal static class BlendModes
                 if (source[i + 3] == 0) { Array.Copy(backdrop, j, source, i, 4); continue; }
                 double alphaSource = source[i + 3] / 255d, alphaBackdrop = backdrop[j + 3] / 255d;
                 double alpha = alphaSource + alphaBackdrop * (1 - alphaSource);
-                double[] cs = [source[i + 2] / 255d, source[i + 1] / 255d, source[i] / 255d];
-                double[] cb = [backdrop[j + 2] / 255d, backdrop[j + 1] / 255d, backdrop[j] / 255d];
+                for (int c = 0; c < 3; c++) { cs[c] = source[i + 2 - c] / 255d; cb[c] = backdrop[j + 2 - c] / 255d; }
                 double[] mixed = Mix(mode, cb, cs);
                 for (int c = 0; c < 3; c++)
                 {
