@@ -1,62 +1,226 @@
 using System.Buffers.Binary;
+using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
+using System.IO.Compression;
+using System.Linq.Expressions;
+using System.Reflection;
+using System.Text.Json;
 
 namespace DirtyRaster.Tests;
 
 public class AnimationTests
 {
-    static Bitmap Solid(int width, int height, Color color)
+    const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+
+    /// <summary>A page with one bitmap layer: a solid rectangle, or a diagonal gradient when the colour is empty.</summary>
+    static Picture Page(string title, int width, int height, Rectangle art, Color color)
     {
-        var bitmap = new Bitmap(width, height);
-        using (var graphics = Graphics.FromImage(bitmap)) graphics.Clear(color);
-        return bitmap;
+        var pixels = new Bitmap(art.Width, art.Height);
+        using (var graphics = Graphics.FromImage(pixels))
+            if (color.IsEmpty)
+                using (var brush = new LinearGradientBrush(new Rectangle(Point.Empty, art.Size), Color.Navy, Color.Orange, 30f))
+                    graphics.FillRectangle(brush, 0, 0, art.Width, art.Height);
+            else graphics.Clear(color);
+        return new Picture { Width = width, Height = height, Title = title, Layers = [new Layer("Art", pixels, art)] };
     }
 
-    [Fact]
-    public void AnimatedGifKeepsFramesDelaysLoopAndTransparency()
+    static Picture[] Pages() => [Page("A:B", 20, 10, new Rectangle(2, 3, 4, 4), Color.Red), Page("Tab 2", 20, 10, new Rectangle(10, 5, 3, 3), Color.Blue)];
+
+    /// <summary>Editor.WriteProjectAnimation at 4 FPS, as the project preview's export buttons call it.</summary>
+    static byte[] Export(Picture[] pages, int[] indices, int[] holds, int plays, string format, int percent = 100, bool optimize = true,
+        bool trim = false, int padding = 0, bool nameFiles = false, Size? canvas = null)
     {
+        var type = typeof(Editor).GetNestedType("FireworksExportFormat", BindingFlags.NonPublic)!;
         using var output = new MemoryStream();
-        AnimatedGif.Write(output, 6, 4, 2, index =>
+        try
         {
-            var frame = Solid(6, 4, index == 0 ? Color.Red : Color.Transparent);
-            if (index == 1) frame.SetPixel(5, 3, Color.Blue);
-            return (frame, index == 0 ? 215 : 137);
-        }, 3);
-        var bytes = output.ToArray();
-        int loop = bytes.AsSpan().IndexOf("NETSCAPE2.0"u8);
-        Assert.Equal(2, BinaryPrimitives.ReadUInt16LittleEndian(bytes.AsSpan(loop + 13)));
-        output.Position = 0;
-        using var gif = Image.FromStream(output);
-        Assert.Equal(2, gif.GetFrameCount(FrameDimension.Time));
-        Assert.Equal(new[] { 22, 14 }, Enumerable.Range(0, 2).Select(frame =>
+            typeof(Editor).GetMethod("WriteProjectAnimation", Private)!.Invoke(null, [output, pages, canvas ?? new Size(20, 10), indices, 4, holds, plays,
+                Enum.Parse(type, format), percent, optimize, trim, padding, nameFiles]);
+        }
+        catch (TargetInvocationException error) { throw error.InnerException!; }
+        return output.ToArray();
+    }
+
+    static JsonElement Manifest(ZipArchive zip)
+    {
+        using var stream = zip.GetEntry("frames.json")!.Open();
+        return JsonDocument.Parse(stream).RootElement.Clone();
+    }
+
+    static Bitmap Entry(ZipArchive zip, string name)
+    {
+        using var stream = zip.GetEntry(name)!.Open();
+        using var memory = new MemoryStream();
+        stream.CopyTo(memory);
+        return new Bitmap(new MemoryStream(memory.ToArray()));
+    }
+
+    /// <summary>The data offsets of every chunk of one PNG type.</summary>
+    static List<int> Chunks(byte[] png, string type)
+    {
+        var found = new List<int>();
+        for (int offset = 8; offset < png.Length; offset += BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(offset)) + 12)
+            if (System.Text.Encoding.ASCII.GetString(png, offset + 4, 4) == type) found.Add(offset + 8);
+        return found;
+    }
+
+    /// <summary>Frame count, per-frame delays in hundredths (libgdiplus keeps each in that frame's 0x5100 item) and the frames.</summary>
+    static (int Count, int[] Delays, Bitmap[] Frames) ReadGif(byte[] gif)
+    {
+        using var image = Image.FromStream(new MemoryStream(gif));
+        int count = image.GetFrameCount(FrameDimension.Time);
+        var delays = new int[count];
+        var frames = new Bitmap[count];
+        for (int frame = 0; frame < count; frame++)
         {
-            gif.SelectActiveFrame(FrameDimension.Time, frame);
-            return BitConverter.ToInt32(gif.GetPropertyItem(0x5100)!.Value!, 0);
-        }));
-        using var second = new Bitmap(gif);
-        Assert.Equal(0, second.GetPixel(0, 0).A);
-        Assert.Equal(Color.Blue.ToArgb(), second.GetPixel(5, 3).ToArgb());
+            image.SelectActiveFrame(FrameDimension.Time, frame);
+            delays[frame] = BitConverter.ToInt32(image.GetPropertyItem(0x5100)!.Value!, 0);
+            frames[frame] = new Bitmap(image);
+        }
+        return (count, delays, frames);
+    }
+
+    /// <summary>The NETSCAPE2.0 loop count, or null without the extension.</summary>
+    static int? GifLoop(byte[] gif)
+    {
+        int at = gif.AsSpan().IndexOf("NETSCAPE2.0"u8);
+        return at < 0 ? null : BinaryPrimitives.ReadUInt16LittleEndian(gif.AsSpan(at + 13));
     }
 
     [Fact]
-    public void ApngProbe()
+    public void ProjectPngSequenceReopensAsPages()
     {
-        foreach (var optimize in new[] { true, false })
+        using var zip = new ZipArchive(new MemoryStream(Export(Pages(), [0, 1], [215, 0], 3, "PngSequence", nameFiles: true)));
+        Assert.Equal(["frame-001-A_B.png", "frame-002-Tab 2.png", "frames.json"], zip.Entries.Select(entry => entry.FullName));
+        var manifest = Manifest(zip);
+        Assert.Equal(1, manifest.GetProperty("version").GetInt32());
+        // A page's hold replaces the 4 FPS interval of 250 ms; the manifest keeps the page titles.
+        Assert.Equal(new[] { (1, "frame-001-A_B.png", 215, "A:B"), (2, "frame-002-Tab 2.png", 250, "Tab 2") },
+            manifest.GetProperty("frames").EnumerateArray().Select(frame => (frame.GetProperty("frame").GetInt32(), frame.GetProperty("file").GetString(),
+                frame.GetProperty("delayMs").GetInt32(), frame.GetProperty("name").GetString())));
+
+        var pages = Editor.ReadPngSequence(new MemoryStream(Export(Pages(), [0, 1], [215, 0], 3, "PngSequence")));
+        Assert.Equal(["Frame 1 - A:B", "Frame 2 - Tab 2"], pages.Select(page => page.Title));
+        Assert.Equal([215, 250], pages.Select(page => page.FrameDelayMs ?? 0));
+        Assert.Equal(Color.Red.ToArgb(), pages[0].Layers[0].Pixels.GetPixel(2, 3).ToArgb());
+        Assert.Equal(0, pages[1].Layers[0].Pixels.GetPixel(2, 3).A);
+    }
+
+    [Fact]
+    public void ProjectGifKeepsFramesDelaysLoopAndTransparency()
+    {
+        var gif = Export(Pages(), [0, 1], [215, 137], 3, "Gif");
+        var (count, delays, frames) = ReadGif(gif);
+        Assert.Equal((2, new Size(20, 10)), (count, frames[0].Size));
+        Assert.Equal([22, 14], delays);
+        Assert.Equal(2, GifLoop(gif));
+        Assert.Equal(Color.Red.ToArgb(), frames[0].GetPixel(3, 4).ToArgb());
+        // The second page is transparent where the first was red: nothing of frame 0 shows through.
+        Assert.Equal(0, frames[1].GetPixel(3, 4).A);
+        Assert.Equal(Color.Blue.ToArgb(), frames[1].GetPixel(11, 6).ToArgb());
+    }
+
+    [Fact]
+    public void ProjectApngKeepsCanvasPlaysDelaysAndCompressionChoice()
+    {
+        Picture[] pages = [Page("One", 120, 60, new Rectangle(0, 0, 120, 60), Color.Empty), Page("Two", 120, 60, new Rectangle(20, 10, 60, 40), Color.Empty)];
+        var smallest = Export(pages, [0, 1], [215, 137], 3, "Apng", 50, canvas: new Size(120, 60));
+        var faster = Export(pages, [0, 1], [215, 137], 3, "Apng", 50, false, canvas: new Size(120, 60));
+        // IHDR holds 60x30; acTL follows right after it with 2 frames and 3 plays.
+        Assert.Equal((60, 30, "acTL", 2, 3), (BinaryPrimitives.ReadInt32BigEndian(smallest.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(smallest.AsSpan(20)),
+            System.Text.Encoding.ASCII.GetString(smallest, 37, 4), BinaryPrimitives.ReadInt32BigEndian(smallest.AsSpan(41)), BinaryPrimitives.ReadInt32BigEndian(smallest.AsSpan(45))));
+        Assert.Equal([(215, 1000), (137, 1000)], Chunks(smallest, "fcTL").Select(at =>
+            ((int)BinaryPrimitives.ReadUInt16BigEndian(smallest.AsSpan(at + 20)), (int)BinaryPrimitives.ReadUInt16BigEndian(smallest.AsSpan(at + 22)))));
+        Assert.True(Chunks(smallest, "fcTL")[0] < Chunks(smallest, "IDAT")[0]);
+        Assert.True(faster.Length > smallest.Length);
+        using var first = new Bitmap(new MemoryStream(smallest));
+        Assert.Equal(new Size(60, 30), first.Size);
+    }
+
+    [Fact]
+    public void TrimmedExportsShareOnePaddedCrop()
+    {
+        Picture[] pages = [Page("A:B", 18, 16, new Rectangle(2, 3, 2, 2), Color.Red), Page("A?B", 20, 20, new Rectangle(9, 7, 2, 2), Color.Blue)];
+        using var zip = new ZipArchive(new MemoryStream(Export(pages, [0, 1], [0, 0], 0, "PngSequence", trim: true, padding: 1, nameFiles: true, canvas: new Size(20, 20))));
+        var manifest = Manifest(zip);
+        var crop = manifest.GetProperty("crop");
+        Assert.Equal((2, 3, 9, 6, 1), (crop.GetProperty("x").GetInt32(), crop.GetProperty("y").GetInt32(), crop.GetProperty("width").GetInt32(),
+            crop.GetProperty("height").GetInt32(), manifest.GetProperty("padding").GetInt32()));
+        using var left = Entry(zip, "frame-001-A_B.png");
+        using var right = Entry(zip, "frame-002-A_B.png");
+        Assert.Equal((new Size(11, 8), new Size(11, 8)), (left.Size, right.Size));
+        Assert.Equal((Color.Red.ToArgb(), Color.Blue.ToArgb()), (left.GetPixel(1, 1).ToArgb(), right.GetPixel(8, 5).ToArgb()));
+        Assert.Equal((0, 0), (left.GetPixel(0, 0).A, right.GetPixel(1, 1).A));
+        using var gif = new Bitmap(new MemoryStream(Export(pages, [0, 1], [0, 0], 0, "Gif", trim: true, padding: 1, canvas: new Size(20, 20))));
+        using var apng = new Bitmap(new MemoryStream(Export(pages, [0, 1], [0, 0], 0, "Apng", trim: true, padding: 1, canvas: new Size(20, 20))));
+        Assert.Equal((new Size(11, 8), new Size(11, 8)), (gif.Size, apng.Size));
+    }
+
+    [Fact]
+    public void FrameFileNamesArePortable()
+    {
+        Assert.Equal("frame-001-_A_B_.png", Editor.FireworksFrameFile(0, "../A:B?"));
+        Assert.Equal("frame-001.png", Editor.FireworksFrameFile(0, "..."));
+        Assert.Equal("frame-012.png", Editor.FireworksFrameFile(11, null));
+        Assert.Equal("frame-004-Tab 3.png", Editor.FireworksFrameFile(3, " Tab 3 "));
+        Assert.Equal("frame-001-a_b.png", Editor.FireworksFrameFile(0, "a\tb"));
+        // An emoji across the 80-character cut is dropped whole.
+        Assert.Equal("frame-001-" + new string('a', 79) + ".png", Editor.FireworksFrameFile(0, new string('a', 79) + "😀"));
+        Assert.Equal("frame-001-" + new string('a', 78) + "😀.png", Editor.FireworksFrameFile(0, new string('a', 78) + "😀b"));
+    }
+
+    [Fact]
+    public void PreviewDialogExportsItsRangeAndReturnsRecoveredFrames()
+    {
+        using var editor = new Editor(null);
+        var show = typeof(Editor).GetMethod("ShowFireworksPreview", Private)!;
+        var exportType = show.GetParameters()[6].ParameterType;
+        var calls = new List<object[]>();
+        var arguments = exportType.GetMethod("Invoke")!.GetParameters().Select(parameter => Expression.Parameter(parameter.ParameterType)).ToArray();
+        var record = Expression.Lambda(exportType, Expression.Call(Expression.Constant(calls), typeof(List<object[]>).GetMethod("Add")!,
+            Expression.NewArrayInit(typeof(object), arguments.Select(argument => Expression.Convert(argument, typeof(object))))), arguments).Compile();
+        var frames = Enumerable.Range(0, 4).Select(_ => new Bitmap(8, 6)).ToList();
+        FireworksFrameSettings[] settings = [new(0, true, "Symbol"), new(0, true, "Tab 2"), new(0, false), new(90, true, "Tab 3")];
+        (string, bool, bool) shown = default;
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
         {
-            using var output = new MemoryStream();
-            AnimatedPng.Write(output, 8, 4, 2, index =>
+            if (Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == "Frames") is not { } window) return;
+            timer.Stop();
+            try
             {
-                var frame = new Bitmap(8, 4);
-                for (var y = 0; y < 4; y++)
-                    for (var x = 0; x < 8; x++)
-                        frame.SetPixel(x, y, index == 0 && x > 0 ? Color.Red : x % 2 == 0 ? Color.Black : Color.FromArgb(40, 200, 90, 10));
-                return (frame, 70);
-            }, 0, optimize);
-            File.WriteAllBytes($"/tmp/animscratch/{optimize}.png", output.ToArray());
-            output.Position = 0;
-            using var image = new Bitmap(output);
-            Assert.Equal(new Size(8, 4), image.Size);
-            Assert.Equal(Color.Red.ToArgb(), image.GetPixel(3, 2).ToArgb());
-        }
+            var controls = new List<Control>();
+            void Collect(Control parent) { foreach (Control child in parent.Controls) { controls.Add(child); Collect(child); } }
+            Collect(window);
+            T Find<T>(string name) where T : Control => controls.OfType<T>().Single(control => control.AccessibleName == name || control.Text == name);
+            Find<NumericUpDown>("Last export frame").Value = 3;
+            Find<NumericUpDown>("First export frame").Value = 2;
+            Find<NumericUpDown>("Frame").Value = 2;
+            Find<NumericUpDown>("Frame hold in milliseconds (0 uses FPS)").Value = 300;
+            Find<NumericUpDown>("Export plays (0 loops forever)").Value = 3;
+            Find<ComboBox>("Export scale").SelectedIndex = 1;
+            Find<ComboBox>("APNG compression").SelectedIndex = 1;
+            Find<Button>("Export animated GIF").PerformClick();
+            Find<CheckBox>("Skip hidden source states").Checked = true;
+            Find<Button>("Export animated PNG").PerformClick();
+            var range = controls.OfType<Button>().Single(button => button.DialogResult == DialogResult.Retry);
+            shown = (range.Text, range.Visible, range.Enabled);
+            range.PerformClick();
+            }
+            finally { if (window.Visible) window.Close(); }
+        };
+        timer.Start();
+        var (targets, titles, holds) = ((int[], bool, int[]))show.Invoke(editor, ["Frames", frames, 4, settings, 2, new[] { true, true, false, true }, record, false])!;
+        Assert.Equal(("Recover export range (1)", true, true), shown);
+        Assert.Equal([1], targets);
+        Assert.False(titles);
+        Assert.Equal([0, 300, 0, 0], holds);
+        Assert.Equal(2, calls.Count);
+        // Export frames 2..3 in GIF; with hidden states skipped only frame 2 is left for APNG.
+        Assert.Equal([1, 2], (int[])calls[0][1]);
+        Assert.Equal([1], (int[])calls[1][1]);
+        Assert.Equal(("Gif", "Apng"), (calls[0][4].ToString(), calls[1][4].ToString()));
+        Assert.Equal("FireworksExportOptions { Plays = 3, Percent = 50, Trim = False, Padding = 0, OptimizePng = False, NameFiles = False }", calls[1][5].ToString());
+        Assert.Equal((4, 300), ((int)calls[0][2], ((int[])calls[0][3])[1]));
     }
 }
