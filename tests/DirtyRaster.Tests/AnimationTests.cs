@@ -223,4 +223,56 @@ public class AnimationTests
         Assert.Equal("FireworksExportOptions { Plays = 3, Percent = 50, Trim = False, Padding = 0, OptimizePng = False, NameFiles = False }", calls[1][5].ToString());
         Assert.Equal((4, 300), ((int)calls[0][2], ((int[])calls[0][3])[1]));
     }
+
+    [Fact]
+    public void GifKeepsUpTo255ColoursExactlyAndQuantizesMore()
+    {
+        // 255 colours scattered over 96x96 pixels make the LZW table fill and clear several times.
+        var exact = new Bitmap(96, 96);
+        var random = new Random(7);
+        var colours = Enumerable.Range(0, 255).Select(i => Color.FromArgb(i, 255 - i, i * 7 % 256)).ToArray();
+        for (int y = 0; y < 96; y++) for (int x = 0; x < 96; x++) exact.SetPixel(x, y, colours[random.Next(255)]);
+        var smooth = new Bitmap(96, 96);
+        for (int y = 0; y < 96; y++) for (int x = 0; x < 96; x++) smooth.SetPixel(x, y, Color.FromArgb(x * 2, y * 2, (x + y) % 256));
+        Bitmap[] sources = [exact, smooth];
+        using var output = new MemoryStream();
+        AnimatedGif.Write(output, 96, 96, 2, index => ((Bitmap)sources[index].Clone(), 100), 0);
+        var (_, _, frames) = ReadGif(output.ToArray());
+        for (int y = 0; y < 96; y++)
+            for (int x = 0; x < 96; x++)
+            {
+                Assert.Equal(exact.GetPixel(x, y).ToArgb(), frames[0].GetPixel(x, y).ToArgb());
+                Color wanted = smooth.GetPixel(x, y), got = frames[1].GetPixel(x, y);
+                Assert.True(Math.Abs(wanted.R - got.R) + Math.Abs(wanted.G - got.G) + Math.Abs(wanted.B - got.B) < 40, $"{x},{y}: {wanted} {got}");
+            }
+    }
+
+    [Fact]
+    public void ExportTimingFollowsPageHoldsAndPlayRules()
+    {
+        // Holds belong to page indices, whatever the export order; a hold past 16 bits of
+        // milliseconds is written in hundredths.
+        var apng = Export(Pages(), [1, 0], [655_350, 0], 0, "Apng");
+        Assert.Equal([(250, 1000), (65535, 100)], Chunks(apng, "fcTL").Select(at =>
+            ((int)BinaryPrimitives.ReadUInt16BigEndian(apng.AsSpan(at + 20)), (int)BinaryPrimitives.ReadUInt16BigEndian(apng.AsSpan(at + 22)))));
+        Assert.Equal(0, BinaryPrimitives.ReadInt32BigEndian(apng.AsSpan(45)));
+        var forever = Export(Pages(), [1, 0], [655_350, 0], 0, "Gif");
+        Assert.Equal([25, 65535], ReadGif(forever).Delays);
+        Assert.Equal(0, GifLoop(forever));
+        Assert.Null(GifLoop(Export(Pages(), [0, 1], [0, 0], 1, "Gif")));
+    }
+
+    [Fact]
+    public void ExportRejectsEmptyOrOversizedSelectionsAndSkipsEmptyTrim()
+    {
+        Assert.Throws<InvalidOperationException>(() => Export(Pages(), [], [0, 0], 0, "Gif"));
+        Assert.Throws<InvalidOperationException>(() => Export(Pages(), [0, 1], [0, 0], 0, "Apng", 200, canvas: new Size(9000, 9000)));
+        // Trimming frames with nothing visible keeps the full canvas and writes no crop.
+        Picture[] blank = [new Picture { Width = 20, Height = 10, Title = "Empty" }];
+        using var zip = new ZipArchive(new MemoryStream(Export(blank, [0], [0], 0, "PngSequence", trim: true, padding: 4)));
+        Assert.Equal(JsonValueKind.Null, Manifest(zip).GetProperty("crop").ValueKind);
+        Assert.Equal(0, Manifest(zip).GetProperty("padding").GetInt32());
+        using var frame = Entry(zip, "frame-001.png");
+        Assert.Equal(new Size(20, 10), frame.Size);
+    }
 }
