@@ -169,8 +169,12 @@ public class AnimationTests
         Assert.Equal("frame-001-" + new string('a', 78) + "😀.png", Editor.FireworksFrameFile(0, new string('a', 78) + "😀b"));
     }
 
-    [Fact]
-    public void PreviewDialogExportsItsRangeAndReturnsRecoveredFrames()
+    /// <summary>
+    /// Runs Editor.ShowFireworksPreview on four frames (frame 3 hidden and not recoverable), with each
+    /// step polled on the open dialog until it returns true. find looks a control up by accessible
+    /// name first, then text or dialog result (null when none has it). Returns the dialog's result and the recorded exportFrames calls.
+    /// </summary>
+    static (int[] Targets, bool Titles, int[] Holds, List<object[]> Exports) Preview(params Func<Func<string, Control>, bool>[] steps)
     {
         using var editor = new Editor(null);
         var show = typeof(Editor).GetMethod("ShowFireworksPreview", Private)!;
@@ -179,38 +183,55 @@ public class AnimationTests
         var arguments = exportType.GetMethod("Invoke")!.GetParameters().Select(parameter => Expression.Parameter(parameter.ParameterType)).ToArray();
         var record = Expression.Lambda(exportType, Expression.Call(Expression.Constant(calls), typeof(List<object[]>).GetMethod("Add")!,
             Expression.NewArrayInit(typeof(object), arguments.Select(argument => Expression.Convert(argument, typeof(object))))), arguments).Compile();
-        var frames = Enumerable.Range(0, 4).Select(_ => new Bitmap(8, 6)).ToList();
         FireworksFrameSettings[] settings = [new(0, true, "Symbol"), new(0, true, "Tab 2"), new(0, false), new(90, true, "Tab 3")];
-        (string, bool, bool) shown = default;
-        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        Exception? failure = null;
+        int step = 0;
+        var started = DateTime.Now;
+        using var timer = new System.Windows.Forms.Timer { Interval = 40 };
         timer.Tick += (_, _) =>
         {
             if (Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == "Frames") is not { } window) return;
-            timer.Stop();
             try
             {
-            var controls = new List<Control>();
-            void Collect(Control parent) { foreach (Control child in parent.Controls) { controls.Add(child); Collect(child); } }
-            Collect(window);
-            T Find<T>(string name) where T : Control => controls.OfType<T>().Single(control => control.AccessibleName == name || control.Text == name);
-            Find<NumericUpDown>("Last export frame").Value = 3;
-            Find<NumericUpDown>("First export frame").Value = 2;
-            Find<NumericUpDown>("Frame").Value = 2;
-            Find<NumericUpDown>("Frame hold in milliseconds (0 uses FPS)").Value = 300;
-            Find<NumericUpDown>("Export plays (0 loops forever)").Value = 3;
-            Find<ComboBox>("Export scale").SelectedIndex = 1;
-            Find<ComboBox>("APNG compression").SelectedIndex = 1;
-            Find<Button>("Export animated GIF").PerformClick();
-            Find<CheckBox>("Skip hidden source states").Checked = true;
-            Find<Button>("Export animated PNG").PerformClick();
-            var range = controls.OfType<Button>().Single(button => button.DialogResult == DialogResult.Retry);
-            shown = (range.Text, range.Visible, range.Enabled);
-            range.PerformClick();
+                var controls = new List<Control>();
+                void Collect(Control parent) { foreach (Control child in parent.Controls) { controls.Add(child); Collect(child); } }
+                Collect(window);
+                Control Find(string name) => controls.Where(control => control.AccessibleName == name)
+                    .Concat(controls.Where(control => control.Text == name || control is Button { DialogResult: var result } && result.ToString() == name)).FirstOrDefault();
+                while (step < steps.Length && steps[step](Find)) step++;
+                if (DateTime.Now - started > TimeSpan.FromSeconds(20)) throw new TimeoutException($"Step {step} never finished.");
             }
-            finally { if (window.Visible) window.Close(); }
+            catch (Exception error) { failure = error; }
+            if (step == steps.Length || failure != null) { timer.Stop(); if (window.Visible) window.Close(); }
         };
         timer.Start();
-        var (targets, titles, holds) = ((int[], bool, int[]))show.Invoke(editor, ["Frames", frames, 4, settings, 2, new[] { true, true, false, true }, record, false])!;
+        var (targets, titles, holds) = ((int[], bool, int[]))show.Invoke(editor, ["Frames", Enumerable.Range(0, 4).Select(_ => new Bitmap(8, 6)).ToList(), 4, settings, 2,
+            new[] { true, true, false, true }, record, false])!;
+        if (failure != null) throw failure;
+        return (targets, titles, holds, calls);
+    }
+
+    [Fact]
+    public void PreviewDialogExportsItsRangeAndReturnsRecoveredFrames()
+    {
+        (string, bool, bool) shown = default;
+        var (targets, titles, holds, calls) = Preview(find =>
+        {
+            ((NumericUpDown)find("Last export frame")).Value = 3;
+            ((NumericUpDown)find("First export frame")).Value = 2;
+            ((NumericUpDown)find("Frame")).Value = 2;
+            ((NumericUpDown)find("Frame hold in milliseconds (0 uses FPS)")).Value = 300;
+            ((NumericUpDown)find("Export plays (0 loops forever)")).Value = 3;
+            ((ComboBox)find("Export scale")).SelectedIndex = 1;
+            ((ComboBox)find("APNG compression")).SelectedIndex = 1;
+            ((Button)find("Export animated GIF")).PerformClick();
+            ((CheckBox)find("Skip hidden source states")).Checked = true;
+            ((Button)find("Export animated PNG")).PerformClick();
+            var range = find("Retry");
+            shown = (range.Text, range.Visible, range.Enabled);
+            ((Button)range).PerformClick();
+            return true;
+        });
         Assert.Equal(("Recover export range (1)", true, true), shown);
         Assert.Equal([1], targets);
         Assert.False(titles);
@@ -222,6 +243,27 @@ public class AnimationTests
         Assert.Equal(("Gif", "Apng"), (calls[0][4].ToString(), calls[1][4].ToString()));
         Assert.Equal("FireworksExportOptions { Plays = 3, Percent = 50, Trim = False, Padding = 0, OptimizePng = False, NameFiles = False }", calls[1][5].ToString());
         Assert.Equal((4, 300), ((int)calls[0][2], ((int[])calls[0][3])[1]));
+    }
+
+    [Fact]
+    public void PreviewPlaybackStopsAfterTheExportPlayCountInItsRange()
+    {
+        var seen = new List<decimal>();
+        var (targets, _, _, _) = Preview(find =>
+        {
+            ((NumericUpDown)find("First export frame")).Value = 2;
+            ((NumericUpDown)find("Last export frame")).Value = 3;
+            ((CheckBox)find("Preview export range")).Checked = true;
+            ((NumericUpDown)find("Export plays (0 loops forever)")).Value = 1;
+            ((CheckBox)find("Use export play count in preview")).Checked = true;
+            ((NumericUpDown)find("Frames per second")).Value = 24;
+            ((Button)find("Play")).PerformClick();
+            ((NumericUpDown)find("Frame")).ValueChanged += (sender, _) => seen.Add(((NumericUpDown)sender!).Value);
+            return true;
+        }, find => find("Play") != null);
+        // Playback starts at frame 2, plays the range once and stops on its last frame; nothing is recovered on Close.
+        Assert.Equal([3m], seen);
+        Assert.Empty(targets);
     }
 
     [Fact]
