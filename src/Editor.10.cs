@@ -93,6 +93,51 @@ sealed partial class Editor : Form
         // The quality field is enabled only for JPEG.
         quality.Enabled = (string)format.SelectedItem == "JPEG"; exportDetails.Text = Doc is { } document ? DescribeExport(document) : ""; Current?.Surface.Invalidate();
     }
+    int ExportScalePercent => int.Parse(((string)exportScale.SelectedItem!).TrimEnd('%'));
+    /// <summary>
+    /// Rounds half away from zero and keeps at least 1 px, so 50% of 75 × 45 gives 38 × 23.
+    /// </summary>
+    internal static Size OutputSize(int width, int height, int percent) => new(Math.Max(1, (int)Math.Round(width * (long)percent / 100.0, MidpointRounding.AwayFromZero)), Math.Max(1, (int)Math.Round(height * (long)percent / 100.0, MidpointRounding.AwayFromZero)));
+    internal string DescribeExport(Picture doc, long? bytes = null)
+    {
+        var size = OutputSize(doc.Width, doc.Height, ExportScalePercent);
+        return $"{format.SelectedItem} · {size.Width} × {size.Height} px" + (bytes is { } length ? $" · {length:N0} bytes" : "");
+    }
+    /// <summary>
+    /// JPEG has no alpha, so it is drawn on white first and written at the given quality. The
+    /// other formats save the image as it is.
+    /// </summary>
+    internal static void Encode(Image image, Stream output, string format, decimal quality)
+    {
+        if (format != "JPEG") { image.Save(output, format switch { "PNG" => ImageFormat.Png, "GIF" => ImageFormat.Gif, "BMP" => ImageFormat.Bmp, "TIFF" => ImageFormat.Tiff, _ => throw new ArgumentException("Unknown export format " + format + ".") }); return; }
+        using var matte = new Bitmap(image.Width, image.Height, PixelFormat.Format24bppRgb);
+        using (var g = Graphics.FromImage(matte)) { g.Clear(Color.White); g.DrawImage(image, new Rectangle(0, 0, image.Width, image.Height), 0, 0, image.Width, image.Height, GraphicsUnit.Pixel); }
+        using var parameters = new EncoderParameters(1); parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality);
+        matte.Save(output, ImageCodecInfo.GetImageEncoders().First(codec => codec.FormatID == ImageFormat.Jpeg.Guid), parameters);
+    }
+    /// <summary>
+    /// Encodes the flattened document at the export scale. The document itself is not changed.
+    /// </summary>
+    internal static void EncodeOutput(Picture doc, Stream output, string format, decimal quality, int scalePercent)
+    {
+        var size = OutputSize(doc.Width, doc.Height, scalePercent);
+        if (!Raster.ValidSize(size.Width, size.Height)) throw new InvalidOperationException("The scaled export exceeds the editor's size limit.");
+        using var flat = doc.Flatten();
+        using var scaled = scalePercent == 100 ? null : Raster.Scale(flat, size);
+        Encode(scaled ?? flat, output, format, quality);
+    }
+    void Export()
+    {
+        if (Doc is not { } doc) return;
+        string chosen = (string)format.SelectedItem!, extension = chosen == "JPEG" ? "jpg" : chosen.ToLowerInvariant();
+        using var dialog = new SaveFileDialog { Filter = $"{chosen} image|*.{extension}", FileName = doc.Title, DefaultExt = extension };
+        if (dialog.ShowDialog(this) != DialogResult.OK) return;
+        // The image is written to a temporary file and moved over the target once it is complete.
+        string temporary = dialog.FileName + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        try { using (var output = File.Create(temporary)) EncodeOutput(doc, output, chosen, quality.Value, ExportScalePercent); File.Move(temporary, dialog.FileName, true); }
+        finally { if (File.Exists(temporary)) File.Delete(temporary); }
+        status.Text = "Exported " + DescribeExport(doc, new FileInfo(dialog.FileName).Length) + ".";
+    }
     void UpdateCaption()
     {
         if (Current is not { } session) { status.Text = "No document"; Text = "Dirty Raster"; return; }

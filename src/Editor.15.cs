@@ -54,11 +54,71 @@ sealed partial class Editor : WinForms.Form
         var next = project.Members[Math.Min(index, project.Members.Count - 1)];
         next.Doc.Dirty = true; tabs.SelectedTab = next.Page; RefreshUI();
     }
+    void NewPicture()
+    {
+        if (Dimensions("New picture", 1200, 800) is { } size) Create(size.Width, size.Height);
+    }
+    void Create(int width, int height)
+    {
+        // A new picture is one transparent bitmap layer over the whole canvas, and it starts clean.
+        var doc = new Picture { Width = width, Height = height };
+        doc.Layers.Add(new Layer("Layer 1", new Bitmap(width, height), new Rectangle(0, 0, width, height)));
+        AddSession(doc);
+    }
+    Session AddSession(Picture doc, PageGroup? project = null)
+    {
+        var session = new Session(doc) { Project = project ?? new PageGroup { Title = doc.Title } };
+        // A project's tabs stay together in Members order, so a new page goes right after the
+        // project's last tab. sessions and tabs get the same index.
+        var members = session.Project.Members; int index = members.Count > 0 ? sessions.IndexOf(members[^1]) + 1 : sessions.Count;
+        members.Add(session);
+        session.Surface = new Canvas(this, session) { Dock = WinForms.DockStyle.Fill }; session.Page.Controls.Add(session.Surface);
+        sessions.Insert(index, session); tabs.TabPages.Insert(index, session.Page);
+        // The tab event may not fire without a window handle, so the UI is refreshed here too.
+        tabs.SelectedTab = session.Page; RefreshUI(); Fit();
+        return session;
+    }
+    bool ConfirmClose()
+    {
+        if (Current is not { Project: { Dirty: true } project }) return true;
+        var answer = WinForms.MessageBox.Show(this, $"Save changes to {project.Title}?", "Dirty Raster", WinForms.MessageBoxButtons.YesNoCancel, WinForms.MessageBoxIcon.Question);
+        // Yes closes only when the save went through. Cancel keeps the project open.
+        return answer == WinForms.DialogResult.Yes ? Save() : answer == WinForms.DialogResult.No;
+    }
+    void CloseTab()
+    {
+        if (Current is not { } session || !ConfirmClose()) return;
+        // Every page of the project closes. The tab that follows it, or else the last one, is
+        // selected.
+        int index = tabs.TabPages.IndexOf(session.Project.Members[0].Page);
+        foreach (var member in session.Project.Members.ToArray()) RemoveSession(member);
+        if (sessions.Count > 0) tabs.SelectedTab = sessions[Math.Min(index, sessions.Count - 1)].Page;
+        RefreshUI();
+    }
     void RemoveSession(Session session)
     {
         session.Project.Members.Remove(session); sessions.Remove(session);
         // The tab page is removed from the control before it is disposed.
         tabs.TabPages.Remove(session.Page); session.Page.Dispose(); session.Dispose();
+    }
+    bool Save(bool saveAs = false)
+    {
+        if (Current is not { } session) return false;
+        var project = session.Project; string? path = project.Path;
+        // Projects opened from images, PSDs or PNG sequences have no path yet, so they ask for one.
+        if (path is null || saveAs)
+        {
+            using var dialog = new WinForms.SaveFileDialog { Filter = "Dirty Raster project|*.draster", FileName = project.Title, DefaultExt = "draster" };
+            if (dialog.ShowDialog(this) != WinForms.DialogResult.OK) return false;
+            path = dialog.FileName;
+        }
+        string temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        try { File.WriteAllBytes(temporary, PackPages(project.Members.Select(member => member.Doc).ToArray(), project.Members.IndexOf(session))); File.Move(temporary, path, true); }
+        finally { if (File.Exists(temporary)) File.Delete(temporary); }
+        project.Path = path; project.Title = Path.GetFileNameWithoutExtension(path); project.OrderDirty = false;
+        foreach (var member in project.Members) { member.Doc.Dirty = false; member.Page.Text = member.Doc.Title; }
+        UpdateCaption();
+        return true;
     }
     internal static byte[] PackPages(IReadOnlyList<Picture> pages, int active)
     {
@@ -113,6 +173,77 @@ sealed partial class Editor : WinForms.Form
         var frames = ReadPngSequence(stream); var page = new PageGroup { Title = Path.GetFileNameWithoutExtension(path) };
         foreach (var frame in frames) AddSession(frame, page);
         tabs.SelectedTab = page.Members[0].Page; status.Text = $"Opened {frames.Count} PNG frames as editable raster pages.";
+    }
+    void Open(bool insert = false)
+    {
+        using var dialog = new WinForms.OpenFileDialog { Filter = "Projects, PSDs and images|*.draster;*.zip;*.psd;*.png;*.jpg;*.jpeg;*.gif;*.bmp;*.tif;*.tiff|All files|*.*" };
+        if (dialog.ShowDialog(this) == WinForms.DialogResult.OK) OpenPath(dialog.FileName, insert);
+    }
+    /// <summary>
+    /// Opens a project (a ZIP with document.json), a PNG-sequence ZIP, a PSD, a PNG with
+    /// Fireworks source chunks or any other image, told apart by content. With insert, the opened
+    /// layers go into the current page as one undo step instead of a new project.
+    /// </summary>
+    void OpenPath(string path, bool insert = false)
+    {
+        string title = Path.GetFileNameWithoutExtension(path), note = ""; bool project = false;
+        List<Picture> pages; int active = 0;
+        using (var stream = File.OpenRead(path))
+        {
+            var head = new byte[4]; int read = stream.Read(head, 0, 4); stream.Position = 0;
+            if (read == 4 && head.AsSpan().SequenceEqual("PK\u0003\u0004"u8))
+            {
+                using (var archive = new ZipArchive(stream, ZipArchiveMode.Read, true)) project = archive.GetEntry("document.json") is not null;
+                stream.Position = 0;
+                if (!project && !insert) { OpenPngSequence(path); return; }
+                (pages, active) = project ? UnpackPages(stream, title) : (ReadPngSequence(stream), 0);
+            }
+            else if (read == 4 && head.AsSpan().SequenceEqual("8BPS"u8))
+            {
+                var (picture, approximate) = Psd.Open(path); pages = [picture];
+                if (approximate) note = "Some Photoshop features were omitted.";
+            }
+            else
+            {
+                // A Fireworks PNG keeps its file bytes and shows the flat image as its preview layer.
+                var source = FireworksPng.Read(path);
+                using var image = Image.FromStream(stream);
+                if (!Raster.ValidSize(image.Width, image.Height)) throw new InvalidDataException("The image exceeds the editor's size limit.");
+                var bounds = new Rectangle(Point.Empty, image.Size);
+                var page = new Picture { Width = image.Width, Height = image.Height, Title = title, FireworksSource = source };
+                page.Layers.Add(new Layer(source is null ? title : "Fireworks preview", Raster.Scale(image, image.Size), bounds)); pages = [page];
+            }
+        }
+        if (insert && Current is { } session)
+        {
+            var layers = pages.SelectMany(page => page.Layers).ToArray();
+            foreach (var page in pages) { page.Layers.Clear(); page.Dispose(); }
+            // Imported groups get new identities, so a second import of the same file never joins
+            // the groups of the first.
+            var ids = new Dictionary<string, string>();
+            foreach (var layer in layers) if (layer.GroupIds is { } groupIds) layer.GroupIds = groupIds.Select(id => ids.TryGetValue(id, out var next) ? next : ids[id] = Guid.NewGuid().ToString("N")).ToArray();
+            Insert(session, layers);
+        }
+        else
+        {
+            var group = new PageGroup { Title = title, Path = project ? path : null };
+            foreach (var page in pages) AddSession(page, group);
+            tabs.SelectedTab = group.Members[active].Page; RefreshUI();
+        }
+        if (note.Length > 0) status.Text = note;
+    }
+    /// <summary>
+    /// Adds the layers above the active one in a single undo step and makes the top one active.
+    /// Past 1,024 layers nothing changes and the layers are disposed.
+    /// </summary>
+    void Insert(Session session, params Layer[] layers)
+    {
+        var doc = session.Doc;
+        if (doc.Layers.Count + layers.Length > 1024) { foreach (var layer in layers) layer.Dispose(); throw new InvalidOperationException("A page can contain up to 1,024 layers."); }
+        session.Checkpoint();
+        int at = Math.Clamp(doc.Selected + 1, 0, doc.Layers.Count);
+        doc.Layers.InsertRange(at, layers); doc.Selected = at + layers.Length - 1; session.EditMask = false;
+        RefreshUI();
     }
     internal static List<Picture> ReadPngSequence(Stream stream)
     {

@@ -264,6 +264,57 @@ internal sealed partial class Editor : Form
             ForgetDeselectedSelection();
         }
     }
+    /// <summary>
+    /// Undo (or redo) swaps the document for the newest stored state and keeps the current one on
+    /// the other list. Stored states leave out the Fireworks source and the title, so those come
+    /// from the document being replaced. The selection stays.
+    /// </summary>
+    private void Restore(bool redo = false)
+    {
+        if (Current is not { } session)
+            return;
+        var from = redo ? session.Redo : session.Undo;
+        if (from.Count == 0)
+        {
+            status.Text = redo ? "Nothing to redo." : "Nothing to undo.";
+            return;
+        }
+        Picture doc;
+        using (var stream = new MemoryStream(from[^1]))
+            doc = Picture.Unpack(stream);
+        var old = session.Doc;
+        from.RemoveAt(from.Count - 1);
+        Session.Push(redo ? session.Undo : session.Redo, old.Pack(false));
+        doc.FireworksSource = old.FireworksSource;
+        doc.Title = old.Title;
+        doc.Dirty = true;
+        session.Doc = doc;
+        session.Revision++;
+        old.Dispose();
+        // Mask painting ends when the restored layer no longer has the mask being painted.
+        if (session.EditMask && doc.Active?.Mask is null || session.GroupMaskIndex >= 0 && doc.Active?.GroupMasks?.ElementAtOrDefault(session.GroupMaskIndex) is null)
+            session.EditMask = false;
+        RefreshUI();
+    }
+    /// <summary>
+    /// Changes the active layer in place as one undo step. With layout the layer list is rebuilt
+    /// as well; without it only the canvas, inspector and caption are refreshed.
+    /// </summary>
+    private void ChangeLayer(Action<Layer> change, bool layout = true)
+    {
+        if (Current is not { } session || session.Doc.Active is not { } layer)
+            return;
+        session.Checkpoint();
+        change(layer);
+        if (layout)
+            RefreshUI();
+        else
+        {
+            RefreshInspector();
+            RefreshOutput();
+            UpdateCaption();
+        }
+    }
     private sealed class Options : Form
     {
         private readonly TableLayoutPanel rows;

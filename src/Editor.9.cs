@@ -21,6 +21,13 @@ sealed partial class Editor : Form
     private readonly NumericUpDown zoomField = new() { Minimum = 5, Maximum = 1600, Value = 100, Width = 67 };
     private readonly NumericUpDown brushSize = new() { Minimum = 1, Maximum = 512, Value = 18, Width = 65 };
     private readonly List<Session> sessions = [];
+    // Tab i shows sessions[i], so the current session is read from the tab control itself and
+    // is right even before SelectedIndexChanged fires.
+    private Session? Current => tabs.SelectedIndex >= 0 && tabs.SelectedIndex < sessions.Count ? sessions[tabs.SelectedIndex] : null;
+    private Picture? Doc => Current?.Doc;
+    private Layer? Active => Current?.Doc.Active;
+    private bool updating;
+    private const int MaxPages = 32;
     private readonly Dictionary<string, Button> toolButtons = new();
     private readonly Dictionary<string, (Bitmap Image, Bitmap Dim)> toolImages = new();
     private string tool = "Move";
