@@ -93,7 +93,7 @@ sealed partial class Editor : Form
         // The quality field is enabled only for JPEG.
         quality.Enabled = (string)format.SelectedItem == "JPEG"; exportDetails.Text = Doc is { } document ? DescribeExport(document) : ""; Current?.Surface.Invalidate();
     }
-    int ExportScalePercent => int.Parse(((string)exportScale.SelectedItem!).TrimEnd('%'));
+    internal int ExportScalePercent => int.Parse(((string)exportScale.SelectedItem!).TrimEnd('%'));
     /// <summary>
     /// Rounds half away from zero and keeps at least 1 px, so 50% of 75 × 45 gives 38 × 23.
     /// </summary>
