@@ -6,13 +6,15 @@ namespace DirtyRaster;
 
 /// <summary>
 /// Writes an animated PNG: IHDR, acTL, then per frame an fcTL with the image in IDAT (frame 0,
-/// so plain PNG readers show it) or fdAT. Every frame covers the whole canvas.
+/// so plain PNG readers show it) or fdAT. Frames replace their area (blend source) and stay in
+/// place (dispose none), so a later frame may cover only the area that changed.
 /// </summary>
 internal static class AnimatedPng
 {
     /// <summary>
     /// Disposes each frame bitmap and leaves the output open. plays is written as given, 0 loops
-    /// forever. optimize picks adaptive row filters and the stronger deflate level.
+    /// forever. optimize also tries adaptive row filters and, after the first frame, the box of
+    /// pixels that changed, keeping whichever compresses smaller; otherwise every frame is whole.
     /// </summary>
     public static void Write(Stream output, int width, int height, int count, Func<int, (Bitmap Image, int DelayMs)> frame, int plays, bool optimize)
     {
@@ -28,18 +30,33 @@ internal static class AnimatedPng
         BinaryPrimitives.WriteInt32BigEndian(control.AsSpan(4), plays);
         Chunk(output, "acTL", control);
         int sequence = 0;
+        byte[]? previous = null;
         for (int index = 0; index < count; index++)
         {
             var (image, delay) = frame(index);
-            byte[] data;
-            var fcTL = new byte[26];
+            byte[] pixels;
+            int stride;
             using (image)
             {
-                data = Compress(image, optimize);
-                BinaryPrimitives.WriteInt32BigEndian(fcTL, sequence++);
-                BinaryPrimitives.WriteInt32BigEndian(fcTL.AsSpan(4), image.Width);
-                BinaryPrimitives.WriteInt32BigEndian(fcTL.AsSpan(8), image.Height);
+                pixels = Raster.Read(image);
+                stride = image.Width;
             }
+            // BGRA to RGBA.
+            for (int i = 0; i < pixels.Length; i += 4) (pixels[i], pixels[i + 2]) = (pixels[i + 2], pixels[i]);
+            var area = new Rectangle(0, 0, stride, pixels.Length / 4 / stride);
+            var data = Compress(pixels, stride, area, optimize);
+            if (optimize && previous?.Length == pixels.Length && Changed(previous, pixels, stride) is var changed && changed != area)
+            {
+                var part = Compress(pixels, stride, changed, true);
+                if (part.Length < data.Length) (data, area) = (part, changed);
+            }
+            previous = pixels;
+            var fcTL = new byte[26];
+            BinaryPrimitives.WriteInt32BigEndian(fcTL, sequence++);
+            BinaryPrimitives.WriteInt32BigEndian(fcTL.AsSpan(4), area.Width);
+            BinaryPrimitives.WriteInt32BigEndian(fcTL.AsSpan(8), area.Height);
+            BinaryPrimitives.WriteInt32BigEndian(fcTL.AsSpan(12), area.X);
+            BinaryPrimitives.WriteInt32BigEndian(fcTL.AsSpan(16), area.Y);
             // The delay is num/den seconds: milliseconds over 1000, or hundredths once the
             // milliseconds no longer fit 16 bits (holds reach 655,350 ms).
             bool fine = delay <= ushort.MaxValue;
@@ -75,32 +92,43 @@ internal static class AnimatedPng
         output.Write(tail);
     }
 
-    /// <summary>
-    /// RGBA scanlines, each led by its filter byte, in a zlib stream. The fast path uses filter 0.
-    /// The optimized one also tries per row the filter with the smallest sum of signed bytes and
-    /// keeps the smaller result, since the deflate level alone may be ignored (as Mono does).
-    /// </summary>
-    private static byte[] Compress(Bitmap image, bool optimize)
+    /// <summary>The box of pixels that differ between two frames, or the first pixel when none does.</summary>
+    private static Rectangle Changed(byte[] before, byte[] after, int stride)
     {
-        var pixels = Raster.Read(image);
-        int stride = image.Width * 4;
-        // BGRA to RGBA.
-        for (int i = 0; i < pixels.Length; i += 4) (pixels[i], pixels[i + 2]) = (pixels[i + 2], pixels[i]);
+        int left = stride, top = -1, right = -1, bottom = -1;
+        for (int i = 0; i < after.Length; i += 4)
+        {
+            if (BitConverter.ToInt32(before, i) == BitConverter.ToInt32(after, i)) continue;
+            int x = i / 4 % stride, y = i / 4 / stride;
+            if (top < 0) top = y;
+            left = Math.Min(left, x); right = Math.Max(right, x); bottom = y;
+        }
+        return top < 0 ? new Rectangle(0, 0, 1, 1) : Rectangle.FromLTRB(left, top, right + 1, bottom + 1);
+    }
+
+    /// <summary>
+    /// The area's RGBA scanlines, each led by its filter byte, in a zlib stream. The fast path uses
+    /// filter 0. The optimized one also tries per row the filter with the smallest sum of signed
+    /// bytes and keeps the smaller result, since the deflate level alone may be ignored (Mono does).
+    /// </summary>
+    private static byte[] Compress(byte[] pixels, int width, Rectangle area, bool optimize)
+    {
+        int stride = width * 4, length = area.Width * 4;
         byte[] Deflate(int filters)
         {
             using var memory = new MemoryStream();
             using (var zlib = new ZLibStream(memory, optimize ? CompressionLevel.Optimal : CompressionLevel.Fastest, true))
             {
-                var filtered = new byte[stride + 1];
-                var best = new byte[stride + 1];
-                for (int y = 0; y < image.Height; y++)
+                var filtered = new byte[length + 1];
+                var best = new byte[length + 1];
+                for (int y = 0; y < area.Height; y++)
                 {
                     long smallest = long.MaxValue;
                     for (int type = 0; type < filters; type++)
                     {
                         filtered[0] = (byte)type;
                         long sum = 0;
-                        for (int x = 0, at = y * stride; x < stride; x++, at++)
+                        for (int x = 0, at = (area.Y + y) * stride + area.X * 4; x < length; x++, at++)
                         {
                             int a = x >= 4 ? pixels[at - 4] : 0, b = y > 0 ? pixels[at - stride] : 0, c = x >= 4 && y > 0 ? pixels[at - stride - 4] : 0;
                             int predictor = type switch { 0 => 0, 1 => a, 2 => b, 3 => (a + b) / 2, _ => Paeth(a, b, c) };

@@ -123,7 +123,9 @@ public class AnimationTests
     [Fact]
     public void ProjectApngKeepsCanvasPlaysDelaysAndCompressionChoice()
     {
-        Picture[] pages = [Page("One", 120, 60, new Rectangle(0, 0, 120, 60), Color.Empty), Page("Two", 120, 60, new Rectangle(20, 10, 60, 40), Color.Empty)];
+        // The second page adds a white square to the first.
+        Picture[] pages = [Page("One", 120, 60, new Rectangle(0, 0, 120, 60), Color.Empty), Page("Two", 120, 60, new Rectangle(0, 0, 120, 60), Color.Empty)];
+        pages[1].Layers.Add(new Layer("Square", (Bitmap)pages[1].Layers[0].Pixels.Clone(new Rectangle(0, 0, 10, 10), PixelFormat.Format32bppArgb), new Rectangle(40, 20, 10, 10)) { Brightness = 255 });
         var smallest = Export(pages, [0, 1], [215, 137], 3, "Apng", 50, canvas: new Size(120, 60));
         var faster = Export(pages, [0, 1], [215, 137], 3, "Apng", 50, false, canvas: new Size(120, 60));
         // IHDR holds 60x30; acTL follows right after it with 2 frames and 3 plays.
@@ -132,6 +134,11 @@ public class AnimationTests
         Assert.Equal([(215, 1000), (137, 1000)], Chunks(smallest, "fcTL").Select(at =>
             ((int)BinaryPrimitives.ReadUInt16BigEndian(smallest.AsSpan(at + 20)), (int)BinaryPrimitives.ReadUInt16BigEndian(smallest.AsSpan(at + 22)))));
         Assert.True(Chunks(smallest, "fcTL")[0] < Chunks(smallest, "IDAT")[0]);
+        // Faster export writes whole frames; Smallest file writes only the box around the square.
+        int[] Box(byte[] png, int frame) => [.. Enumerable.Range(0, 4).Select(field => BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(Chunks(png, "fcTL")[frame] + 4 + field * 4)))];
+        Assert.Equal([60, 30, 0, 0], Box(faster, 1));
+        Assert.InRange(Box(smallest, 1)[0], 5, 8);
+        Assert.InRange(Box(smallest, 1)[2], 18, 20);
         Assert.True(faster.Length > smallest.Length);
         using var first = new Bitmap(new MemoryStream(smallest));
         Assert.Equal(new Size(60, 30), first.Size);
