@@ -55,6 +55,106 @@ internal sealed partial class Editor : Form
         session.Doc.Selected = layers.IndexOf(layer);
         RefreshUI();
     }
+    private void ChooseMoveGroup(int step)
+    {
+        if (ChooseGroupLevel(step > 0 ? "Move group up" : "Move group down") is var index and >= 0) MoveGroup(index, step);
+    }
+    private void ChooseDuplicateGroup()
+    {
+        if (ChooseGroupLevel("Duplicate group") is var index and >= 0) DuplicateGroup(index);
+    }
+    /// <summary>
+    /// Returns the 0-based level index, or -1 when there is no group or the dialog is cancelled.
+    /// As in ChooseUngroup, the dialog appears only when there is more than one level.
+    /// </summary>
+    private int ChooseGroupLevel(string title)
+    {
+        string[]? path = Active?.GroupPath;
+        if (path is not { Length: > 0 }) { status.Text = "Select a layer inside a group first."; return -1; }
+        if (path.Length == 1) return 0;
+        using var o = new Options(this, title);
+        using var group = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+        for (int i = 1; i <= path.Length; i++) group.Items.Add(string.Join(" / ", path.Take(i)));
+        group.SelectedIndex = path.Length - 1;
+        o.Field("Group", group);
+        return o.Apply(this) ? group.SelectedIndex : -1;
+    }
+    /// <summary>
+    /// Puts the active layer and the layer below it into a new innermost group. Both must already
+    /// share the same parent group, or both be ungrouped. The new level has no mask, opacity or
+    /// blend mode of its own, so the composite does not change.
+    /// </summary>
+    private void GroupWithLayerBelow(string? name = null)
+    {
+        if (Current is not { } session || Active is not { } layer || session.Doc.Selected < 1) { status.Text = "Select a layer above another layer first."; return; }
+        name = GroupName(name ?? "Group");
+        var below = session.Doc.Layers[session.Doc.Selected - 1];
+        EnsureGroupIds(session, layer);
+        EnsureGroupIds(session, below);
+        if (!(layer.GroupIds ?? []).SequenceEqual(below.GroupIds ?? []))
+        {
+            status.Text = "Group only layers that share the same parent group.";
+            return;
+        }
+        if (layer.GroupPath?.Length >= 64) throw new InvalidOperationException("Groups can be nested up to 64 levels.");
+        session.Checkpoint();
+        string id = Guid.NewGuid().ToString("N");
+        foreach (var member in new[] { below, layer })
+        {
+            // New arrays, one level longer, so arrays shared with other layers stay untouched.
+            // Per-level values that exist gain an empty entry to keep their lengths equal.
+            member.GroupPath = [.. member.GroupPath ?? [], name];
+            member.GroupIds = [.. member.GroupIds ?? [], id];
+            if (member.GroupMasks is { } masks) member.GroupMasks = [.. masks, null];
+            if (member.IsolatedGroupOpacity is { } isolated) member.IsolatedGroupOpacity = [.. isolated, null];
+            if (member.PassThroughGroupOpacity is { } passThrough) member.PassThroughGroupOpacity = [.. passThrough, null];
+            if (member.GroupBlendModes is { } modes) member.GroupBlendModes = [.. modes, null];
+        }
+        RefreshUI();
+    }
+    /// <summary>
+    /// Group names are trimmed and must keep 1 to 255 characters, as a saved project requires.
+    /// </summary>
+    private static string GroupName(string name)
+    {
+        string result = name.Trim();
+        if (result.Length is < 1 or > 255) throw new InvalidOperationException("Enter a group name of 1–255 characters.");
+        return result;
+    }
+    private void ChooseRenameGroup()
+    {
+        string[]? path = Active?.GroupPath;
+        if (path is not { Length: > 0 }) { status.Text = "Select a layer inside a group first."; return; }
+        using var o = new Options(this, "Rename group");
+        using var group = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+        for (int i = 1; i <= path.Length; i++) group.Items.Add(string.Join(" / ", path.Take(i)));
+        group.SelectedIndex = path.Length - 1;
+        if (path.Length > 1) o.Field("Group", group);
+        using var name = new TextBox { Text = path[^1], MaxLength = 255 };
+        group.SelectedIndexChanged += (_, _) => name.Text = path[group.SelectedIndex];
+        o.Field("Name", name);
+        // The combo box lists levels from the outside in, so the 1-based depth is the index + 1.
+        if (o.Apply(this)) RenameGroup(group.SelectedIndex + 1, name.Text);
+    }
+    /// <summary>
+    /// Depth is 1-based. Only the names change; group ids and masks stay, so the group keeps its
+    /// identity.
+    /// </summary>
+    private void RenameGroup(int depth, string name)
+    {
+        if (Current is not { } session || Active is not { } layer ||
+            layer.GroupPath is not { } path || depth < 1 || depth > path.Length) return;
+        name = GroupName(name);
+        var members = GroupMembers(session, layer, depth);
+        session.Checkpoint();
+        foreach (var member in members)
+        {
+            var renamed = member.GroupPath!.ToArray();
+            renamed[depth - 1] = name;
+            member.GroupPath = renamed;
+        }
+        RefreshUI();
+    }
     private void ChooseMoveGroupOnCanvas()
     {
         string[]? path = Active?.GroupPath;
@@ -246,6 +346,24 @@ internal sealed partial class Editor : Form
         // A reference inside the moving group would move along with it, so it is refused.
         if (members.Contains(target)) return;
         AlignGroupToBounds(index, members, target.Bounds, horizontal, vertical);
+    }
+    /// <summary>
+    /// Index is the 0-based level of the moving group and depth the 1-based depth of the reference
+    /// group. A reference group that shares a layer with the moving one is refused without a
+    /// checkpoint.
+    /// </summary>
+    private void AlignGroupToGroup(int index, Layer reference, int depth, int horizontal, int vertical)
+    {
+        if (Current is not { } session || Active is not { } layer ||
+            layer.GroupPath is not { } path || (uint)index >= (uint)path.Length || !session.Doc.Layers.Contains(reference)) return;
+        Layer[] members = GroupMembers(session, layer, index + 1);
+        Layer[] references = GroupMembers(session, reference, depth);
+        if (references.Length == 0 || references.Any(members.Contains))
+        {
+            status.Text = "Choose a reference group that shares no layers with the moving group.";
+            return;
+        }
+        AlignGroupToExtents(index, members, GroupExtents(references), horizontal, vertical);
     }
     /// <summary>
     /// Right and bottom are summed in long so they cannot wrap. Min and Max throw on an empty

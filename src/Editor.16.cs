@@ -64,6 +64,115 @@ internal sealed partial class Editor : Form
 
     private struct ToneOffset { public double baseValue; }
 
+    /// <summary>
+    /// Maps the active unlocked bitmap layer's pixels as Raster.Map does, inside the selection only
+    /// when there is one. One checkpoint.
+    /// </summary>
+    private void Filter(Func<int, int, int, int, int, (int, int, int, int)> pixel)
+    {
+        if (Active is not { Kind: "Bitmap", Locked: false }) return;
+        ChangeLayer(layer => MapSelectedPixels(layer, source => Raster.Map(source, pixel)), false);
+    }
+
+    /// <summary>
+    /// Replaces the layer pixels with the changed copy. With a selection, only pixels whose canvas
+    /// position lies in it take the changed value.
+    /// </summary>
+    private void MapSelectedPixels(Layer layer, Func<Bitmap, Bitmap> change)
+    {
+        var changed = change(layer.Pixels);
+        if (Current?.Selection is { } selection)
+        {
+            using var inside = new Bitmap(layer.Pixels.Width, layer.Pixels.Height);
+            using (var g = Graphics.FromImage(inside)) { ScaleToLayer(g, layer, inside); g.FillRegion(Brushes.White, selection); }
+            byte[] result = Raster.Read(layer.Pixels), mapped = Raster.Read(changed), mask = Raster.Read(inside);
+            for (int i = 3; i < mask.Length; i += 4) if (mask[i] != 0) Array.Copy(mapped, i - 3, result, i - 3, 4);
+            changed.Dispose(); changed = Raster.FromBytes(inside.Size, result);
+        }
+        layer.Pixels.Dispose(); layer.Pixels = changed;
+    }
+
+    private void Brightness()
+    {
+        if (Active is not { Kind: "Bitmap", Locked: false }) { status.Text = "Select an unlocked bitmap layer."; return; }
+        using var options = new Options(this, "Brightness / contrast");
+        var brightness = options.Number("Brightness", 0, -255, 255); var contrast = options.Number("Contrast (%)", 0, -100, 100);
+        if (!options.Apply(this)) return;
+        // Brightness adds to each channel, then contrast scales the distance from mid-gray 128:
+        // at +50% a channel of 200 becomes 128 + 72 × 1.5 = 236.
+        int add = (int)brightness.Value, scale = 100 + (int)contrast.Value;
+        int Adjust(int value) => (value + add - 128) * scale / 100 + 128;
+        Filter((r, g, b, a, _) => (Adjust(r), Adjust(g), Adjust(b), a));
+    }
+
+    private void HueSaturation()
+    {
+        if (Active is not { Kind: "Bitmap", Locked: false }) { status.Text = "Select an unlocked bitmap layer."; return; }
+        using var options = new Options(this, "Hue / saturation");
+        var hue = options.Number("Hue (°)", 0, -180, 180); var saturation = options.Number("Saturation (%)", 0, -100, 100); var lightness = options.Number("Lightness (%)", 0, -100, 100);
+        if (!options.Apply(this)) return;
+        double shift = (double)hue.Value, saturate = (double)saturation.Value / 100, lighten = (double)lightness.Value / 100;
+        Filter((r, g, b, a, _) =>
+        {
+            // RGB to hue (degrees), saturation and lightness (0..1).
+            double red = r / 255d, green = g / 255d, blue = b / 255d, max = Math.Max(red, Math.Max(green, blue)), min = Math.Min(red, Math.Min(green, blue));
+            double l = (max + min) / 2, d = max - min, s = d == 0 ? 0 : d / (1 - Math.Abs(2 * l - 1));
+            double h = d == 0 ? 0 : max == red ? 60 * ((green - blue) / d) : max == green ? 60 * ((blue - red) / d + 2) : 60 * ((red - green) / d + 4);
+            // Hue turns around the wheel; saturation scales; lightness moves toward white or black.
+            h = ((h + shift) % 360 + 360) % 360;
+            s = Math.Clamp(s * (1 + saturate), 0, 1);
+            l = lighten >= 0 ? l + (1 - l) * lighten : l * (1 + lighten);
+            // Back to RGB: chroma c, the second largest component x, and the offset m = l − c/2.
+            double c = (1 - Math.Abs(2 * l - 1)) * s, x = c * (1 - Math.Abs(h / 60 % 2 - 1));
+            var (r1, g1, b1) = (int)(h / 60) switch { 0 => (c, x, 0d), 1 => (x, c, 0d), 2 => (0d, c, x), 3 => (0d, x, c), 4 => (x, 0d, c), _ => (c, 0d, x) };
+            var offset = new ToneOffset { baseValue = l - c / 2 };
+            return (ToChannel(r1, ref offset), ToChannel(g1, ref offset), ToChannel(b1, ref offset), a);
+        });
+    }
+
+    /// <summary>
+    /// Sets the layer's stored adjustments, which are applied when it is drawn and leave its pixels
+    /// and vector data editable.
+    /// </summary>
+    private void LiveAdjustments()
+    {
+        if (Active is not { Locked: false } layer) { status.Text = "Select an unlocked layer."; return; }
+        using var options = new Options(this, "Live layer adjustments");
+        var brightness = options.Number("Brightness", layer.Brightness, -255, 255); var contrast = options.Number("Contrast (%)", layer.Contrast, -100, 100);
+        using var monochrome = new CheckBox { Text = "Monochrome", Checked = layer.Monochrome, AutoSize = true };
+        options.Field("", monochrome);
+        if (!options.Apply(this)) return;
+        ChangeLayer(target => { target.Brightness = (int)brightness.Value; target.Contrast = (int)contrast.Value; target.Monochrome = monochrome.Checked; }, false);
+    }
+
+    /// <summary>
+    /// A 3 × 3 pass over the active bitmap layer, inside the selection when there is one. Soften
+    /// weights 1-2-1 / 2-4-2 / 1-2-1 over 16; sharpen is 5 at the centre and −1 at the four edges.
+    /// Colors are weighted by alpha, so transparent neighbours add no dark fringe, and edge pixels
+    /// repeat beyond the border.
+    /// </summary>
+    private void Convolve(bool sharpen)
+    {
+        if (Active is not { Kind: "Bitmap", Locked: false }) return;
+        int[] kernel = sharpen ? [0, -1, 0, -1, 5, -1, 0, -1, 0] : [1, 2, 1, 2, 4, 2, 1, 2, 1];
+        int total = sharpen ? 1 : 16;
+        ChangeLayer(layer => MapSelectedPixels(layer, source =>
+        {
+            byte[] pixels = Raster.Read(source); int width = source.Width, height = source.Height;
+            return Raster.Map(source, (_, _, _, _, i) =>
+            {
+                long sa = 0, sr = 0, sg = 0, sb = 0; int k = 0, x = i % width, y = i / width;
+                for (int dy = -1; dy <= 1; dy++)
+                    for (int dx = -1; dx <= 1; dx++, k++)
+                    {
+                        int p = (Math.Clamp(y + dy, 0, height - 1) * width + Math.Clamp(x + dx, 0, width - 1)) * 4, w = kernel[k] * pixels[p + 3];
+                        sa += w; sb += w * pixels[p]; sg += w * pixels[p + 1]; sr += w * pixels[p + 2];
+                    }
+                return sa <= 0 ? (0, 0, 0, 0) : ((int)(sr / sa), (int)(sg / sa), (int)(sb / sa), (int)(sa / total));
+            });
+        }), false);
+    }
+
     private new ToolStripMenuItem Menu(string name)
     {
         var menu = new ToolStripMenuItem(name); this.menu.Items.Add(menu); return menu;
@@ -259,14 +368,16 @@ internal sealed partial class Editor : Form
             // in an open path give w = 20-10+1+2 = 13 with the layer at x = 9.
             var w = all.Max(p => p.X) - x + 1 + 2 * pad; var h = all.Max(p => p.Y) - y + 1 + 2 * pad;
             if (!Raster.ValidSize(w, h)) throw new InvalidOperationException("Polygon area exceeds 40 megapixels.");
-            // Vertices and handles are stored relative to the layer's top-left corner.
-            var relative = vertices.Select(p => new Point(p.X - x + pad, p.Y - y + pad)).ToArray();
+            // Vertices and handles are stored in units of 0..10000 across the layer bounds, as every
+            // polygon layer is: offset 10 in a 21-wide layer becomes 10·10000/21 = 4761.
+            Point Units(Point p) => new((p.X - x + pad) * 10000 / w, (p.Y - y + pad) * 10000 / h);
+            var relative = vertices.Select(Units).ToArray();
             if (!Layer.ValidVertices(relative, open)) throw new InvalidOperationException(open ? "Place at least two distinct vertices." : "Place at least three non-collinear vertices.");
             var poly = new Layer(open ? "Open path" : "Polygon", new Bitmap(1, 1), new(x - pad, y - pad, w, h))
             {
                 Kind = "Polygon", Vertices = relative, Ink = editor.ink.ToArgb(), OpenPath = open, FillEnabled = !open,
                 StrokeWidth = open ? 2 : 0, StrokeInk = editor.ink.ToArgb(),
-                CurveHandles = handles.Any(p => p.HasValue) ? handles.Select(p => p is { } q ? new Point(q.X - x + pad, q.Y - y + pad) : (Point?)null).ToArray() : null
+                CurveHandles = handles.Any(p => p.HasValue) ? handles.Select(p => p is { } q ? Units(q) : (Point?)null).ToArray() : null
             };
             // CancelPolygon clears the finished vertices and any polygon drag before the tool
             // switches.

@@ -146,6 +146,149 @@ internal sealed partial class Editor : Form
         SetSelection(inverted);
     }
 
+    /// <summary>
+    /// Takes ownership of region. The previous selection is disposed unless it is the same object,
+    /// and null clears the selection without keeping it for Reselect.
+    /// </summary>
+    private void SetSelection(Region? region)
+    {
+        if (Current is not { } session) { region?.Dispose(); return; }
+        if (!ReferenceEquals(session.Selection, region)) session.Selection?.Dispose();
+        session.Selection = region;
+        session.Surface.Invalidate();
+    }
+
+    private void Deselect()
+    {
+        // With no selection this keeps the outline saved by the last Deselect.
+        if (Current is not { Selection: { } selection } session) return;
+        session.DeselectedSelection?.Dispose();
+        session.DeselectedSelection = selection;
+        session.Selection = null;
+        session.Surface.Invalidate();
+    }
+
+    private void Reselect()
+    {
+        if (Current is not { DeselectedSelection: { } saved } session) return;
+        session.DeselectedSelection = null;
+        SetSelection(saved);
+    }
+
+    private void MoveSelection(int dx, int dy) => TransformSelection(_ => new Matrix(1, 0, 0, 1, dx, dy));
+
+    /// <summary>
+    /// Mirrors within the selection's own bounds, so x becomes 2·left + width − x and the bounds
+    /// stay where they are.
+    /// </summary>
+    private void FlipSelection(bool horizontal) => TransformSelection(bounds => horizontal
+        ? new Matrix(-1, 0, 0, 1, 2 * bounds.Left + bounds.Width, 0)
+        : new Matrix(1, 0, 0, -1, 0, 2 * bounds.Top + bounds.Height));
+
+    /// <summary>
+    /// Turns a quarter about the bounds centre (cx, cy). Clockwise on screen, where y points down,
+    /// maps (x, y) to (cx + cy − y, cy − cx + x); the integer matrix avoids the rounding of an
+    /// angle.
+    /// </summary>
+    private void RotateSelection(bool clockwise) => TransformSelection(bounds =>
+    {
+        float cx = bounds.Left + bounds.Width / 2, cy = bounds.Top + bounds.Height / 2;
+        return clockwise ? new Matrix(0, 1, -1, 0, cx + cy, cy - cx) : new Matrix(0, -1, 1, 0, cx - cy, cx + cy);
+    });
+
+    private void ScaleSelection(int percentX, int percentY) => TransformSelection(bounds =>
+    {
+        float sx = percentX / 100f, sy = percentY / 100f, cx = bounds.Left + bounds.Width / 2, cy = bounds.Top + bounds.Height / 2;
+        return new Matrix(sx, 0, 0, sy, cx - cx * sx, cy - cy * sy);
+    });
+
+    /// <summary>
+    /// Uses the alignment codes of AlignmentOffset: 0 keep, 1 near edge, 2 centre, 3 far edge.
+    /// </summary>
+    private void AlignSelectionToBounds(Rectangle target, int horizontal, int vertical) => TransformSelection(bounds => new Matrix(1, 0, 0, 1,
+        AlignmentOffset((long)Math.Floor(bounds.Left), (long)Math.Ceiling(bounds.Right), target.X, target.Width, horizontal),
+        AlignmentOffset((long)Math.Floor(bounds.Top), (long)Math.Ceiling(bounds.Bottom), target.Y, target.Height, vertical)));
+
+    /// <summary>
+    /// Applies the matrix built from the selection bounds to a copy and clips it to the canvas.
+    /// When nothing of it is left on the canvas, the current selection object stays selected.
+    /// Selection edits take no checkpoint and never dirty the document.
+    /// </summary>
+    private void TransformSelection(Func<RectangleF, Matrix> transform)
+    {
+        if (Current is not { Selection: { } selection } session) return;
+        using var graphics = session.Surface.CreateGraphics();
+        using var matrix = transform(selection.GetBounds(graphics));
+        var moved = selection.Clone();
+        moved.Transform(matrix);
+        moved.Intersect(new Rectangle(0, 0, session.Doc.Width, session.Doc.Height));
+        using var identity = new Matrix();
+        if (moved.GetRegionScans(identity).Length == 0)
+        {
+            moved.Dispose();
+            status.Text = "The selection outline would leave the canvas."; return;
+        }
+        SetSelection(moved);
+    }
+
+    private void SelectLayerBounds()
+    {
+        if (Active is not { } layer) return;
+        SelectCanvasBounds((layer.Bounds.X, layer.Bounds.Y, (long)layer.Bounds.X + layer.Bounds.Width, (long)layer.Bounds.Y + layer.Bounds.Height));
+    }
+
+    private void SelectCanvasBounds((long X, long Y, long Right, long Bottom) bounds)
+    {
+        if (Current is not { } session) return;
+        var area = ClipSelectionBounds(session, bounds);
+        if (area.Width <= 0 || area.Height <= 0)
+        {
+            status.Text = "The bounds do not overlap the canvas."; return;
+        }
+        SetSelection(new Region(area));
+    }
+
+    private void ChooseMoveSelection()
+    {
+        if (Current?.Selection is null)
+        {
+            status.Text = "Make a selection on the canvas first."; return;
+        }
+        using var options = new Options(this, "Move selection outline");
+        var x = options.Number("Horizontal offset (px)", 0, -262144, 262144);
+        var y = options.Number("Vertical offset (px)", 0, -262144, 262144);
+        if (options.Apply(this)) MoveSelection((int)x.Value, (int)y.Value);
+    }
+
+    private void ChooseScaleSelection()
+    {
+        if (Current?.Selection is null)
+        {
+            status.Text = "Make a selection on the canvas first."; return;
+        }
+        using var options = new Options(this, "Scale selection outline");
+        var width = options.Number("Width (%)", 100, 1, 10000);
+        var height = options.Number("Height (%)", 100, 1, 10000);
+        if (options.Apply(this)) ScaleSelection((int)width.Value, (int)height.Value);
+    }
+
+    private void ChooseAlignSelection(bool toLayer)
+    {
+        if (Current is not { Selection: not null } session)
+        {
+            status.Text = "Make a selection on the canvas first."; return;
+        }
+        if (toLayer && Active is null) return;
+        using var options = new Options(this, toLayer ? "Align selection outline to layer" : "Align selection outline to canvas");
+        using var horizontal = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+        using var vertical = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+        AddAlignmentFields(options, horizontal, vertical);
+        if (!options.Apply(this)) return;
+        // The layer target is its bounds on the canvas, offset included.
+        var target = toLayer ? Active!.Bounds : new Rectangle(0, 0, session.Doc.Width, session.Doc.Height);
+        AlignSelectionToBounds(target, horizontal.SelectedIndex, vertical.SelectedIndex);
+    }
+
     private static void ScaleToLayer(Graphics g, Layer layer, Bitmap target)
     {
         float sx = (float)target.Width / layer.Bounds.Width, sy = (float)target.Height / layer.Bounds.Height;
@@ -258,6 +401,78 @@ internal sealed partial class Editor : Form
             // A 90-degree turn swaps width and height and keeps the top-left corner.
             layer.Bounds = new Rectangle(layer.Bounds.Location, new Size(layer.Bounds.Height, layer.Bounds.Width));
         }, false);
+    }
+
+    private void AddBlank()
+    {
+        if (Current is not { } session) return;
+        var canvas = new Rectangle(0, 0, session.Doc.Width, session.Doc.Height);
+        Insert(session, new Layer("Layer " + (session.Doc.Layers.Count + 1), new Bitmap(canvas.Width, canvas.Height), canvas));
+    }
+
+    /// <summary>
+    /// Only the sign of step counts: a positive step moves the active layer one slot up the stack,
+    /// otherwise one slot down. At an edge nothing changes and no checkpoint is taken.
+    /// </summary>
+    private void Reorder(int step)
+    {
+        if (Current is not { } session || Active is not { } layer) return;
+        int target = session.Doc.Selected + (step > 0 ? 1 : -1);
+        if (target < 0 || target >= session.Doc.Layers.Count) return;
+        session.Checkpoint();
+        session.Doc.Layers.RemoveAt(session.Doc.Selected);
+        session.Doc.Layers.Insert(target, layer);
+        session.Doc.Selected = target;
+        RefreshUI();
+    }
+
+    private void RemoveLayer()
+    {
+        if (Current is not { } session || Active is not { } layer) return;
+        session.Checkpoint();
+        session.Doc.Layers.Remove(layer);
+        layer.Dispose();
+        // The layer that slid into the slot becomes active, or the new top layer when the top one
+        // was removed. An empty stack leaves -1.
+        session.Doc.Selected = Math.Min(session.Doc.Selected, session.Doc.Layers.Count - 1);
+        session.EditMask = false;
+        RefreshUI();
+    }
+
+    private void DuplicateLayer()
+    {
+        if (Current is not { } session || Active is not { } layer) return;
+        if (session.Doc.Layers.Count >= 1024) throw new InvalidOperationException("A page can contain up to 1,024 layers.");
+        // The copy has its own pixels, mask and geometry but keeps the shared group mask records.
+        var copy = layer.Duplicate(layer.Name + " copy");
+        try { session.Checkpoint(); } catch { copy.Dispose(); throw; }
+        session.Doc.Layers.Insert(session.Doc.Selected + 1, copy);
+        session.Doc.Selected++;
+        session.EditMask = false;
+        RefreshUI();
+    }
+
+    /// <summary>
+    /// Locked layers and plain bitmaps are left alone and take no checkpoint.
+    /// </summary>
+    private void RasterizeLayer()
+    {
+        if (Active is not { Locked: false, Kind: not "Bitmap" }) return;
+        ChangeLayer(Rasterize, false);
+    }
+
+    /// <summary>
+    /// Keeps the rendered pixels and the mask objects and drops the vector data, which a reopened
+    /// bitmap layer may not carry.
+    /// </summary>
+    private static void Rasterize(Layer layer)
+    {
+        layer.Kind = "Bitmap";
+        layer.Gradient = null;
+        layer.Vertices = null;
+        layer.CurveHandles = layer.SecondCurveHandles = null;
+        layer.ExtraContours = null;
+        layer.OpenPath = false;
     }
 
     private void CropSelection()
