@@ -120,6 +120,100 @@ sealed partial class Editor : Form
     {
         if (Active is { } layer && LayerDialog(layer)) RefreshUI();
     }
+    /// <summary>
+    /// Edits what the layer saves, with the fields its kind uses. Input is read and checked before
+    /// the checkpoint, and a new layer takes none because inserting it takes one. Returns false
+    /// when cancelled.
+    /// </summary>
+    bool LayerDialog(Layer layer, bool isNew = false)
+    {
+        if (Current is not { } s) return false;
+        bool text = layer.Kind == "Text", shape = layer.IsShape;
+        using Options options = new(this, isNew ? "New " + layer.Kind.ToLowerInvariant() + " layer" : "Layer properties");
+        var state = new LayerOptions { layer = layer, options = options, color = Color.FromArgb(layer.Ink), strokeInk = Color.FromArgb(layer.StrokeInk) };
+        using TextBox name = new() { Text = layer.Name, MaxLength = 255 };
+        options.Field("Name", name);
+        using CheckBox visible = new() { Text = "Visible", Checked = layer.Visible, AutoSize = true }, locked = new() { Text = "Locked", Checked = layer.Locked, AutoSize = true };
+        options.Field("", visible); options.Field("", locked);
+        decimal percent = (decimal)Math.Round(layer.Opacity * 100);
+        var opacity = options.Number("Opacity (%)", percent, 0, 100);
+        using ComboBox blend = new() { DropDownStyle = ComboBoxStyle.DropDownList };
+        blend.Items.AddRange([.. BlendModes.Options.Select(option => (object)option.Label)]);
+        blend.SelectedIndex = Math.Max(0, Array.FindIndex(BlendModes.Options, state.MatchesBlendMode));
+        options.Field("Blend mode", blend);
+        // Buttons cannot show a transparent color, so the swatches drop the alpha. The ink keeps
+        // its own alpha unless a new color is picked.
+        using Button fill = new() { Text = "Choose…", BackColor = Color.FromArgb(255, state.color), ForeColor = Color.Gray, FlatStyle = FlatStyle.Flat };
+        fill.Click += new FillColorPicker { pick = fill, owner = state }.OnClick;
+        using Button stroke = new() { Text = "Choose…", BackColor = Color.FromArgb(255, state.strokeInk), ForeColor = Color.Gray, FlatStyle = FlatStyle.Flat };
+        stroke.Click += new StrokeColorPicker { strokeColor = stroke, owner = state }.OnClick;
+        using CheckBox filled = new() { Text = "Fill", Checked = layer.FillEnabled, AutoSize = true };
+        using TextBox caption = new() { Multiline = true, AcceptsReturn = true, Height = 80, ScrollBars = ScrollBars.Vertical, Lines = layer.Caption.Split('\n') };
+        using ComboBox direction = new() { DropDownStyle = ComboBoxStyle.DropDownList };
+        direction.Items.AddRange(["Left to right", "Right to left"]);
+        direction.SelectedIndex = layer.RightToLeftText ? 1 : 0;
+        state.caption = caption; state.direction = direction;
+        direction.SelectedIndexChanged += state.OnDirectionChanged;
+        state.UpdateDirection();
+        using TextBox family = new() { Text = layer.Family };
+        using ComboBox alignment = new() { DropDownStyle = ComboBoxStyle.DropDownList }, verticalAlignment = new() { DropDownStyle = ComboBoxStyle.DropDownList };
+        alignment.Items.AddRange(["Left", "Center", "Right"]); alignment.SelectedIndex = Math.Clamp(layer.TextAlignment, 0, 2);
+        verticalAlignment.Items.AddRange(["Top", "Middle", "Bottom"]); verticalAlignment.SelectedIndex = Math.Clamp(layer.VerticalTextAlignment, 0, 2);
+        using CheckBox bold = new() { Text = "Bold", Checked = layer.Bold, AutoSize = true }, italic = new() { Text = "Italic", Checked = layer.Italic, AutoSize = true },
+            underline = new() { Text = "Underline", Checked = layer.Underline, AutoSize = true }, strikethrough = new() { Text = "Strikethrough", Checked = layer.Strikethrough, AutoSize = true },
+            aliased = new() { Text = "Hard glyph edges", Checked = layer.DisableTextAntialiasing, AutoSize = true };
+        using TextBox vertices = new() { Multiline = true, Height = 120, ScrollBars = ScrollBars.Vertical, Lines = layer.Vertices is { } points ? [.. FormatContour(points, layer.CurveHandles, layer.SecondCurveHandles)] : [] };
+        NumericUpDown? size = null, spacing = null, width = null, strokeWidth = null, radius = null;
+        if (text)
+        {
+            options.Field("Text", caption); options.Field("Direction", direction); options.Field("Font", family);
+            size = options.Number("Font size (px)", (decimal)layer.FontSize, 1, 4096); size.DecimalPlaces = 1;
+            foreach (var style in new[] { bold, italic, underline, strikethrough, aliased }) options.Field("", style);
+            options.Field("Alignment", alignment); options.Field("Vertical alignment", verticalAlignment);
+            spacing = options.Number("Paragraph spacing (px)", layer.ParagraphSpacing, 0, 4096);
+            width = options.Number("Text width (%)", layer.TextWidthPercent, 25, 400);
+        }
+        if (text || shape) options.Field(text ? "Text color" : "Fill color", fill);
+        if (shape)
+        {
+            options.Field("", filled);
+            strokeWidth = options.Number("Stroke width (px)", layer.StrokeWidth, 0, 4096);
+            options.Field("Stroke color", stroke);
+        }
+        if (layer.Kind == "Rectangle") radius = options.Number("Corner radius (px)", layer.CornerRadius, 0, 8192);
+        if (layer.Kind == "Polygon") options.Field("Vertices X,Y (%), one per line\r\nthen up to two control X,Y pairs", vertices);
+        if (!options.Apply(this)) return false;
+        // Parsing runs before the checkpoint, so an invalid outline leaves no undo step.
+        PathContour? outline = layer.Kind == "Polygon" ? ParseContour(string.Join("\n", vertices.Lines), layer.OpenPath) : null;
+        if (!isNew) s.Checkpoint(null);
+        layer.Name = name.Text;
+        layer.Visible = visible.Checked;
+        layer.Locked = locked.Checked;
+        // An unchanged percentage keeps an opacity such as 128/255 exact.
+        if (opacity.Value != percent) layer.Opacity = (float)opacity.Value / 100;
+        layer.BlendMode = BlendModes.Options[blend.SelectedIndex].Key;
+        layer.Ink = state.color.ToArgb();
+        if (text)
+        {
+            layer.Caption = string.Join("\n", caption.Lines);
+            layer.RightToLeftText = direction.SelectedIndex == 1;
+            layer.Family = family.Text.Trim() is { Length: > 0 } font ? font : layer.Family;
+            layer.FontSize = (float)size!.Value;
+            (layer.Bold, layer.Italic, layer.Underline, layer.Strikethrough, layer.DisableTextAntialiasing) = (bold.Checked, italic.Checked, underline.Checked, strikethrough.Checked, aliased.Checked);
+            (layer.TextAlignment, layer.VerticalTextAlignment) = (alignment.SelectedIndex, verticalAlignment.SelectedIndex);
+            (layer.ParagraphSpacing, layer.TextWidthPercent) = ((int)spacing!.Value, (int)width!.Value);
+        }
+        if (shape)
+        {
+            layer.FillEnabled = filled.Checked;
+            layer.StrokeWidth = (int)strokeWidth!.Value;
+            layer.StrokeInk = state.strokeInk.ToArgb();
+        }
+        if (radius is not null) layer.CornerRadius = (int)radius.Value;
+        if (outline is not null) (layer.Vertices, layer.CurveHandles, layer.SecondCurveHandles) = (outline.Vertices, outline.CurveHandles, outline.SecondCurveHandles);
+        if (text || shape) layer.Redraw();
+        return true;
+    }
     void EditGradient(bool radial)
     {
         // Rejects when there is no document, no unlocked layer with a closed path, or a layer that
