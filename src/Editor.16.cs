@@ -98,11 +98,14 @@ internal sealed partial class Editor : Form
         using var options = new Options(this, "Brightness / contrast");
         var brightness = options.Number("Brightness", 0, -255, 255); var contrast = options.Number("Contrast (%)", 0, -100, 100);
         if (!options.Apply(this)) return;
-        // Brightness adds to each channel, then contrast scales the distance from mid-gray 128:
-        // at +50% a channel of 200 becomes 128 + 72 × 1.5 = 236.
-        int add = (int)brightness.Value, scale = 100 + (int)contrast.Value;
-        int Adjust(int value) => (value + add - 128) * scale / 100 + 128;
-        Filter((r, g, b, a, _) => (Adjust(r), Adjust(g), Adjust(b), a));
+        // The same adjustment as the live one, baked into the pixels: brightness adds, then
+        // contrast scales the distance from 128, so at +50% a channel of 200 becomes 236.
+        int add = (int)brightness.Value, scale = (int)contrast.Value;
+        Filter((r, g, b, a, _) =>
+        {
+            var (red, green, blue) = Layer.Adjust(r, g, b, add, scale, false);
+            return (red, green, blue, a);
+        });
     }
 
     private void HueSaturation()
