@@ -210,25 +210,35 @@ internal sealed partial class Editor : Form
         AlignmentOffset((long)Math.Floor(bounds.Top), (long)Math.Ceiling(bounds.Bottom), target.Y, target.Height, vertical)));
 
     /// <summary>
-    /// Applies the matrix built from the selection bounds to a copy and clips it to the canvas.
+    /// Applies the matrix built from the selection bounds and clips the result to the canvas.
     /// When nothing of it is left on the canvas, the current selection object stays selected.
     /// Selection edits take no checkpoint and never dirty the document.
     /// </summary>
     private void TransformSelection(Func<RectangleF, Matrix> transform)
     {
         if (Current is not { Selection: { } selection } session) return;
-        using var graphics = session.Surface.CreateGraphics();
-        using var matrix = transform(selection.GetBounds(graphics));
-        var moved = selection.Clone();
-        moved.Transform(matrix);
-        moved.Intersect(new Rectangle(0, 0, session.Doc.Width, session.Doc.Height));
         using var identity = new Matrix();
-        if (moved.GetRegionScans(identity).Length == 0)
+        var scans = selection.GetRegionScans(identity);
+        if (scans.Length == 0) return;
+        using var matrix = transform(scans.Aggregate(RectangleF.Union));
+        var canvas = new RectangleF(0, 0, session.Doc.Width, session.Doc.Height);
+        // Every transform here keeps edges axis-aligned, so each scan rectangle maps to the
+        // rectangle between its two transformed corners. Mono's Region.Transform loses mirrored
+        // rectangles, so the region is rebuilt from its scans instead.
+        using var path = new GraphicsPath(FillMode.Winding);
+        foreach (var scan in scans)
         {
-            moved.Dispose();
+            PointF[] corners = [scan.Location, new(scan.Right, scan.Bottom)];
+            matrix.TransformPoints(corners);
+            var moved = RectangleF.Intersect(canvas, RectangleF.FromLTRB(Math.Min(corners[0].X, corners[1].X),
+                Math.Min(corners[0].Y, corners[1].Y), Math.Max(corners[0].X, corners[1].X), Math.Max(corners[0].Y, corners[1].Y)));
+            if (moved.Width > 0 && moved.Height > 0) path.AddRectangle(moved);
+        }
+        if (path.PointCount == 0)
+        {
             status.Text = "The selection outline would leave the canvas."; return;
         }
-        SetSelection(moved);
+        SetSelection(new Region(path));
     }
 
     private void SelectLayerBounds()

@@ -291,10 +291,10 @@ public class EditorLayerTests
     public void InvertColorsMenuEntryInvertsTheActiveLayer()
     {
         using var editor = Open();
-        var layer = Stack(editor, Filled("Red", new Rectangle(0, 0, 2, 2), Color.FromArgb(200, 255, 0, 0))).Active;
+        var layer = Stack(editor, Filled("Tone", new Rectangle(0, 0, 2, 2), Color.FromArgb(10, 20, 30))).Active;
         var filters = Get<MenuStrip>(editor, "menu").Items.Cast<ToolStripMenuItem>().Single(item => item.Text == "Fil&ters");
         filters.DropDownItems.Cast<ToolStripItem>().Single(item => item.Text == "Invert colors").PerformClick();
-        Assert.Equal(Color.FromArgb(200, 0, 255, 255).ToArgb(), layer.Pixels.GetPixel(1, 1).ToArgb());
+        Assert.Equal(Color.FromArgb(245, 235, 225).ToArgb(), layer.Pixels.GetPixel(1, 1).ToArgb());
     }
 
     [Fact]
