@@ -91,13 +91,6 @@ public class EditorLayerTests
     static NumericUpDown[] Numbers(Control[] fields) => fields.OfType<NumericUpDown>().ToArray();
 
     [Fact]
-    public void VerifyCommandsPassesOnTheDefaultCanvas()
-    {
-        using var editor = Open();
-        editor.VerifyCommands();
-    }
-
-    [Fact]
     public void MoveSelectionDialogShiftsTheOutlineWithoutCheckpoint()
     {
         using var editor = Open();
@@ -261,19 +254,40 @@ public class EditorLayerTests
     }
 
     [Fact]
-    public void GroupOpacityDialogSetsPassThroughOrIsolatedOpacity()
+    public void GroupOpacityDialogSetsPassThroughOpacity()
     {
         using var editor = Open();
         string id = Id();
         var doc = Stack(editor, Grouped("A", ["G"], [id]), Grouped("B", ["G"], [id]));
         Answer(fields => Numbers(fields)[0].Value = 25, () => Call(editor, "ChooseGroupOpacity"));
         Assert.All(doc.Layers, layer => Assert.Equal([.25f], layer.PassThroughGroupOpacity!));
-        Call(editor, "SetGroupOpacity", 1, 100);
-        Assert.All(doc.Layers, layer => Assert.Null(layer.PassThroughGroupOpacity));
-        foreach (var layer in doc.Layers) layer.IsolatedGroupOpacity = [.5f];
-        Call(editor, "SetGroupOpacity", 1, 0);
-        Assert.All(doc.Layers, layer => Assert.Equal([0f], layer.IsolatedGroupOpacity!));
-        Assert.All(doc.Layers, layer => Assert.Null(layer.PassThroughGroupOpacity));
+    }
+
+    /// <summary>
+    /// The built-in PSD check sets an isolated group's opacity to 0, a nested Pass Through group's
+    /// to 25% and back to 100%. Outer is an isolated group at opacity 128, Multiply in the first case.
+    /// </summary>
+    [Theory]
+    [InlineData("layers-groupblend.psd", "mul ")]
+    [InlineData("layers-isolated.psd", "norm")]
+    public void VerifyPsdCommandsPassesForIsolatedGroups(string name, string outerBlend)
+    {
+        string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        try
+        {
+            string path = new PsdFile(12, 10)
+                .Add("Base", new Rectangle(0, 0, 12, 10), Color.FromArgb(32, 64, 192), alpha: false)
+                .Open("Outer", blend: outerBlend, opacity: 128)
+                    .Open("Inner")
+                        .Add("Accent", new Rectangle(5, 2, 4, 3), Color.FromArgb(128, 236, 0, 0), blend: "mul ")
+                    .Close()
+                .Close()
+                .Save(Path.Combine(folder, name));
+            using var editor = Open();
+            editor.VerifyPsdCommands(path);
+        }
+        finally { Directory.Delete(folder, true); }
     }
 
     [Fact]
