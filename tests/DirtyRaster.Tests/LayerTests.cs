@@ -203,6 +203,26 @@ public class LayerTests
     }
 
     [Fact]
+    public void TranslucentShapeCompositesTheSameAfterReopening()
+    {
+        using var page = new Picture { Width = 40, Height = 30 };
+        var shape = Shape("Polygon", 31, 21);
+        shape.Bounds.Offset(3, 4);
+        shape.Vertices = [new(0, 0), new(10000, 2000), new(3000, 10000)]; shape.CurveHandles = [new Point(5000, 6000), null, null];
+        shape.Gradient = new ShapeGradient(0, 0, 1, 1, [new(0, unchecked((int)0x80FF0000)), new(1, unchecked((int)0xC00000FF))]);
+        shape.StrokeWidth = 3; shape.StrokeInk = unchecked((int)0x9000FF00);
+        shape.Redraw(); page.Layers.Add(shape);
+        var pixels = Raster.Read(shape.Pixels);
+        using var before = page.Flatten();
+        // Neither drawing nor reading may move the stored translucent colours.
+        Assert.Equal(pixels, Raster.Read(shape.Pixels));
+        using var reopened = Picture.Unpack(new MemoryStream(page.Pack()));
+        using var after = reopened.Flatten();
+        Assert.Equal(pixels, Raster.Read(reopened.Layers[0].Pixels));
+        Assert.Equal(Raster.Read(before), Raster.Read(after));
+    }
+
+    [Fact]
     public void ShapeFillAndStrokeRules()
     {
         // The inner contour is a hole whatever its orientation.
