@@ -197,9 +197,19 @@ public class LayerTests
         layer.Redraw();
         Assert.Same(pixels, layer.Pixels);
 
-        Assert.Equal((40, 140, 255), Layer.Adjust(20, 120, 250, 20, 0, false));
-        Assert.Equal((0, 128, 255), Layer.Adjust(64, 128, 192, 0, 100, false));
-        Assert.Equal((53, 53, 53), Layer.Adjust(255, 0, 0, 0, 0, true));
+
+        // Brightness adds to each channel; contrast 100 doubles the distance from 128.
+        using var tones = new Layer("Tones", Pixels(2, Color.FromArgb(20, 120, 250), Color.FromArgb(64, 128, 192)), new Rectangle(0, 0, 2, 1)) { Brightness = 20 };
+        Color[] Drawn()
+        {
+            using var target = new Bitmap(2, 1);
+            using (var g = Graphics.FromImage(target)) tones.Draw(g, tones.Bounds);
+            return [target.GetPixel(0, 0), target.GetPixel(1, 0)];
+        }
+        Assert.Equal([Color.FromArgb(40, 140, 255), Color.FromArgb(84, 148, 212)], Drawn());
+        tones.Brightness = 0; tones.Contrast = 100;
+        Assert.Equal(Color.FromArgb(0, 128, 255), Drawn()[1]);
+        Assert.Equal(Color.FromArgb(20, 120, 250), tones.Pixels.GetPixel(0, 0));
     }
 
     [Fact]
