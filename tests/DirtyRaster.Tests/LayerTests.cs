@@ -197,9 +197,39 @@ public class LayerTests
         layer.Redraw();
         Assert.Same(pixels, layer.Pixels);
 
-        Assert.Equal((40, 140, 255), Layer.Adjust(20, 120, 250, 20, 0, false));
-        Assert.Equal((0, 128, 255), Layer.Adjust(64, 128, 192, 0, 100, false));
-        Assert.Equal((53, 53, 53), Layer.Adjust(255, 0, 0, 0, 0, true));
+
+        // Brightness adds to each channel; contrast 100 doubles the distance from 128.
+        using var tones = new Layer("Tones", Pixels(2, Color.FromArgb(20, 120, 250), Color.FromArgb(64, 128, 192)), new Rectangle(0, 0, 2, 1)) { Brightness = 20 };
+        Color[] Drawn()
+        {
+            using var target = new Bitmap(2, 1);
+            using (var g = Graphics.FromImage(target)) tones.Draw(g, tones.Bounds);
+            return [target.GetPixel(0, 0), target.GetPixel(1, 0)];
+        }
+        Assert.Equal([Color.FromArgb(40, 140, 255), Color.FromArgb(84, 148, 212)], Drawn());
+        tones.Brightness = 0; tones.Contrast = 100;
+        Assert.Equal(Color.FromArgb(0, 128, 255), Drawn()[1]);
+        Assert.Equal(Color.FromArgb(20, 120, 250), tones.Pixels.GetPixel(0, 0));
+    }
+
+    [Fact]
+    public void TranslucentShapeCompositesTheSameAfterReopening()
+    {
+        using var page = new Picture { Width = 40, Height = 30 };
+        var shape = Shape("Polygon", 31, 21);
+        shape.Bounds.Offset(3, 4);
+        shape.Vertices = [new(0, 0), new(10000, 2000), new(3000, 10000)]; shape.CurveHandles = [new Point(5000, 6000), null, null];
+        shape.Gradient = new ShapeGradient(0, 0, 1, 1, [new(0, unchecked((int)0x80FF0000)), new(1, unchecked((int)0xC00000FF))]);
+        shape.StrokeWidth = 3; shape.StrokeInk = unchecked((int)0x9000FF00);
+        shape.Redraw(); page.Layers.Add(shape);
+        var pixels = Raster.Read(shape.Pixels);
+        using var before = page.Flatten();
+        // Neither drawing nor reading may move the stored translucent colours.
+        Assert.Equal(pixels, Raster.Read(shape.Pixels));
+        using var reopened = Picture.Unpack(new MemoryStream(page.Pack()));
+        using var after = reopened.Flatten();
+        Assert.Equal(pixels, Raster.Read(reopened.Layers[0].Pixels));
+        Assert.Equal(Raster.Read(before), Raster.Read(after));
     }
 
     [Fact]
