@@ -24,7 +24,7 @@ sealed partial class Editor : Form
         // Grayscale weights 54 + 183 + 19 add up to 256, so the shift by 8 divides by 256 and
         // keeps the result within 0..255. For example, white gives (255 × 256) >> 8 = 255, and
         // pure red 255 gives (255 × 54) >> 8 = 53. Alpha passes through unchanged.
-        var filters = Menu("Fil&ters"); Entry(filters, "Live layer adjustments…", LiveAdjustments); Entry(filters, "Brightness / contrast…", Brightness); Entry(filters, "Hue / saturation…", HueSaturation); Entry(filters, "Grayscale", () => Filter((r, g, b, a, i) => { int v = (r * 54 + g * 183 + b * 19) >> 8; return (v, v, v, a); })); Entry(filters, "Invert colors", () => Filter((r, g, b, a, i) => (255 - r, 255 - g, 255 - b, a))); Entry(filters, "Soften (3 × 3)", () => Convolve(false)); Entry(filters, "Sharpen (3 × 3)", () => Convolve(true)); Entry(filters, "Drop shadow layer…", DropShadow);
+        var filters = Menu("Fil&ters"); Entry(filters, "Live layer adjustments…", LiveAdjustments); Entry(filters, "Brightness / contrast…", Brightness); Entry(filters, "Hue / saturation…", HueSaturation); Entry(filters, "Grayscale", () => Filter((r, g, b, a, i) => { int v = (r * 54 + g * 183 + b * 19) >> 8; return (v, v, v, a); })); Entry(filters, "Invert colors", () => Filter(AdjustInvertPixel)); Entry(filters, "Soften (3 × 3)", () => Convolve(false)); Entry(filters, "Sharpen (3 × 3)", () => Convolve(true)); Entry(filters, "Drop shadow layer…", DropShadow);
         var pages = Menu("&Pages"); Entry(pages, "Create blank Fireworks pages…", ChooseFireworksPages); Entry(pages, "Add page…", () => AddProjectPage(false)); Entry(pages, "Duplicate page…", () => AddProjectPage(true)); Entry(pages, "Rename page…", RenamePage); Entry(pages, "Move page earlier", () => MoveProjectPage(-1)); Entry(pages, "Move page later", () => MoveProjectPage(1)); Entry(pages, "Frame delay", EditPageFrameDelay); Entry(pages, "Preview animation.", PreviewProjectAnimation); Entry(pages, "Delete page…", DeletePage);
         // Each zoom step multiplies or divides by 1.25, so zooming in from 100% gives 125% and
         // then 156.25%. With no open session the step starts from 1.
@@ -109,7 +109,9 @@ sealed partial class Editor : Form
     /// </summary>
     internal static void Encode(Image image, Stream output, string format, decimal quality)
     {
-        if (format != "JPEG") { image.Save(output, format switch { "PNG" => ImageFormat.Png, "GIF" => ImageFormat.Gif, "BMP" => ImageFormat.Bmp, "TIFF" => ImageFormat.Tiff, _ => throw new ArgumentException("Unknown export format " + format + ".") }); return; }
+        // Mono saves premultiplied pixels (such as a flattened page) without dividing by alpha.
+        using var straight = image is Bitmap { PixelFormat: PixelFormat.Format32bppPArgb } premultiplied ? Raster.FromBytes(premultiplied.Size, Raster.Read(premultiplied)) : null;
+        if (format != "JPEG") { (straight ?? image).Save(output, format switch { "PNG" => ImageFormat.Png, "GIF" => ImageFormat.Gif, "BMP" => ImageFormat.Bmp, "TIFF" => ImageFormat.Tiff, _ => throw new ArgumentException("Unknown export format " + format + ".") }); return; }
         using var matte = new Bitmap(image.Width, image.Height, PixelFormat.Format24bppRgb);
         using (var g = Graphics.FromImage(matte)) { g.Clear(Color.White); g.DrawImage(image, new Rectangle(0, 0, image.Width, image.Height), 0, 0, image.Width, image.Height, GraphicsUnit.Pixel); }
         using var parameters = new EncoderParameters(1); parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality);
