@@ -107,17 +107,50 @@ public class AnimationTests
     }
 
     [Fact]
-    public void ProjectGifKeepsFramesDelaysLoopAndTransparency()
+    public void PreviewAnimationExportsProjectGif()
     {
-        var gif = Export(Pages(), [0, 1], [215, 137], 3, "Gif");
-        var (count, delays, frames) = ReadGif(gif);
-        Assert.Equal((2, new Size(20, 10)), (count, frames[0].Size));
-        Assert.Equal([22, 14], delays);
-        Assert.Equal(2, GifLoop(gif));
-        Assert.Equal(Color.Red.ToArgb(), frames[0].GetPixel(3, 4).ToArgb());
-        // The second page is transparent where the first was red: nothing of frame 0 shows through.
-        Assert.Equal(0, frames[1].GetPixel(3, 4).A);
-        Assert.Equal(Color.Blue.ToArgb(), frames[1].GetPixel(11, 6).ToArgb());
+        string folder = Path.Combine(Path.GetTempPath(), "dirty-raster-animation-" + Guid.NewGuid().ToString("N")), project = Path.Combine(folder, "Tabs.draster"),
+            target = Path.Combine(folder, "tabs.gif");
+        Directory.CreateDirectory(folder);
+        try
+        {
+            var pages = Pages();
+            (pages[0].FrameDelayMs, pages[1].FrameDelayMs) = (215, 137);
+            File.WriteAllBytes(project, Editor.PackPages(pages, 0));
+            using var editor = new Editor(null);
+            editor.CreateControl();
+            typeof(Editor).GetMethod("OpenPath", Private)!.Invoke(editor, [project, false]);
+            // Pages > Preview animation, 3 plays, Export animated GIF, then the file name in the save dialog.
+            Drive(() => typeof(Editor).GetMethod("PreviewProjectAnimation", Private)!.Invoke(editor, []), preview =>
+            {
+                Find<NumericUpDown>(preview, "Animation plays (0 loops forever)").Value = 3;
+                var export = Find<Button>(preview, "Export animated GIF");
+                preview.BeginInvoke(new Action(export.PerformClick));
+                return true;
+            }, save =>
+            {
+                if (save.Text == "Tabs - animation") return false;
+                Controls(save).OfType<ComboBox>().First(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = target;
+                var confirm = Find<Button>(save, "&Save") ?? Find<Button>(save, "Save");
+                save.BeginInvoke(new Action(confirm.PerformClick));
+                return true;
+            }, preview =>
+            {
+                if (preview.Text != "Tabs - animation" || !File.Exists(target)) return false;
+                Find<Button>(preview, "Close").PerformClick();
+                return true;
+            });
+            var gif = File.ReadAllBytes(target);
+            var (count, delays, frames) = ReadGif(gif);
+            Assert.Equal((2, new Size(20, 10)), (count, frames[0].Size));
+            Assert.Equal([22, 14], delays);
+            Assert.Equal(2, GifLoop(gif));
+            Assert.Equal(Color.Red.ToArgb(), frames[0].GetPixel(3, 4).ToArgb());
+            // The second page is transparent where the first was red: nothing of frame 0 shows through.
+            Assert.Equal(0, frames[1].GetPixel(3, 4).A);
+            Assert.Equal(Color.Blue.ToArgb(), frames[1].GetPixel(11, 6).ToArgb());
+        }
+        finally { Directory.Delete(folder, true); }
     }
 
     [Fact]
@@ -177,11 +210,49 @@ public class AnimationTests
     }
 
     /// <summary>
-    /// Runs Editor.ShowFireworksPreview on four frames (frame 3 hidden and not recoverable), with each
-    /// step polled on the open dialog until it returns true. find looks a control up by accessible
-    /// name first, then text or dialog result (null when none has it). Returns the dialog's result and the recorded exportFrames calls.
+    /// Runs open while a timer hands the newest dialog to each step until the step returns true.
+    /// The last step closes the dialog; a failure closes every dialog and is rethrown.
     /// </summary>
-    static (int[] Targets, bool Titles, int[] Holds, List<object[]> Exports) Preview(params Func<Func<string, Control>, bool>[] steps)
+    static void Drive(Action open, params Func<Form, bool>[] steps)
+    {
+        Exception? failure = null;
+        int step = 0;
+        var started = DateTime.Now;
+        using var timer = new System.Windows.Forms.Timer { Interval = 40 };
+        timer.Tick += (_, _) =>
+        {
+            var dialogs = Application.OpenForms.Cast<Form>().Where(form => form is not Editor && form.Visible).ToList();
+            if (dialogs.Count == 0) return;
+            try
+            {
+                while (step < steps.Length && steps[step](dialogs[^1])) step++;
+                if (DateTime.Now - started > TimeSpan.FromSeconds(20)) throw new TimeoutException($"Step {step} never finished.");
+            }
+            catch (Exception error) { failure = error; }
+            if (step == steps.Length || failure != null) timer.Stop();
+            if (failure != null) foreach (var dialog in Enumerable.Reverse(dialogs)) dialog.Close();
+        };
+        timer.Start();
+        try { open(); }
+        catch (TargetInvocationException error) { throw error.InnerException!; }
+        if (failure != null) throw failure;
+    }
+
+    static List<Control> Controls(Control parent) => [.. parent.Controls.Cast<Control>().SelectMany(child => Controls(child).Prepend(child))];
+
+    /// <summary>A control of the dialog by accessible name, else by text or dialog result; null when none has it.</summary>
+    static T Find<T>(Form dialog, string name) where T : Control
+    {
+        var controls = Controls(dialog);
+        return controls.OfType<T>().Where(control => control.AccessibleName == name).Concat(controls.OfType<T>()
+            .Where(control => control.Text == name || control is Button { DialogResult: var result } && result.ToString() == name)).FirstOrDefault()!;
+    }
+
+    /// <summary>
+    /// Editor.ShowFireworksPreview on four frames (frame 3 hidden and not recoverable) driven by the
+    /// steps; returns the dialog's result and the recorded exportFrames calls.
+    /// </summary>
+    static (int[] Targets, bool Titles, int[] Holds, List<object[]> Exports) Preview(params Func<Form, bool>[] steps)
     {
         using var editor = new Editor(null);
         var show = typeof(Editor).GetMethod("ShowFireworksPreview", Private)!;
@@ -191,52 +262,31 @@ public class AnimationTests
         var record = Expression.Lambda(exportType, Expression.Call(Expression.Constant(calls), typeof(List<object[]>).GetMethod("Add")!,
             Expression.NewArrayInit(typeof(object), arguments.Select(argument => Expression.Convert(argument, typeof(object))))), arguments).Compile();
         FireworksFrameSettings[] settings = [new(0, true, "Symbol"), new(0, true, "Tab 2"), new(0, false), new(90, true, "Tab 3")];
-        Exception? failure = null;
-        int step = 0;
-        var started = DateTime.Now;
-        using var timer = new System.Windows.Forms.Timer { Interval = 40 };
-        timer.Tick += (_, _) =>
-        {
-            if (Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == "Frames") is not { } window) return;
-            try
-            {
-                var controls = new List<Control>();
-                void Collect(Control parent) { foreach (Control child in parent.Controls) { controls.Add(child); Collect(child); } }
-                Collect(window);
-                Control Find(string name) => controls.Where(control => control.AccessibleName == name)
-                    .Concat(controls.Where(control => control.Text == name || control is Button { DialogResult: var result } && result.ToString() == name)).FirstOrDefault();
-                while (step < steps.Length && steps[step](Find)) step++;
-                if (DateTime.Now - started > TimeSpan.FromSeconds(20)) throw new TimeoutException($"Step {step} never finished.");
-            }
-            catch (Exception error) { failure = error; }
-            if (step == steps.Length || failure != null) { timer.Stop(); if (window.Visible) window.Close(); }
-        };
-        timer.Start();
-        var (targets, titles, holds) = ((int[], bool, int[]))show.Invoke(editor, ["Frames", Enumerable.Range(0, 4).Select(_ => new Bitmap(8, 6)).ToList(), 4, settings, 2,
-            new[] { true, true, false, true }, record, false])!;
-        if (failure != null) throw failure;
-        return (targets, titles, holds, calls);
+        (int[], bool, int[]) result = default;
+        Drive(() => result = ((int[], bool, int[]))show.Invoke(editor, ["Frames", Enumerable.Range(0, 4).Select(_ => new Bitmap(8, 6)).ToList(), 4, settings, 2,
+            new[] { true, true, false, true }, record, false])!, steps);
+        return (result.Item1, result.Item2, result.Item3, calls);
     }
 
     [Fact]
     public void PreviewDialogExportsItsRangeAndReturnsRecoveredFrames()
     {
         (string, bool, bool) shown = default;
-        var (targets, titles, holds, calls) = Preview(find =>
+        var (targets, titles, holds, calls) = Preview(dialog =>
         {
-            ((NumericUpDown)find("Last export frame")).Value = 3;
-            ((NumericUpDown)find("First export frame")).Value = 2;
-            ((NumericUpDown)find("Frame")).Value = 2;
-            ((NumericUpDown)find("Frame hold in milliseconds (0 uses FPS)")).Value = 300;
-            ((NumericUpDown)find("Export plays (0 loops forever)")).Value = 3;
-            ((ComboBox)find("Export scale")).SelectedIndex = 1;
-            ((ComboBox)find("APNG compression")).SelectedIndex = 1;
-            ((Button)find("Export animated GIF")).PerformClick();
-            ((CheckBox)find("Skip hidden source states")).Checked = true;
-            ((Button)find("Export animated PNG")).PerformClick();
-            var range = find("Retry");
+            Find<NumericUpDown>(dialog, "Last export frame").Value = 3;
+            Find<NumericUpDown>(dialog, "First export frame").Value = 2;
+            Find<NumericUpDown>(dialog, "Frame").Value = 2;
+            Find<NumericUpDown>(dialog, "Frame hold in milliseconds (0 uses FPS)").Value = 300;
+            Find<NumericUpDown>(dialog, "Export plays (0 loops forever)").Value = 3;
+            Find<ComboBox>(dialog, "Export scale").SelectedIndex = 1;
+            Find<ComboBox>(dialog, "APNG compression").SelectedIndex = 1;
+            Find<Button>(dialog, "Export animated GIF").PerformClick();
+            Find<CheckBox>(dialog, "Skip hidden source states").Checked = true;
+            Find<Button>(dialog, "Export animated PNG").PerformClick();
+            var range = Find<Button>(dialog, "Retry");
             shown = (range.Text, range.Visible, range.Enabled);
-            ((Button)range).PerformClick();
+            range.PerformClick();
             return true;
         });
         Assert.Equal(("Recover export range (1)", true, true), shown);
@@ -256,18 +306,23 @@ public class AnimationTests
     public void PreviewPlaybackStopsAfterTheExportPlayCountInItsRange()
     {
         var seen = new List<decimal>();
-        var (targets, _, _, _) = Preview(find =>
+        var (targets, _, _, _) = Preview(dialog =>
         {
-            ((NumericUpDown)find("First export frame")).Value = 2;
-            ((NumericUpDown)find("Last export frame")).Value = 3;
-            ((CheckBox)find("Preview export range")).Checked = true;
-            ((NumericUpDown)find("Export plays (0 loops forever)")).Value = 1;
-            ((CheckBox)find("Use export play count in preview")).Checked = true;
-            ((NumericUpDown)find("Frames per second")).Value = 24;
-            ((Button)find("Play")).PerformClick();
-            ((NumericUpDown)find("Frame")).ValueChanged += (sender, _) => seen.Add(((NumericUpDown)sender!).Value);
+            Find<NumericUpDown>(dialog, "First export frame").Value = 2;
+            Find<NumericUpDown>(dialog, "Last export frame").Value = 3;
+            Find<CheckBox>(dialog, "Preview export range").Checked = true;
+            Find<NumericUpDown>(dialog, "Export plays (0 loops forever)").Value = 1;
+            Find<CheckBox>(dialog, "Use export play count in preview").Checked = true;
+            Find<NumericUpDown>(dialog, "Frames per second").Value = 24;
+            Find<Button>(dialog, "Play").PerformClick();
+            Find<NumericUpDown>(dialog, "Frame").ValueChanged += (sender, _) => seen.Add(((NumericUpDown)sender!).Value);
             return true;
-        }, find => find("Play") != null);
+        }, dialog =>
+        {
+            if (Find<Button>(dialog, "Play") == null) return false;
+            Find<Button>(dialog, "Cancel").PerformClick();
+            return true;
+        });
         // Playback starts at frame 2, plays the range once and stops on its last frame; nothing is recovered on Close.
         Assert.Equal([3m], seen);
         Assert.Empty(targets);
