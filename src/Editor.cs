@@ -188,7 +188,9 @@ internal sealed partial class Editor : Form
         // its bounds.
         if (cut) region.Intersect(session.Doc.Active!.Bounds);
         if (region.IsEmpty || region.Width == 0 || region.Height == 0) return;
-        using var bitmap = new Bitmap(region.Width, region.Height);
+        // The clipboard keeps the bitmap and the PNG stream (Mono renders them only when another
+        // program asks), so they are not disposed here.
+        var bitmap = new Bitmap(region.Width, region.Height);
         using (var g = Graphics.FromImage(bitmap))
         {
             g.TranslateTransform(-region.X, -region.Y);
@@ -197,7 +199,7 @@ internal sealed partial class Editor : Form
             // A cut renders only the active layer, and a copy renders the whole document.
             if (cut) g.DrawImage(session.Doc.Active!.Pixels, session.Doc.Active.Bounds); else session.Doc.Draw(g);
         }
-        using var stream = new MemoryStream();
+        var stream = new MemoryStream();
         bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
         stream.Position = 0;
         var data = new DataObject();

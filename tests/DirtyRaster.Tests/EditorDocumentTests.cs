@@ -175,6 +175,19 @@ public sealed class EditorDocumentTests : IDisposable
     }
 
     [Fact]
+    public void CutThenPasteMovesThePixelsToANewLayer()
+    {
+        Call("Create", 40, 30);
+        using (var g = Graphics.FromImage(Doc.Layers[0].Pixels)) g.Clear(Color.Red);
+        Call("Copy", true);
+        Assert.Equal(0, Doc.Layers[0].Pixels.GetPixel(5, 5).A);
+        Call("Paste");
+        Assert.True(Doc is { Selected: 1, Layers: [_, { Name: "Pasted image", Bounds.Width: 40 }] });
+        Assert.Equal(Color.Red.ToArgb(), Doc.Layers[1].Pixels.GetPixel(5, 5).ToArgb());
+        Assert.Equal(2, History().Count);
+    }
+
+    [Fact]
     public void ExportsEveryFormatAtTheChosenScale()
     {
         Call("Create", 75, 45);
