@@ -48,17 +48,6 @@ public sealed class EditorDocumentTests : IDisposable
         page.Layers.Add(new Layer(title + " layer", Filled(width, height, color), new Rectangle(0, 0, width, height)));
         return page;
     }
-    /// <summary>An 8-bit RGB PSD with no layer records, so it opens as its composite.</summary>
-    static byte[] Psd(int width, int height, Color color)
-    {
-        var s = new MemoryStream();
-        void U16(int v) { s.WriteByte((byte)(v >> 8)); s.WriteByte((byte)v); }
-        void U32(int v) { U16(v >> 16); U16(v); }
-        s.Write(Encoding.ASCII.GetBytes("8BPS"), 0, 4); U16(1); s.Write(new byte[6], 0, 6);
-        U16(3); U32(height); U32(width); U16(8); U16(3); U32(0); U32(0); U32(0); U16(0);
-        foreach (var channel in new[] { color.R, color.G, color.B }) for (int i = 0; i < width * height; i++) s.WriteByte(channel);
-        return s.ToArray();
-    }
     /// <summary>A plain PNG with the private background and thumbnail chunks inserted after IHDR.</summary>
     static byte[] FireworksPng(int width, int height, Color color)
     {
@@ -116,11 +105,14 @@ public sealed class EditorDocumentTests : IDisposable
     }
 
     [Fact]
-    public void OpensAPsdComposite()
+    public void OpensAPsdAsItsLayers()
     {
-        Open(Write("flat.psd", Psd(6, 3, Color.FromArgb(32, 64, 192))));
-        Assert.True(Doc is { Title: "flat", Width: 6, Height: 3, Layers: [{ Name: "Composite" }] });
-        Assert.Equal(Color.FromArgb(32, 64, 192).ToArgb(), Doc.Layers[0].Pixels.GetPixel(5, 2).ToArgb());
+        var path = new PsdFile(12, 10).Add("Base", new Rectangle(0, 0, 12, 10), Color.FromArgb(32, 64, 192), alpha: false)
+            .Add("Accent", new Rectangle(5, 2, 4, 3), Color.FromArgb(128, 236, 0, 0)).Save(Path.Combine(folder, "stack.psd"));
+        Open(path);
+        Assert.True(Doc is { Title: "stack", Width: 12, Height: 10, Selected: 1, Layers: [{ Name: "Base" }, { Name: "Accent", Bounds: { X: 5, Y: 2, Width: 4 } }] });
+        Assert.Equal(Color.FromArgb(32, 64, 192).ToArgb(), Doc.Layers[0].Pixels.GetPixel(11, 9).ToArgb());
+        Assert.Null(Get(Project, "Path"));
     }
 
     [Fact]
