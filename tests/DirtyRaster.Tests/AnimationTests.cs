@@ -196,6 +196,48 @@ public class AnimationTests
         Assert.Equal((new Size(11, 8), new Size(11, 8)), (gif.Size, apng.Size));
     }
 
+    /// <summary>Frame of a three-frame Fireworks page: one translucent 2x2 tile at (x, y) on 20x12.</summary>
+    static FireworksPage Frame(int x, int y) => new("Page 1", 20, 12, [], [], [new FireworksOutline("Tile", new Rectangle(x, y, 2, 2),
+        [new(0, 0), new(10_000, 0), new(10_000, 10_000), new(0, 10_000)], [], [], [], false, 0x60336699, 0, 0, false)], 3, default,
+        [new(0, true, "Symbol"), new(370, true, "A/B"), new(0, true, "Tab 3")]);
+
+    [Fact]
+    public void FireworksFramesExportAsSequenceAndAnimation()
+    {
+        FireworksPage[] pages = [Frame(3, 2), Frame(10, 7), Frame(5, 5)];
+        using (var output = new MemoryStream())
+        {
+            // The defaults export at half size with numbered names.
+            Editor.WriteFireworksFrames(pages, [0, 2], 4, [0, 370, 0], output);
+            using var zip = new ZipArchive(output);
+            Assert.Equal(["frame-001.png", "frame-003.png", "frames.json"], zip.Entries.Select(entry => entry.FullName));
+            Assert.Equal(new[] { (250, "Symbol"), (250, "Tab 3") }, Manifest(zip).GetProperty("frames").EnumerateArray()
+                .Select(frame => (frame.GetProperty("delayMs").GetInt32(), frame.GetProperty("name").GetString())));
+            using var half = Entry(zip, "frame-003.png");
+            Assert.Equal(new Size(10, 6), half.Size);
+        }
+        using (var output = new MemoryStream())
+        {
+            Editor.WriteFireworksFrames(pages, [0, 2], 4, [0, 0, 0], output, 100, true, 3, true);
+            using var zip = new ZipArchive(output);
+            var crop = Manifest(zip).GetProperty("crop");
+            Assert.Equal((3, 2, 4, 5), (crop.GetProperty("x").GetInt32(), crop.GetProperty("y").GetInt32(), crop.GetProperty("width").GetInt32(), crop.GetProperty("height").GetInt32()));
+            using var preview = Editor.RenderFireworksPreview(pages[2], 100);
+            using var trimmed = Entry(zip, "frame-003-Tab 3.png");
+            // Tiles span (3,2)-(7,7); the frame adds 3 pixels a side, so (5,5) lands at (5,6) with its alpha intact.
+            Assert.Equal(new Size(10, 11), trimmed.Size);
+            Assert.InRange(preview.GetPixel(5, 5).A, 1, 254);
+            Assert.Equal(preview.GetPixel(5, 5).A, trimmed.GetPixel(5, 6).A);
+        }
+        using (var output = new MemoryStream())
+        {
+            Editor.WriteFireworksAnimation(pages, [1, 0], 4, [0, 370, 0], output, false, 0, 50);
+            var (count, delays, frames) = ReadGif(output.ToArray());
+            Assert.Equal((2, new Size(10, 6)), (count, frames[0].Size));
+            Assert.Equal([37, 25], delays);
+        }
+    }
+
     [Fact]
     public void FrameFileNamesArePortable()
     {
