@@ -279,4 +279,120 @@ internal sealed partial class Editor: Form{
     }
     private void PreviewFireworksPageFrames()=>PreviewFireworksFrames(false);
     private void PreviewFireworksSymbolFrames()=>PreviewFireworksFrames(true);
+    internal static string FireworksRecoverySuffix(FireworksPage recovered,int frameIndex,bool useStateNames)
+        => $" - frame {frameIndex+1}"+(useStateNames && FireworksFrameName(recovered.FrameSettings,frameIndex) is {} name ? $" - {name}" : "");
+    /// <summary>
+    /// The one mapping from Fireworks objects to editable layers, shared by recovery and the frame
+    /// previews. Layers follow SourceOrder; compound contours share an order, so the sort is stable.
+    /// One id table is shared by all objects, so text and outlines in one group get the same ids.
+    /// </summary>
+    private static Picture FireworksPicture(FireworksPage recovered,IEnumerable<IFireworksObject> objects,string title){
+        var picture=new Picture{Width=Math.Max(1,recovered.Width), Height=Math.Max(1,recovered.Height), Title=title};
+        var ids=new Dictionary<int,string>();
+        try{
+            foreach(var item in objects.OrderBy(item=>item.SourceOrder)){
+                var layer=item switch{
+                    FireworksText text=>new Layer(text.Name,new Bitmap(1,1),text.Bounds){Kind="Text", Caption=text.Caption, Family=text.Font,
+                        FontSize=text.Size, Ink=text.Ink, Bold=text.Bold, Italic=text.Italic, Underline=text.Underline, TextAlignment=text.Alignment},
+                    // A gradient fill has no FillInk; the layer ink then takes the first stop's colour at
+                    // full alpha, because the ink alpha scales the gradient's opacity.
+                    FireworksOutline shape=>new Layer(shape.Name,new Bitmap(1,1),shape.Bounds){Kind="Polygon", Vertices=shape.Vertices,
+                        CurveHandles=shape.Controls, SecondCurveHandles=shape.SecondControls, OpenPath=shape.Open,
+                        FillEnabled=shape.FillInk!=null || shape.Gradient!=null,
+                        Ink=shape.FillInk ?? (shape.Gradient is {} fill ? fill.Stops[0].Ink|unchecked((int)0xFF000000) : Color.Black.ToArgb()),
+                        StrokeInk=shape.StrokeInk, StrokeWidth=shape.StrokeWidth, CenteredStroke=shape.CenteredStroke,
+                        ExtraContours=shape.ExtraContours, Gradient=shape.Gradient},
+                    _=>throw new InvalidDataException("Unsupported Fireworks object.")};
+                picture.Layers.Add(layer);
+                layer.Visible=item.SourceVisible; layer.Locked=item.SourceLocked;
+                AssignFireworksGroups(layer,item.Groups,ids);
+                layer.Redraw();
+            }
+            picture.Selected=picture.Layers.Count-1;
+            return picture;
+        }catch{picture.Dispose(); throw;}
+    }
+    /// <summary>
+    /// Renders a page's objects on a transparent canvas: at percent of its size, or fitted into
+    /// 640 x 400 like the project preview. Export renders through here too, so both match.
+    /// </summary>
+    internal static Bitmap RenderFireworksPreview(FireworksPage page,int? percent=null){
+        using var picture=FireworksPicture(page,page.Text.Cast<IFireworksObject>().Concat(page.Outlines),page.Name);
+        var canvas=new Size(picture.Width,picture.Height);
+        return percent is int scale ? RenderProjectFrame(picture,canvas,ScaledAnimationSize(canvas.Width,canvas.Height,scale))
+            : RenderProjectAnimationFrame(picture,canvas);
+    }
+    /// <summary>
+    /// Adds the objects as a new page of the current project and selects it. The source page and
+    /// its retained PNG stay as they are; the new page carries no source.
+    /// </summary>
+    private void AddFireworksRecoveryPage(FireworksPage recovered,IEnumerable<IFireworksObject> objects,string suffix,int? delay=null){
+        if(Current?.Project is not {} project) return;
+        if(project.Members.Count>=MaxPages) throw new InvalidOperationException("A project supports up to 32 pages.");
+        var items=objects.ToArray();
+        // A saved page holds at most 1024 layers, and a page frame may carry 1024 text blocks plus
+        // 1024 outlines.
+        if(!Raster.ValidSize(recovered.Width,recovered.Height) || items.Length>1024)
+            throw new InvalidDataException("The Fireworks page size or object count exceeds the page limits.");
+        var page=FireworksPicture(recovered,items,PageName(recovered.Name+suffix));
+        page.FrameDelayMs=delay; page.Dirty=true;
+        AddSession(page,project);
+        status.Text=$"Recovered {items.Length} Fireworks objects as editable layers. Original Fireworks PNG retained.";
+    }
+    /// <summary>
+    /// Adds one page per target frame, in order, and selects the first. A given hold wins; without
+    /// holds the frame's source delay is used. The page limit is checked before anything is added.
+    /// </summary>
+    private void AddFireworksRecoveryFrames(IReadOnlyList<FireworksPage> frames,int[] targets,bool useStateNames=false,int[]? holds=null){
+        if(Current?.Project is not {} project || targets.Length==0) return;
+        if(project.Members.Count+targets.Length>MaxPages) throw new InvalidOperationException("A project supports up to 32 pages.");
+        Session? first=null;
+        foreach(int target in targets){
+            var frame=frames[target];
+            int delay=holds!=null ? holds[target] : frame.FrameSettings is {} settings && target<settings.Length ? settings[target].Delay : 0;
+            AddFireworksRecoveryPage(frame,frame.Text.Cast<IFireworksObject>().Concat(frame.Outlines),
+                FireworksRecoverySuffix(frame,target,useStateNames),delay>0 ? delay : null);
+            first??=project.Members[^1];
+        }
+        tabs.SelectedTab=first!.Page;
+        status.Text=$"Recovered {targets.Length} Fireworks frames as editable pages.";
+    }
+    /// <summary>
+    /// Plays every frame of a multi-frame page (or embedded symbol, aligned to one canvas) from the
+    /// retained source, exports them, and recovers the frames the preview returns.
+    /// </summary>
+    private void PreviewFireworksFrames(bool symbols){
+        byte[] source=Doc?.FireworksSource;
+        if(source==null){status.Text="Open the retained Fireworks PNG page first."; return;}
+        var choices=(symbols ? FireworksPng.ReadNames(source,-1) : FireworksPng.ReadNames(source)).Pages
+            .Select((page,index)=>(page,index)).Where(item=>item.page.Frames>1).ToArray();
+        if(choices.Length==0){status.Text=symbols ? "No embedded Fireworks symbols with multiple frames were found."
+            : "No Fireworks pages with multiple frames were found."; return;}
+        int chosen=0;
+        if(choices.Length>1){
+            using var dialog=new Options(this,symbols ? "Preview Fireworks symbol frames" : "Preview Fireworks page frames");
+            using var choice=new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList};
+            foreach(var (page,_) in choices) choice.Items.Add($"{page.Name} ({page.Frames} frames)");
+            choice.SelectedIndex=0; dialog.Field(symbols ? "Embedded symbol" : "Source page",choice);
+            if(!dialog.Apply(this)) return;
+            chosen=choice.SelectedIndex;
+        }
+        var (first,index)=choices[chosen];
+        // Each frame is read again from the source. A frame that cannot be read shows as empty.
+        List<FireworksPage> frames=[.. Enumerable.Range(0,first.Frames).Select(frame=>(symbols ? FireworksPng.ReadNames(source,frame)
+            : FireworksPng.ReadNames(source,null,frame)).Pages.ElementAtOrDefault(index) ?? first with {Text=[], Outlines=[]})];
+        if(symbols) frames=AlignFireworksSymbolFrames(frames);
+        var bitmaps=new List<Bitmap>();
+        try{
+            foreach(var frame in frames) bitmaps.Add(RenderFireworksPreview(frame));
+            var (targets,pageTitles,holds)=ShowFireworksPreview($"{first.Name} - frames",bitmaps,4,symbols ? null : first.FrameSettings,
+                first.ExportPlays,[.. frames.Select(frame=>frame.Text.Length+frame.Outlines.Length>0)],
+                (owner,indices,fps,selectedHolds,format,options)=>SaveAnimationExport(owner,first.Name,format,file=>{
+                    if(format==FireworksExportFormat.PngSequence) WriteFireworksFrames(frames,indices,fps,selectedHolds,file,
+                        options.Percent,options.Trim,options.Padding,options.NameFiles);
+                    else WriteFireworksAnimation(frames,indices,fps,selectedHolds,file,format==FireworksExportFormat.Apng,options.Plays,
+                        options.Percent,options.Trim,options.Padding,options.OptimizePng);}));
+            if(targets.Length>0) AddFireworksRecoveryFrames(frames,targets,pageTitles,holds);
+        }finally{foreach(var bitmap in bitmaps) bitmap.Dispose();}
+    }
 }

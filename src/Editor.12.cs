@@ -290,4 +290,100 @@ internal sealed partial class Editor : Form {
 
 	private void AddFireworksObjectPage(FireworksPage recovered) =>
 		AddFireworksRecoveryPage(recovered, [.. recovered.Text.Cast<IFireworksObject>(), .. recovered.Outlines], " - objects");
+
+	/// <summary>
+	/// Each symbol frame has its own canvas at its own origin. This puts every frame on the union of
+	/// those canvases and moves its objects by the frame's offset inside it, so the states line up.
+	/// Empty frames take the union's size; when every frame is empty the list is returned as it is.
+	/// </summary>
+	internal static List<FireworksPage> AlignFireworksSymbolFrames(IReadOnlyList<FireworksPage> frames) {
+		Rectangle[] areas = frames.Where(frame => frame.Width > 0 && frame.Height > 0).Select(frame => new Rectangle(frame.Origin, new Size(frame.Width, frame.Height))).ToArray();
+		if (areas.Length == 0) return [.. frames];
+		Rectangle union = areas.Aggregate(Rectangle.Union);
+		return [.. frames.Select(frame => {
+			Point offset = new(frame.Origin.X - union.X, frame.Origin.Y - union.Y);
+			Rectangle Move(Rectangle bounds) => bounds with { X = bounds.X + offset.X, Y = bounds.Y + offset.Y };
+			return frame with {
+				Width = union.Width, Height = union.Height, Origin = union.Location,
+				Text = [.. frame.Text.Select(item => item with { Bounds = Move(item.Bounds) })],
+				Outlines = [.. frame.Outlines.Select(item => item with { Bounds = Move(item.Bounds) })]
+			};
+		})];
+	}
+
+	private void ChooseFireworksPages() {
+		if (Doc?.FireworksSource is not byte[] source) { status.Text = "Open the retained Fireworks PNG page first."; return; }
+		FireworksPage[] pages = FireworksPng.ReadNames(source).Item3;
+		if (pages.Length == 0) { status.Text = "No Fireworks pages were found."; return; }
+		using Options options = new(this, "Create blank Fireworks pages");
+		using CheckedListBox list = new() { CheckOnClick = true, Height = 160 };
+		foreach (FireworksPage page in pages) list.Items.Add($"{page.Name} ({page.Width} x {page.Height} px)", true);
+		using CheckBox named = new() { Text = "One blank layer per Fireworks layer name", AutoSize = true };
+		options.Field("Pages", list);
+		options.Field("", named);
+		if (!options.Apply(this) || list.CheckedIndices.Count == 0) return;
+		AddFireworksPages([.. list.CheckedIndices.Cast<int>().Select(index => pages[index])], named.Checked);
+	}
+
+	/// <summary>
+	/// Appends one blank page per source page to the current project and selects the first. Each
+	/// page has one transparent full-size layer, or one per source layer name, so a PSD can be
+	/// loaded into it. Sizes and the page limit are checked before anything is added.
+	/// </summary>
+	private void AddFireworksPages(IReadOnlyList<FireworksPage> pages, bool namedLayers) {
+		if (Current?.Project is not { } project || pages.Count == 0) return;
+		if (project.Members.Count + pages.Count > MaxPages) throw new InvalidOperationException("A project supports up to 32 pages.");
+		if (pages.Any(page => !Raster.ValidSize(page.Width, page.Height) || namedLayers && page.Layers.Length > 1024))
+			throw new InvalidDataException("A Fireworks page size or layer count exceeds the page limits.");
+		Session? first = null;
+		foreach (FireworksPage source in pages) {
+			Picture page = new() { Width = source.Width, Height = source.Height, Title = PageName(source.Name), Dirty = true };
+			foreach (string name in namedLayers && source.Layers.Length > 0 ? source.Layers : ["Layer 1"])
+				page.Layers.Add(new(name, new Bitmap(source.Width, source.Height), new Rectangle(0, 0, source.Width, source.Height)));
+			page.Selected = page.Layers.Count - 1;
+			AddSession(page, project);
+			first ??= project.Members[^1];
+		}
+		tabs.SelectedTab = first!.Page;
+		status.Text = $"Created {pages.Count} blank Fireworks page(s). Load a PSD into each to migrate it.";
+	}
+
+	/// <summary>
+	/// Shows a read-only report of the retained source: names, pages, frames, gradients and symbols.
+	/// </summary>
+	private void InspectFireworksSource() {
+		if (Doc?.FireworksSource is not byte[] source) { status.Text = "Open the retained Fireworks PNG page first."; return; }
+		(string[] groups, string[] layers, FireworksPage[] pages) = FireworksPng.ReadNames(source);
+		List<string> lines = [$"Original PNG: {source.Length:N0} bytes", $"Groups: {string.Join(", ", groups)}", $"Layers: {string.Join(", ", layers)}"];
+		foreach (FireworksPage page in pages) {
+			lines.Add($"Page {page.Name}: {page.Width} x {page.Height} px, {page.Frames} frame(s), {page.Text.Length} text blocks, {page.Outlines.Length} outlines"
+				+ (page.ExportPlays is int plays ? $", plays {(plays == 0 ? "forever" : plays)}" : ""));
+			if (page.FrameSettings is { } settings)
+				lines.AddRange(settings.Select((frame, index) => $"  {FireworksFrameLabel(settings, index)}: {frame.Delay} ms{(frame.Visible ? "" : ", hidden")}"));
+			lines.AddRange(page.Outlines.Where(outline => outline.LinearFill != null).Select(outline => outline.LinearFill!.Describe()));
+		}
+		lines.AddRange(FireworksPng.ReadNames(source, -1).Item3.Select(symbol => $"Symbol {symbol.Name}: {symbol.Frames} frame(s)"));
+		using Form window = new() { Text = "Fireworks source", StartPosition = FormStartPosition.CenterParent, ClientSize = new(640, 420), MinimizeBox = false, ShowInTaskbar = false };
+		using TextBox report = new() { Multiline = true, ReadOnly = true, WordWrap = false, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill, Lines = [.. lines] };
+		window.Controls.Add(report);
+		window.ShowDialog(this);
+	}
+
+	private void SaveFireworksSource() {
+		byte[]? source = Doc?.FireworksSource ?? Current?.Project?.Members.Select(member => member.Doc.FireworksSource).FirstOrDefault(bytes => bytes != null);
+		if (source == null) { status.Text = "Open a project with a retained Fireworks PNG first."; return; }
+		using SaveFileDialog dialog = new() { Filter = "PNG image|*.png", FileName = Current!.Project?.Title ?? "fireworks", DefaultExt = "png" };
+		if (dialog.ShowDialog(this) == DialogResult.OK) SaveFireworksSource(source, dialog.FileName);
+	}
+
+	/// <summary>
+	/// Writes the retained bytes unchanged through a temporary file, so the target only ever holds
+	/// a complete copy.
+	/// </summary>
+	private void SaveFireworksSource(byte[] source, string path) {
+		string temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+		try { File.WriteAllBytes(temporary, source); File.Move(temporary, path, true); }
+		finally { if (File.Exists(temporary)) File.Delete(temporary); }
+		status.Text = "Original Fireworks PNG saved unchanged.";
+	}
 }

@@ -214,7 +214,8 @@ sealed partial class Editor : Form
     {
         OpenPath(png);
         var original = Current.Doc.FireworksSource!;
-        var frames = Enumerable.Range(0, 4).Select(index => DirtyFireworksCodec.ReadPageFrame(png, index)).ToArray();
+        var check = new RangeRecoveryCheck { original = original, editor = this };
+        var frames = Enumerable.Range(0, 4).Select(check.ReadPage).ToArray();
         var targets = FireworksRangeRecoveryIndices(2, 4, frames[0].FrameSettings,
             [.. frames.Select(frame => frame.Text.Length + frame.Outlines.Length > 0)]);
         AddFireworksRecoveryFrames(frames, targets, true, [70, 370, 70, 137]);
@@ -228,9 +229,9 @@ sealed partial class Editor : Form
                 Current.Project.Members.Skip(2).Select(member => member.Doc.FrameDelayMs).SequenceEqual([70, 137]),
                 "Saved frame-range recovery changed unrelated source frames.");
         }
-        VerifyRecovered();
+        check.Verify();
         OpenPath(browserProject);
         // The browser-saved project must reopen into the same recovered state.
-        VerifyRecovered();
+        check.Verify();
     }
 }
