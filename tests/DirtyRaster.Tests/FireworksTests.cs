@@ -74,7 +74,7 @@ public sealed class FireworksTests : IDisposable
         var (groups, layers, pages) = FireworksPng.ReadNames(Pages);
         Assert.Equal(["a", "Named", "Inner", "p3", "p4", "p5", "p6"], pages.Select(page => page.Name));
         Assert.Equal(pages.Select(page => page.Name), groups);
-        Assert.Equal(["Text", "Back", "Front", "Shapes", "Layer"], layers);
+        Assert.Equal(["States", "Text", "Back", "Front", "Shapes", "Layer"], layers);
         Assert.Equal(new Size(820, 924), new Size(pages[0].Width, pages[0].Height));
         Assert.False(FireworksPng.IsEditable(Pages.AsSpan(0, Pages.Length - 20)));
     }
@@ -158,16 +158,42 @@ public sealed class FireworksTests : IDisposable
         check.VerifyFireworksSymbolFrame(png, Project(6));
     }
 
-    [Fact]
-    public void BlankFireworksPagesReopenFromTheBrowserLayout()
+    /// <summary>The scaffold layout: one blank page per source page, then "Named" again with its layer names.</summary>
+    string AddBlankPages()
     {
         var png = Open(Pages);
         var pages = FireworksPng.ReadNames(Pages).Pages;
         Call("AddFireworksPages", pages, false);
         Select(0);
         Call("AddFireworksPages", new[] { pages[1] }, true);
+        return png;
+    }
+
+    [Fact]
+    public void BlankFireworksPagesReopenFromTheBrowserLayout()
+    {
+        var png = AddBlankPages();
         using var check = Started();
         check.VerifyFireworksScaffold(png, Project(8));
+    }
+
+    [Fact]
+    public void PreviewedPageFramesRecoverWithSourceDelaysAndStateNames()
+    {
+        Open(Frames);
+        using var timer = new System.Windows.Forms.Timer { Interval = 50, Enabled = true };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == "Page 1 - frames") is not { } window) return;
+            var controls = window.Controls.Cast<Control>().SelectMany(panel => panel.Controls.Cast<Control>()).ToArray();
+            ((Button)controls.Single(control => control.Text == "Use source delays")).PerformClick();
+            ((CheckBox)controls.Single(control => control.Text == "Include state names in page titles")).Checked = true;
+            ((Button)controls.Single(control => control.Text == "Recover all supported frames (3)")).PerformClick();
+        };
+        Call("PreviewFireworksFrames", false);
+        Assert.Equal(["Page 1 - frame 2", "Page 1 - frame 3 - Tab 2", "Page 1 - frame 4 - Tab 3"], Docs.Skip(1).Select(page => page.Title));
+        Assert.Equal([370, 70, 130], Docs.Skip(1).Select(page => page.FrameDelayMs));
+        Assert.Same(Docs[1], Doc);
     }
 
     [Fact]
