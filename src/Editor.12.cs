@@ -321,7 +321,7 @@ internal sealed partial class Editor : Form {
 		using CheckBox named = new() { Text = "One blank layer per Fireworks layer name", AutoSize = true };
 		options.Field("Pages", list);
 		options.Field("", named);
-		if (!options.Apply(this) || list.CheckedIndices.Count == 0) return;
+		if (!options.Apply(this)) return;
 		AddFireworksPages([.. list.CheckedIndices.Cast<int>().Select(index => pages[index])], named.Checked);
 	}
 
