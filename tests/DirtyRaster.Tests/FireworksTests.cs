@@ -178,6 +178,17 @@ public sealed class FireworksTests : IDisposable
     }
 
     [Fact]
+    public void PsdLoadsIntoABlankFireworksPage()
+    {
+        AddBlankPages();
+        var layout = Write("layout.draster", Editor.PackPages(Docs, 8));
+        var psd = new PsdFile(40, 30).Add("Base", new(0, 0, 40, 30), Color.Blue, alpha: false).Add("Accent", new(5, 2, 4, 3), Color.Red).Save(Path.Combine(folder, "page.psd"));
+        Call("ReplaceFireworksPreview", psd, true);
+        using var check = Started();
+        check.VerifyFireworksPagePsd(layout, psd, Project(8));
+    }
+
+    [Fact]
     public void PreviewedPageFramesRecoverWithSourceDelaysAndStateNames()
     {
         Open(Frames);
