@@ -12,11 +12,12 @@ namespace DirtyRaster.Tests;
 public sealed class FireworksTests : IDisposable
 {
     const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-    readonly Editor editor = Started();
+    Editor? started;
+    Editor editor => started ??= Started();
     readonly string folder = Path.Combine(Path.GetTempPath(), "dirty-raster-fireworks-" + Guid.NewGuid().ToString("N"));
 
     public FireworksTests() => Directory.CreateDirectory(folder);
-    public void Dispose() { editor.Dispose(); Directory.Delete(folder, true); }
+    public void Dispose() { started?.Dispose(); Directory.Delete(folder, true); }
 
     static Editor Started() { var editor = new Editor(null); editor.CreateControl(); return editor; }
     object? Call(string name, params object?[] args)
