@@ -6,6 +6,10 @@ using System.Linq.Expressions;
 using System.Reflection;
 using System.Text.Json;
 
+// Tests here and in other classes drive modal dialogs through Application.OpenForms, which every
+// thread shares; run in parallel, one class's driver would press another's dialog.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DirtyRaster.Tests;
 
 public class AnimationTests
@@ -198,7 +202,7 @@ public class AnimationTests
 
     /// <summary>Frame of a three-frame Fireworks page: one translucent 2x2 tile at (x, y) on 20x12.</summary>
     static FireworksPage Frame(int x, int y) => new("Page 1", 20, 12, [], [], [new FireworksOutline("Tile", new Rectangle(x, y, 2, 2),
-        [new(0, 0), new(10_000, 0), new(10_000, 10_000), new(0, 10_000)], [], [], [], false, 0x60336699, 0, 0, false)], 3, default,
+        [new(0, 0), new(10_000, 0), new(10_000, 10_000), new(0, 10_000)], [], null!, null!, false, 0x60336699, 0, 0, false)], 3, default,
         [new(0, true, "Symbol"), new(370, true, "A/B"), new(0, true, "Tab 3")]);
 
     [Fact]
