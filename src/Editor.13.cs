@@ -527,14 +527,15 @@ internal sealed partial class Editor : Form
         var members = GroupMembers(session, item, index + 1);
         session.Checkpoint();
         EnsureGroupIds(session, item);
+        var removal = new GroupDepthRemoval { index = index };
         foreach (var layer in members)
         {
-            layer.GroupPath = Remove(layer.GroupPath);
-            layer.GroupIds = Remove(layer.GroupIds);
-            layer.IsolatedGroupOpacity = Remove(layer.IsolatedGroupOpacity);
-            layer.PassThroughGroupOpacity = Remove(layer.PassThroughGroupOpacity);
-            layer.GroupBlendModes = Remove(layer.GroupBlendModes);
-            layer.GroupMasks = Remove(layer.GroupMasks);
+            layer.GroupPath = removal.Remove(layer.GroupPath);
+            layer.GroupIds = removal.Remove(layer.GroupIds);
+            layer.IsolatedGroupOpacity = removal.Remove(layer.IsolatedGroupOpacity);
+            layer.PassThroughGroupOpacity = removal.Remove(layer.PassThroughGroupOpacity);
+            layer.GroupBlendModes = removal.Remove(layer.GroupBlendModes);
+            layer.GroupMasks = removal.Remove(layer.GroupMasks);
         }
         // If the removed level's mask was being edited, editing stops. A deeper level's index
         // drops by one so it keeps pointing at the same mask.
@@ -543,11 +544,6 @@ internal sealed partial class Editor : Form
         else if (session.GroupMaskIndex > index)
             session.GroupMaskIndex--;
         RefreshUI();
-
-        // Arrays too short to hold this level are returned unchanged.
-        T[]? Remove<T>(T[]? values) => values is null || index >= values.Length
-            ? values
-            : values.Where((_, i) => i != index).ToArray();
     }
     private void ChooseGroupVisibility(bool visible)
     {
