@@ -219,16 +219,6 @@ sealed partial class Editor : Form
         var targets = FireworksRangeRecoveryIndices(2, 4, frames[0].FrameSettings,
             [.. frames.Select(frame => frame.Text.Length + frame.Outlines.Length > 0)]);
         AddFireworksRecoveryFrames(frames, targets, true, [70, 370, 70, 137]);
-        void VerifyRecovered()
-        {
-            // Recovery must reuse the original source object, leave the page at index 1 without
-            // layers, and give only the later pages the delays 70 and 137.
-            Check(ReferenceEquals(Current.Doc.FireworksSource, original) && Current.Doc.FrameDelayMs == 137 &&
-                Current.Doc.Layers.Count > 0 &&
-                Current.Project.Members[1].Doc.Layers.Count == 0 &&
-                Current.Project.Members.Skip(2).Select(member => member.Doc.FrameDelayMs).SequenceEqual([70, 137]),
-                "Saved frame-range recovery changed unrelated source frames.");
-        }
         check.Verify();
         OpenPath(browserProject);
         // The browser-saved project must reopen into the same recovered state.
