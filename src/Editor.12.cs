@@ -68,7 +68,7 @@ internal sealed partial class Editor : Form {
 			exportScale = exportScale, plays = plays, from = from, through = through, trim = trim, padding = padding, previewRange = previewRange,
 			limitPreview = limitPreview, skipHidden = skipHidden, recover = recover, supported = supported, export = export, exportGif = exportGif,
 			exportApng = exportApng, compression = compression, recoverRange = recoverRange, recoverAll = recoverAll, timer = timer, holds = holds,
-			pageTitles = pageTitles, nameFiles = nameFiles, frames = frames, settings = settings, recoverable = recoverable, exportFrames = exportFrames,
+			nameFiles = nameFiles, frames = frames, settings = settings, recoverable = recoverable, exportFrames = exportFrames,
 		};
 		if (projectPreview) {
 			controls.Controls.AddRange([new Label { Text = "Preview pages", AutoSize = true }, from, new Label { Text = "through", AutoSize = true }, through,

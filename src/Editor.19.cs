@@ -47,7 +47,6 @@ internal sealed partial class Editor : Form
 		public int completedPlays;
 		/// <summary>When set, the next limited or range preview starts at its first playable frame.</summary>
 		public bool startAtFirst = true;
-		public CheckBox pageTitles;
 		public CheckBox nameFiles;
 		public List<Bitmap> frames;
 		public FireworksFrameSettings[]? settings;
