@@ -87,6 +87,7 @@ internal sealed partial class Editor : Form {
 			if (sourcePlays is int source) {
 				// Clamped to the control's maximum of 65536.
 				useSource.Click += new PlayCountPreset { count = Math.Min(source, (int)plays.Maximum), dialog = dialog }.OnClick;
+				useSource.Click += (_, _) => limitPreview.Checked = true;
 				controls.Controls.Add(useSource);
 			}
 			if (settings?.Any(frame => frame.Name != null) is true) controls.Controls.Add(nameFiles);

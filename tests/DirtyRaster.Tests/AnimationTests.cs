@@ -318,8 +318,11 @@ public class AnimationTests
     public void PreviewDialogExportsItsRangeAndReturnsRecoveredFrames()
     {
         (string, bool, bool) shown = default;
+        (decimal, bool) source = default;
         var (targets, titles, holds, calls) = Preview(dialog =>
         {
+            Find<Button>(dialog, "Use source loop count").PerformClick();
+            source = (Find<NumericUpDown>(dialog, "Export plays (0 loops forever)").Value, Find<CheckBox>(dialog, "Use export play count in preview").Checked);
             Find<NumericUpDown>(dialog, "Last export frame").Value = 3;
             Find<NumericUpDown>(dialog, "First export frame").Value = 2;
             Find<NumericUpDown>(dialog, "Frame").Value = 2;
@@ -335,6 +338,8 @@ public class AnimationTests
             range.PerformClick();
             return true;
         });
+        // Use source loop count takes the source's 2 plays and limits the preview by them.
+        Assert.Equal((2m, true), source);
         Assert.Equal(("Recover export range (1)", true, true), shown);
         Assert.Equal([1], targets);
         Assert.False(titles);
