@@ -109,9 +109,12 @@ sealed partial class Editor : Form
     /// </summary>
     internal static void Encode(Image image, Stream output, string format, decimal quality)
     {
-        // Mono saves premultiplied pixels (such as a flattened page) without dividing by alpha.
-        using var straight = image is Bitmap { PixelFormat: PixelFormat.Format32bppPArgb } premultiplied ? Raster.FromBytes(premultiplied.Size, Raster.Read(premultiplied)) : null;
-        if (format != "JPEG") { (straight ?? image).Save(output, format switch { "PNG" => ImageFormat.Png, "GIF" => ImageFormat.Gif, "BMP" => ImageFormat.Bmp, "TIFF" => ImageFormat.Tiff, _ => throw new ArgumentException("Unknown export format " + format + ".") }); return; }
+        if (format != "JPEG")
+        {
+            // Mono saves premultiplied pixels (such as a flattened page) without dividing by alpha.
+            using var straight = image is Bitmap { PixelFormat: PixelFormat.Format32bppPArgb } premultiplied ? Raster.FromBytes(premultiplied.Size, Raster.Read(premultiplied)) : null;
+            (straight ?? image).Save(output, format switch { "PNG" => ImageFormat.Png, "GIF" => ImageFormat.Gif, "BMP" => ImageFormat.Bmp, "TIFF" => ImageFormat.Tiff, _ => throw new ArgumentException("Unknown export format " + format + ".") }); return;
+        }
         using var matte = new Bitmap(image.Width, image.Height, PixelFormat.Format24bppRgb);
         using (var g = Graphics.FromImage(matte)) { g.Clear(Color.White); g.DrawImage(image, new Rectangle(0, 0, image.Width, image.Height), 0, 0, image.Width, image.Height, GraphicsUnit.Pixel); }
         using var parameters = new EncoderParameters(1); parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality);
