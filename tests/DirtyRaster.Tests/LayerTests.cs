@@ -1,5 +1,4 @@
 using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 
 namespace DirtyRaster.Tests;
 
@@ -83,30 +82,6 @@ public class LayerTests
         notes.Redraw();
         Assert.True(Inked(notes.Pixels, 10, 9));
         Assert.False(Inked(notes.Pixels, 0, 6));
-    }
-
-    [Fact]
-    public void MaskedLayerDrawsAtOpacityAndMonochromeEllipseAtItsBrightness()
-    {
-        var red = Pixels(16, Enumerable.Repeat(Color.Red, 16 * 12).ToArray());
-        var mask = new Bitmap(16, 12);
-        using (var g = Graphics.FromImage(mask)) { g.Clear(Color.White); g.FillRectangle(Brushes.Black, 0, 0, 8, 12); }
-        using var masked = new Layer("Masked layer", red, new Rectangle(11, 9, 16, 12)) { Mask = mask, Opacity = .5f };
-        using var ellipse = new Layer("Editable ellipse", new Bitmap(1, 1), new Rectangle(40, 20, 16, 16))
-        { Kind = "Ellipse", Ink = Color.Blue.ToArgb(), Monochrome = true, Brightness = 24 };
-        ellipse.Redraw();
-        using var flat = new Bitmap(64, 48, PixelFormat.Format32bppPArgb);
-        // Group composites draw with high-quality bicubic, which must still copy 1:1 exactly.
-        using (var g = Graphics.FromImage(flat))
-        {
-            g.InterpolationMode = InterpolationMode.HighQualityBicubic;
-            masked.Draw(g, masked.Bounds); ellipse.Draw(g, ellipse.Bounds);
-        }
-        Assert.Equal(0, flat.GetPixel(12, 11).A);
-        Assert.Equal(Color.FromArgb(128, 255, 0, 0), flat.GetPixel(22, 11));
-        // Brightness first, then the Grayscale weights: (24·54 + 24·183 + 255·19) >> 8 = 41.
-        Assert.Equal(Color.FromArgb(41, 41, 41).ToArgb(), flat.GetPixel(48, 28).ToArgb());
-        Assert.Equal(255, masked.Pixels.GetPixel(1, 1).A);
     }
 
     [Fact]

@@ -46,10 +46,10 @@ public class ModelTests
 
         using var flat = restored.Flatten();
         Assert.Equal(0, flat.GetPixel(12, 11).A);
-        var revealed = flat.GetPixel(22, 11);
-        Assert.InRange(revealed.A, 126, 129); Assert.True(revealed.R >= 250);
-        var adjusted = flat.GetPixel(48, 28);
-        Assert.Equal(adjusted.R, adjusted.B); Assert.InRange(adjusted.B, 40, 45);
+        Assert.Equal(Color.FromArgb(128, 255, 0, 0), flat.GetPixel(22, 11));
+        // Brightness first, then the Grayscale weights: (24·54 + 24·183 + 255·19) >> 8 = 41.
+        Assert.Equal(Color.FromArgb(41, 41, 41).ToArgb(), flat.GetPixel(48, 28).ToArgb());
+        Assert.Equal(255, masked.Pixels.GetPixel(1, 1).A);
     }
 
     [Fact]
