@@ -65,7 +65,7 @@ public class ModelTests
                 .Open("Outer", blend: "norm", opacity: 128)
                     .Open("Inner", closed: true)
                         .Add("Accent", new Rectangle(5, 2, 4, 3), AccentColor, blend: "mul ",
-                            mask: new PsdMask(new Rectangle(5, 2, 4, 3), samples, Rle: false))
+                            mask: new PsdMask(new Rectangle(5, 2, 4, 3), samples))
                     .Close()
                 .Close()
                 .Save(path);

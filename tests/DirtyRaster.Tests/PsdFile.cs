@@ -17,38 +17,38 @@ namespace DirtyRaster.Tests;
 /// </code>
 /// Each layer is filled with one colour, written as RLE planes R, G, B and, unless alpha is false,
 /// an alpha plane (id −1). Blend keys are PSD's four-character keys ("norm", "mul ", "pass", ...);
-/// a folder's key goes into its record and its lsct block. Opacity is 0..255. Add and Open take an
-/// optional user mask (channel −2), see <see cref="PsdMask"/>. The merged image is left black.
+/// a folder's key goes into its record and its lsct block. Opacity is 0..255. Add takes an optional
+/// user mask (channel −2), see <see cref="PsdMask"/>. The merged image is left black.
 /// </summary>
 internal sealed class PsdFile(int width, int height)
 {
     private readonly List<(byte[] Record, byte[] Channels)> layers = [];
-    private readonly Stack<(string Name, string Blend, byte Opacity, bool Hidden, bool Closed, PsdMask? Mask)> folders = new();
+    private readonly Stack<(string Name, string Blend, byte Opacity, bool Closed)> folders = new();
 
     /// <summary>Adds a layer filled with color over rect (canvas coordinates).</summary>
     public PsdFile Add(string name, Rectangle rect, Color color, string blend = "norm", byte opacity = 255,
-        bool hidden = false, bool alpha = true, PsdMask? mask = null)
+        bool alpha = true, PsdMask? mask = null)
     {
         var planes = new List<(short, byte[])>();
         byte[] Plane(byte value) => Channel(Enumerable.Repeat(value, rect.Width * rect.Height).ToArray(), rect.Width, rect.Height, true);
         if (alpha) planes.Add((-1, Plane(color.A)));
         planes.AddRange([(0, Plane(color.R)), (1, Plane(color.G)), (2, Plane(color.B))]);
-        layers.Add(Record(name, rect, planes, blend, opacity, hidden, mask, 0));
+        layers.Add(Record(name, rect, planes, blend, opacity, mask, 0));
         return this;
     }
 
     /// <summary>Opens a group folder; the layers added until Close are its members.</summary>
-    public PsdFile Open(string name, string blend = "pass", byte opacity = 255, bool hidden = false, bool closed = false, PsdMask? mask = null)
+    public PsdFile Open(string name, string blend = "pass", byte opacity = 255, bool closed = false)
     {
-        layers.Add(Record("</Layer group>", Rectangle.Empty, [], "norm", 255, false, null, 3));
-        folders.Push((name, blend, opacity, hidden, closed, mask));
+        layers.Add(Record("</Layer group>", Rectangle.Empty, [], "norm", 255, null, 3));
+        folders.Push((name, blend, opacity, closed));
         return this;
     }
 
     public PsdFile Close()
     {
-        var (name, blend, opacity, hidden, closed, mask) = folders.Pop();
-        layers.Add(Record(name, Rectangle.Empty, [], blend, opacity, hidden, mask, closed ? 2 : 1));
+        var (name, blend, opacity, closed) = folders.Pop();
+        layers.Add(Record(name, Rectangle.Empty, [], blend, opacity, null, closed ? 2 : 1));
         return this;
     }
 
@@ -66,24 +66,17 @@ internal sealed class PsdFile(int width, int height)
     }
 
     private static (byte[], byte[]) Record(string name, Rectangle rect, List<(short Id, byte[] Data)> planes, string blend,
-        byte opacity, bool hidden, PsdMask? mask, int section)
+        byte opacity, PsdMask? mask, int section)
     {
-        if (mask is { } m) planes.Add((-2, Channel(m.Samples, m.Bounds.Width, m.Bounds.Height, m.Rle)));
+        if (mask is { } m) planes.Add((-2, Channel(m.Samples, m.Bounds.Width, m.Bounds.Height, false)));
         var record = new Out().Int(rect.Top).Int(rect.Left).Int(rect.Bottom).Int(rect.Right).Short(planes.Count);
         foreach (var (id, data) in planes) record.Short(id).Int(data.Length);
-        record.Key("8BIM").Key(blend).Bytes([opacity, 0, (byte)(hidden ? 2 : 0), 0]);
+        record.Key("8BIM").Key(blend).Bytes([opacity, 0, 0, 0]);
         var extra = new Out();
         if (mask is { } user)
         {
-            var block = new Out().Int(user.Bounds.Top).Int(user.Bounds.Left).Int(user.Bounds.Bottom).Int(user.Bounds.Right)
-                .Bytes([user.Background, (byte)((user.Disabled ? 2 : 0) | (user.Inverted ? 4 : 0) | (user.Density is null && user.Feather is null ? 0 : 16))]);
-            if (user.Density is not null || user.Feather is not null)
-            {
-                block.Bytes([(byte)((user.Density is null ? 0 : 1) | (user.Feather is null ? 0 : 2))]);
-                if (user.Density is { } density) block.Bytes([density]);
-                if (user.Feather is { } feather) block.Bytes(BitConverter.GetBytes(feather).Reverse().ToArray());
-            }
-            while (block.Length < 20 || block.Length % 4 != 0) block.Bytes([0]);
+            // Background 255 and no flags, padded to the 20 bytes of a record without parameters.
+            var block = new Out().Int(user.Bounds.Top).Int(user.Bounds.Left).Int(user.Bounds.Bottom).Int(user.Bounds.Right).Bytes([255, 0, 0, 0]);
             extra.Int((int)block.Length).Bytes(block.ToArray());
         }
         else extra.Int(0);
@@ -134,9 +127,7 @@ internal sealed class PsdFile(int width, int height)
 }
 
 /// <summary>
-/// A user layer mask: Samples cover Bounds (canvas coordinates) row by row, and Background (0 or
-/// 255) applies outside. Rle false writes raw samples. Density and Feather, when set, are written as
-/// mask parameters.
+/// A user layer mask: raw Samples cover Bounds (canvas coordinates) row by row, and 255 applies
+/// outside.
 /// </summary>
-internal sealed record PsdMask(Rectangle Bounds, byte[] Samples, byte Background = 255, bool Rle = true,
-    bool Disabled = false, bool Inverted = false, byte? Density = null, double? Feather = null);
+internal sealed record PsdMask(Rectangle Bounds, byte[] Samples);
