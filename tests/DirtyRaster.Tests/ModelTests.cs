@@ -11,12 +11,12 @@ public class ModelTests
     static Bitmap Fill(int width, int height, Color color) => Raster.FromBytes(new Size(width, height),
         Enumerable.Range(0, width * height * 4).Select(i => (i % 4) switch { 0 => color.B, 1 => color.G, 2 => color.R, _ => color.A }).ToArray());
 
-    /// <summary>Base over the whole 12×10 page and a translucent red Accent at (5,2,4,3), both shifted by offset.</summary>
-    static Picture Stack(int offset = 0, string accentMode = "multiply") => new()
+    /// <summary>Base over the whole 12×10 page and a translucent red Multiply Accent at (5,2,4,3), both shifted by offset.</summary>
+    static Picture Stack(int offset = 0) => new()
     {
         Width = offset == 0 ? 12 : 530, Height = 10,
         Layers = [new Layer("Base", Fill(12, 10, BaseColor), new Rectangle(offset, 0, 12, 10)),
-            new Layer("Accent", Fill(4, 3, AccentColor), new Rectangle(offset + 5, 2, 4, 3)) { BlendMode = accentMode }],
+            new Layer("Accent", Fill(4, 3, AccentColor), new Rectangle(offset + 5, 2, 4, 3)) { BlendMode = "multiply" }],
     };
 
     [Fact]
