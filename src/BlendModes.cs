@@ -63,26 +63,24 @@ internal static class BlendModes
             }
             source = Raster.Read(rendered);
         }
-        byte[] backdrop = Raster.Read(target);
+        // Only the part of the target under the layer is read, so source and backdrop share indices.
+        byte[] backdrop;
+        using (var under = target.Clone(area, target.PixelFormat)) backdrop = Raster.Read(under);
         string mode = layer.BlendMode;
         double[] cs = new double[3], cb = new double[3];
-        for (int y = 0; y < area.Height; y++)
+        for (int i = 0; i < source.Length; i += 4)
         {
-            for (int x = 0; x < area.Width; x++)
+            if (source[i + 3] == 0) { Array.Copy(backdrop, i, source, i, 4); continue; }
+            double alphaSource = source[i + 3] / 255d, alphaBackdrop = backdrop[i + 3] / 255d;
+            double alpha = alphaSource + alphaBackdrop * (1 - alphaSource);
+            for (int c = 0; c < 3; c++) { cs[c] = source[i + 2 - c] / 255d; cb[c] = backdrop[i + 2 - c] / 255d; }
+            double[] mixed = Mix(mode, cb, cs);
+            for (int c = 0; c < 3; c++)
             {
-                int i = (y * area.Width + x) * 4, j = ((area.Y + y) * target.Width + area.X + x) * 4;
-                if (source[i + 3] == 0) { Array.Copy(backdrop, j, source, i, 4); continue; }
-                double alphaSource = source[i + 3] / 255d, alphaBackdrop = backdrop[j + 3] / 255d;
-                double alpha = alphaSource + alphaBackdrop * (1 - alphaSource);
-                for (int c = 0; c < 3; c++) { cs[c] = source[i + 2 - c] / 255d; cb[c] = backdrop[j + 2 - c] / 255d; }
-                double[] mixed = Mix(mode, cb, cs);
-                for (int c = 0; c < 3; c++)
-                {
-                    double blended = (1 - alphaBackdrop) * cs[c] + alphaBackdrop * mixed[c];
-                    source[i + 2 - c] = (byte)Math.Round(255 * (alphaSource * blended + (1 - alphaSource) * alphaBackdrop * cb[c]) / alpha);
-                }
-                source[i + 3] = (byte)Math.Round(255 * alpha);
+                double blended = (1 - alphaBackdrop) * cs[c] + alphaBackdrop * mixed[c];
+                source[i + 2 - c] = (byte)Math.Round(255 * (alphaSource * blended + (1 - alphaSource) * alphaBackdrop * cb[c]) / alpha);
             }
+            source[i + 3] = (byte)Math.Round(255 * alpha);
         }
         using var result = Raster.FromBytes(area.Size, source);
         using var graphics = Graphics.FromImage(target);
