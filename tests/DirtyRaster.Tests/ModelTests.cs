@@ -11,12 +11,12 @@ public class ModelTests
     static Bitmap Fill(int width, int height, Color color) => Raster.FromBytes(new Size(width, height),
         Enumerable.Range(0, width * height * 4).Select(i => (i % 4) switch { 0 => color.B, 1 => color.G, 2 => color.R, _ => color.A }).ToArray());
 
-    /// <summary>Base over the whole 12×10 page and a translucent red Accent at (5,2,4,3), both shifted by offset.</summary>
-    static Picture Stack(int offset = 0, string accentMode = "multiply") => new()
+    /// <summary>Base over the whole 12×10 page and a translucent red Multiply Accent at (5,2,4,3), both shifted by offset.</summary>
+    static Picture Stack(int offset = 0) => new()
     {
         Width = offset == 0 ? 12 : 530, Height = 10,
         Layers = [new Layer("Base", Fill(12, 10, BaseColor), new Rectangle(offset, 0, 12, 10)),
-            new Layer("Accent", Fill(4, 3, AccentColor), new Rectangle(offset + 5, 2, 4, 3)) { BlendMode = accentMode }],
+            new Layer("Accent", Fill(4, 3, AccentColor), new Rectangle(offset + 5, 2, 4, 3)) { BlendMode = "multiply" }],
     };
 
     [Fact]
@@ -46,10 +46,10 @@ public class ModelTests
 
         using var flat = restored.Flatten();
         Assert.Equal(0, flat.GetPixel(12, 11).A);
-        var revealed = flat.GetPixel(22, 11);
-        Assert.InRange(revealed.A, 126, 129); Assert.True(revealed.R >= 250);
-        var adjusted = flat.GetPixel(48, 28);
-        Assert.Equal(adjusted.R, adjusted.B); Assert.InRange(adjusted.B, 40, 45);
+        Assert.Equal(Color.FromArgb(128, 255, 0, 0), flat.GetPixel(22, 11));
+        // Brightness first, then the Grayscale weights: (24·54 + 24·183 + 255·19) >> 8 = 41.
+        Assert.Equal(Color.FromArgb(41, 41, 41).ToArgb(), flat.GetPixel(48, 28).ToArgb());
+        Assert.Equal(255, masked.Pixels.GetPixel(1, 1).A);
     }
 
     [Fact]
@@ -65,7 +65,7 @@ public class ModelTests
                 .Open("Outer", blend: "norm", opacity: 128)
                     .Open("Inner", closed: true)
                         .Add("Accent", new Rectangle(5, 2, 4, 3), AccentColor, blend: "mul ",
-                            mask: new PsdMask(new Rectangle(5, 2, 4, 3), samples, Rle: false))
+                            mask: new PsdMask(new Rectangle(5, 2, 4, 3), samples))
                     .Close()
                 .Close()
                 .Save(path);
