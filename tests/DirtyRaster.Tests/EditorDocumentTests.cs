@@ -48,20 +48,6 @@ public sealed class EditorDocumentTests : IDisposable
         page.Layers.Add(new Layer(title + " layer", Filled(width, height, color), new Rectangle(0, 0, width, height)));
         return page;
     }
-    /// <summary>A plain PNG with the private background and thumbnail chunks inserted after IHDR.</summary>
-    static byte[] FireworksPng(int width, int height, Color color)
-    {
-        var png = Png(width, height, color); var output = new MemoryStream(); output.Write(png, 0, 33);
-        void Chunk(string type, byte[] data)
-        {
-            var body = Encoding.ASCII.GetBytes(type).Concat(data).ToArray(); uint crc = 0xFFFFFFFF;
-            foreach (var b in body) { crc ^= b; for (int k = 0; k < 8; k++) crc = (crc >> 1) ^ ((crc & 1) != 0 ? 0xEDB88320u : 0u); }
-            output.Write([(byte)(data.Length >> 24), (byte)(data.Length >> 16), (byte)(data.Length >> 8), (byte)data.Length], 0, 4); output.Write(body, 0, body.Length);
-            crc = ~crc; output.Write([(byte)(crc >> 24), (byte)(crc >> 16), (byte)(crc >> 8), (byte)crc], 0, 4);
-        }
-        Chunk("mkBF", [0xFA, 0xDE, 0xCA, 0xFE]); Chunk("mkTS", [1, 2, 3]);
-        output.Write(png, 33, png.Length - 33); return output.ToArray();
-    }
     static byte[] Zip(params (string Name, byte[] Bytes)[] entries)
     {
         using var memory = new MemoryStream();
@@ -130,12 +116,12 @@ public sealed class EditorDocumentTests : IDisposable
     [Fact]
     public void OpensAFireworksPngWithItsSourceAndPreviewLayer()
     {
-        var bytes = FireworksPng(7, 5, Color.Orange);
+        var bytes = FireworksFile.Png([new("Page 1", 7, 5, [])]);
         Open(Write("design.png", bytes));
         Assert.True(Doc is { Width: 7, Height: 5, Layers: [{ Name: "Fireworks preview" }] });
         Assert.Equal(bytes, Doc.FireworksSource);
         Assert.Single(Members);
-        Assert.Equal(Color.Orange.ToArgb(), Doc.Layers[0].Pixels.GetPixel(6, 4).ToArgb());
+        Assert.Equal(Color.Red.ToArgb(), Doc.Layers[0].Pixels.GetPixel(0, 0).ToArgb());
     }
 
     [Fact]
@@ -203,7 +189,7 @@ public sealed class EditorDocumentTests : IDisposable
     [Fact]
     public void UndoAndRedoSwapWholeDocumentsAndKeepTheSource()
     {
-        var source = FireworksPng(3, 3, Color.Red);
+        var source = FireworksFile.Png([new("Page 1", 3, 3, [])]);
         Doc.FireworksSource = source; Doc.Title = "Kept";
         var before = Doc;
         ChangeLayer(layer => layer.Locked = true);

@@ -99,17 +99,10 @@ internal static class FireworksFile
     static byte[] Chunk(string type, byte[] data)
     {
         byte[] body = [.. Encoding.ASCII.GetBytes(type), .. data];
-        return [.. BigEndian((uint)data.Length), .. body, .. BigEndian(Crc(body))];
+        return [.. BigEndian((uint)data.Length), .. body, .. BigEndian(System.IO.Hashing.Crc32.HashToUInt32(body))];
     }
 
     static byte[] BigEndian(uint value) => [(byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value];
-
-    static uint Crc(byte[] bytes)
-    {
-        uint crc = ~0u;
-        foreach (var b in bytes) { crc ^= b; for (int k = 0; k < 8; k++) crc = crc >> 1 ^ 0xEDB88320u & (uint)-(int)(crc & 1); }
-        return ~crc;
-    }
 
     static byte[] Zlib(byte[] data)
     {
