@@ -78,8 +78,7 @@ sealed partial class Editor : Form
             if (Doc is { } document) for (int i = document.Layers.Count - 1; i >= 0; i--)
             {
                 var layer = document.Layers[i];
-                var item = new ListViewItem(layer.DisplayName + (layer.Locked ? "  [locked]" : "")) { Tag = i, Checked = layer.Visible };
-                item.SubItems.Add(layer.Kind + (layer.Mask is null ? "" : layer.MaskDisabled ? " + mask off" : " + mask"));
+                var item = new ListViewItem(LayerRow(layer)) { Tag = i, Checked = layer.Visible };
                 layers.Items.Add(item); item.Selected = i == document.Selected;
             }
             // Zoom is shown as a whole percent, so 1.25 becomes 125.
@@ -88,6 +87,10 @@ sealed partial class Editor : Form
         }
         finally { updating = false; }
     }
+    /// <summary>
+    /// The layer list's two columns: the name with its lock mark, and the kind with its mask state.
+    /// </summary>
+    static string[] LayerRow(Layer layer) => [layer.DisplayName + (layer.Locked ? "  [locked]" : ""), layer.Kind + (layer.Mask is null ? "" : layer.MaskDisabled ? " + mask off" : " + mask")];
     void RefreshOutput()
     {
         // The quality field is enabled only for JPEG.
@@ -170,8 +173,15 @@ sealed partial class Editor : Form
         // text never switches tools.
         if (e.Modifiers != Keys.None || ContainsTextFocus(this)) return;
         string? chosen = e.KeyCode switch { Keys.V => "Move", Keys.M => "Marquee", Keys.L => "Lasso", Keys.W => "Wand", Keys.C => "Crop", Keys.B => "Brush", Keys.E => "Eraser", Keys.R => "Rectangle", Keys.O => "Ellipse", Keys.P => "Polygon", Keys.T => "Text", Keys.I => "Sample", Keys.H => "Hand", Keys.Z => "Zoom", _ => null };
-        if (chosen != null) { UseTool(chosen); e.Handled = true; }
+        // SuppressKeyPress keeps the letter from also reaching the menu bar's mnemonics.
+        if (chosen != null) { UseTool(chosen); e.Handled = e.SuppressKeyPress = true; }
     }
+    /// <summary>
+    /// Mono still hands the character of a suppressed key press to the mnemonics, where a tool
+    /// key would open a menu as well, so the form drops that character here.
+    /// </summary>
+    protected override bool ProcessDialogChar(char charCode) => keyPressSuppressed || base.ProcessDialogChar(charCode);
+    protected override void OnKeyDown(KeyEventArgs e) { base.OnKeyDown(e); keyPressSuppressed = e.SuppressKeyPress; }
     /// <summary>
     /// Searches recursively, so a focused text box nested at any depth counts.
     /// </summary>

@@ -98,8 +98,9 @@ sealed partial class Editor : WinForms.Form
     void RemoveSession(Session session)
     {
         session.Project.Members.Remove(session); sessions.Remove(session);
-        // The tab page is removed from the control before it is disposed.
-        tabs.TabPages.Remove(session.Page); session.Page.Dispose(); session.Dispose();
+        // The tab page is removed from the control before it is disposed. Mono leaves the page
+        // that then holds the selected index hidden, so the selected page is shown again.
+        tabs.TabPages.Remove(session.Page); tabs.SelectedTab?.Show(); session.Page.Dispose(); session.Dispose();
     }
     bool Save(bool saveAs = false)
     {

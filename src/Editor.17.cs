@@ -298,7 +298,8 @@ internal sealed partial class Editor : Form
     }
     /// <summary>
     /// Changes the active layer in place as one undo step. With layout the layer list is rebuilt
-    /// as well; without it only the canvas, inspector and caption are refreshed.
+    /// as well; without it the rows stay and only the active row's texts are brought up to date,
+    /// with the canvas, inspector and caption.
     /// </summary>
     private void ChangeLayer(Action<Layer> change, bool layout = true)
     {
@@ -310,6 +311,8 @@ internal sealed partial class Editor : Form
             RefreshUI();
         else
         {
+            foreach (ListViewItem row in layers.Items)
+                if ((int)row.Tag == session.Doc.Selected) { var texts = LayerRow(layer); row.Text = texts[0]; row.SubItems[1].Text = texts[1]; }
             RefreshInspector();
             RefreshOutput();
             UpdateCaption();

@@ -27,6 +27,8 @@ sealed partial class Editor : Form
     private Picture? Doc => Current?.Doc;
     private Layer? Active => Current?.Doc.Active;
     private bool updating;
+    // Whether the last key that reached the form's KeyDown asked to suppress its key press.
+    private bool keyPressSuppressed;
     private const int MaxPages = 32;
     private readonly Dictionary<string, Button> toolButtons = new();
     private readonly Dictionary<string, (Bitmap Image, Bitmap Dim)> toolImages = new();

@@ -141,8 +141,10 @@ internal sealed partial class Editor : Form
     {
         if (Current is not { } session) return;
         var inverted = new Region(new Rectangle(0, 0, session.Doc.Width, session.Doc.Height));
-        // With no selection, the inverse is the whole canvas.
-        if (session.Selection is not null) inverted.Exclude(session.Selection);
+        // With no selection, the inverse is the whole canvas. Mono's Region.Exclude is wrong for a
+        // region that isn't a plain rectangle, so the selection's scans are excluded one by one.
+        using var identity = new Matrix();
+        if (session.Selection is not null) foreach (var scan in session.Selection.GetRegionScans(identity)) inverted.Exclude(scan);
         SetSelection(inverted);
     }
 

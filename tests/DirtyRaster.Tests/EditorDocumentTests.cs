@@ -223,6 +223,18 @@ public sealed class EditorDocumentTests : IDisposable
     }
 
     [Fact]
+    public void ClosingTheSelectedFirstTabShowsTheRemainingPage()
+    {
+        editor.Show();
+        Call("Create", 64, 48);
+        var second = Current;
+        ((TabControl)Get(editor, "tabs")!).SelectedIndex = 0;
+        Call("CloseTab");
+        Assert.Same(second, Current);
+        Assert.True(((TabPage)Get(second, "Page")!).Visible);
+    }
+
+    [Fact]
     public void MainRunsChecksByNameAndRefusesOtherOptions()
     {
         int Main(params string[] args) => (int)typeof(Editor).Assembly.GetType("DirtyRaster.Program")!.GetMethod("Main", All)!.Invoke(null, [args])!;

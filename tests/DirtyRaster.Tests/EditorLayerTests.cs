@@ -125,6 +125,50 @@ public class EditorLayerTests
     }
 
     [Fact]
+    public void InvertTwiceGivesBackAnLShapedSelection()
+    {
+        using var editor = Open();
+        var shape = new Region(new Rectangle(20, 30, 50, 30));
+        shape.Union(new Rectangle(20, 60, 20, 40));
+        Call(editor, "SetSelection", shape);
+        Call(editor, "InvertSelection");
+        using var identity = new System.Drawing.Drawing2D.Matrix();
+        float Area(Region region) => region.GetRegionScans(identity).Sum(scan => scan.Width * scan.Height);
+        Assert.Equal(1200 * 800 - 2300, Area(Selection(editor)!));
+        Assert.False(Selection(editor)!.IsVisible(new Rectangle(20, 30, 50, 30)) || Selection(editor)!.IsVisible(new Rectangle(20, 60, 20, 40)));
+        Call(editor, "InvertSelection");
+        Assert.Equal(2300, Area(Selection(editor)!));
+        Assert.Equal(new RectangleF(20, 30, 50, 70), Bounds(Selection(editor)!));
+    }
+
+    [Fact]
+    public void ToolKeyPicksItsToolWithoutOpeningTheMenuOfItsLetter()
+    {
+        using var editor = Open();
+        editor.Show();
+        Call(editor, "OnKeyDown", new KeyEventArgs(Keys.T));
+        var message = Message.Create(editor.Handle, 0x102, (IntPtr)'t', IntPtr.Zero);
+        editor.PreProcessMessage(ref message);
+        var filters = Get<MenuStrip>(editor, "menu").Items.Cast<ToolStripMenuItem>().Single(item => item.Text == "Fil&ters");
+        Assert.Equal(("Text", false), (Get<string>(editor, "tool"), filters.DropDown.Visible));
+    }
+
+    [Fact]
+    public void LayerListRowFollowsMaskToggleAndRasterize()
+    {
+        using var editor = Open();
+        var shape = new Layer("Box", new Bitmap(1, 1), new Rectangle(0, 0, 8, 8)) { Kind = "Rectangle", Mask = new Bitmap(8, 8) };
+        shape.Redraw();
+        Stack(editor, shape);
+        Call(editor, "RefreshUI");
+        var row = Get<ListView>(editor, "layers").Items[0];
+        Call(editor, "ToggleLayerMaskEnabled");
+        Assert.Equal("Rectangle + mask off", row.SubItems[1].Text);
+        Call(editor, "RasterizeLayer");
+        Assert.Equal("Bitmap + mask off", row.SubItems[1].Text);
+    }
+
+    [Fact]
     public void ToggleMaskAddsARevealingMaskThenSwitchesPainting()
     {
         using var editor = Open();
