@@ -31,7 +31,7 @@ sealed class Brand : Control
     {
         if(!preferBundled&&File.Exists(path))
             try{ using Image img=Image.FromFile(path); return new Bitmap(img); }
-            catch(ArgumentException){ } catch(IOException){ }
+            catch(ArgumentException){ } catch(IOException){ } catch(OutOfMemoryException){ }
         using Stream?stream=typeof(Brand).Assembly.GetManifestResourceStream(ArtworkResourceName);
         if(stream is null) return null; using Image img2=Image.FromStream(stream); return new Bitmap(img2);
     }

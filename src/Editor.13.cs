@@ -602,7 +602,7 @@ internal sealed partial class Editor : Form
                 GroupMaskAction.SelectRange => "Group mask coverage range",
                 _ => "Edit group mask",
             });
-            var group = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+            using var group = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
             // Items follow paintable, so SelectedIndex maps back through paintable to a mask
             // level.
             foreach (int depth in paintable) group.Items.Add(string.Join(" / ", path.Take(depth + 1)));

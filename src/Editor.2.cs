@@ -37,7 +37,7 @@ partial class Editor
             // The left edge lands at x -2 and is clipped to 0, giving width 38. The hole moves to
             // x 3..10, so (5,39) must stay unselected.
             MoveSelection(-17,7);
-            Check(CanvasSelectionBounds(g)==new Rectangle(0,MaxPages,38,30)&&g.Selection.IsVisible(0,33)
+            Check(CanvasSelectionBounds(g)==new Rectangle(0,32,38,30)&&g.Selection.IsVisible(0,33)
                 &&!g.Selection.IsVisible(5,39)&&!g.Selection.IsVisible(-1,33)&&g.Doc.Dirty==dirty,
                 "Moving the selection lost the hole, clipped incorrectly, or changed the document.");
             var unmoved=g.Selection;
@@ -48,12 +48,12 @@ partial class Editor
             // Mirroring within x 0..38 maps the hole from x 3..10 to x 28..35, so (30,39) becomes
             // the hole and (5,39) is selected.
             FlipSelection(true);
-            Check(CanvasSelectionBounds(g)==new Rectangle(0,MaxPages,38,30)&&g.Selection.IsVisible(5,39)&&!g.Selection.IsVisible(30,39),
+            Check(CanvasSelectionBounds(g)==new Rectangle(0,32,38,30)&&g.Selection.IsVisible(5,39)&&!g.Selection.IsVisible(30,39),
                 "A horizontal flip did not mirror the selection hole within its bounds.");
             // Flipping within the 30-pixel height maps the hole's row offsets 5..12 to 17..24 from
             // the top, and the bounds stay unchanged.
             FlipSelection(false);
-            Check(CanvasSelectionBounds(g)==new Rectangle(0,MaxPages,38,30)&&g.Selection.IsVisible(30,39)
+            Check(CanvasSelectionBounds(g)==new Rectangle(0,32,38,30)&&g.Selection.IsVisible(30,39)
                 &&!g.Selection.IsVisible(30,52)&&g.Doc.Dirty==dirty,
                 "A vertical flip changed selection bounds, lost the hole, or dirtied the page.");
             RotateSelection(true);
@@ -62,7 +62,7 @@ partial class Editor
             Check(CanvasSelectionBounds(g)==new Rectangle(4,28,30,38)&&g.Selection.IsVisible(8,58)&&!g.Selection.IsVisible(12,58),
                 "Rotating the selection right did not swap extents or rotate the hole.");
             RotateSelection(false);
-            Check(CanvasSelectionBounds(g)==new Rectangle(0,MaxPages,38,30)&&!g.Selection.IsVisible(30,52)
+            Check(CanvasSelectionBounds(g)==new Rectangle(0,32,38,30)&&!g.Selection.IsVisible(30,52)
                 &&g.Doc.Dirty==dirty,
                 "Rotating the selection back did not restore its bounds and hole.");
             SetSelection(new(new Rectangle(0,0,8,2)));

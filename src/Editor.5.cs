@@ -59,11 +59,11 @@ internal sealed partial class Editor : Form
             unchecked((int)0x80408040) : Color.Black.ToArgb();
         bool Solid(Layer layer) => layer.Kind == "Polygon" && layer.Bounds == new Rectangle(0, 145, 320, 130) &&
             layer.FillEnabled && layer.FillInk == fillInk;
-        // An open line is unfilled and has exactly two vertices. A closed outline would fail this
-        // test.
+        // An open line is unfilled and has exactly two vertices, both on vertex row y, and its stroke
+        // keeps the source alpha. A closed outline would fail this test.
         bool Outline(Layer layer) => layer.Kind == "Polygon" && layer.Bounds == bounds && !layer.FillEnabled &&
             layer.Vertices is { Length: 2 } vertices && layer.CenteredStroke == wide &&
-            layer.StrokeWidth == 1 && layer.Pixels.GetPixel(0, y).A == sourceAlpha;
+            layer.StrokeWidth == 1 && vertices.All(vertex => vertex.Y == y) && layer.StrokeInk >>> 24 == sourceAlpha;
         Check(Current.Doc.Layers.Any(Solid), "Native recovery lost the solid fill.");
         Check(Current.Doc.Layers.Any(Outline), "Native Fireworks open line geometry changed.");
 

@@ -307,7 +307,8 @@ internal sealed partial class Editor : Form
         // This maps canvas coordinates onto the layer bitmap. With bounds X = 20 and width 200
         // over a 100-wide bitmap, sx = 0.5 and the offset is -10, so canvas x = 20 lands on bitmap
         // x = 0.
-        g.Transform = new Matrix(sx, 0, 0, sy, -layer.Bounds.X * sx, -layer.Bounds.Y * sy);
+        using var transform = new Matrix(sx, 0, 0, sy, -layer.Bounds.X * sx, -layer.Bounds.Y * sy);
+        g.Transform = transform;
     }
 
     private void ClearPixels()

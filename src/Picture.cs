@@ -153,8 +153,8 @@ static Bitmap ReadPng(ZipArchive zip,string entry)
 {using var stream=zip.GetEntry(entry).Open();using var image=Image.FromStream(stream);
 if(!Raster.ValidSize(image.Width,image.Height))throw new InvalidDataException("Image dimensions exceed the editor limit.");
 // A bitmap from Image.FromStream needs its stream for its whole life, and this stream is disposed
-// on return. The copy removes that tie.
-return image is Bitmap bitmap?(Bitmap)bitmap.Clone():new(image);}
+// on return. The copy removes that tie and holds 32-bit pixels whatever the PNG's format.
+return image is Bitmap bitmap?Raster.FromBytes(bitmap.Size,Raster.Read(bitmap)):new(image);}
 public void Dispose(){foreach(Layer layer in Layers)layer.Dispose();}
 
 /// <summary>

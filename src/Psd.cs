@@ -94,7 +94,7 @@ internal static partial class Psd
                         {
                             // Mask area counts against the same running budget as the layer
                             // planes.
-                            if ((pixels += (imagePlane ? (long)rect.Width * rect.Height : 0) + (long)mask.Bounds.Width * mask.Bounds.Height) > PixelBudget) throw new InvalidDataException("PSD masks exceed the import pixel budget.");
+                            if ((pixels += (long)mask.Bounds.Width * mask.Bounds.Height) > PixelBudget) throw new InvalidDataException("PSD masks exceed the import pixel budget.");
                         }
                         byte[][] planes = new byte[required + 1][];
                         foreach (var (c, slice) in entry.Channels.Zip(slices[n], (channel, slice) => (channel, slice)))

@@ -11,6 +11,9 @@ internal static class Smoke
             // After the true read, reading again with false must still return the saved 12x8
             // image, not the 1536x1024 one.
             Require(ribbonBrand?.Size==new Size(12,8)&&drawBrand?.Size==new Size(1536,1024)&&decodedBrand?.Size==new Size(12,8),"Switching header artwork did not preserve the saved custom image.");
+            // A file that is no image falls back to the bundled artwork.
+            File.WriteAllBytes(brandFile,[1,2,3]);
+            using(Bitmap? corruptBrand=Brand.ReadArtwork(brandFile,false))Require(corruptBrand?.Size==new Size(1536,1024),"A corrupt header image did not fall back to the bundled artwork.");
         }finally{File.Delete(brandFile);}
         using var editor=new Editor(null);
         editor.CreateControl();

@@ -82,6 +82,25 @@ public sealed class EditorDocumentTests : IDisposable
     }
 
     [Fact]
+    public void AProjectLayerStoredAsAPalettePngOpensEditable()
+    {
+        using var page = Page("Palette", 4, 4, Color.Red);
+        var packed = Editor.PackPages([page], 0);
+        using var project = new MemoryStream();
+        project.Write(packed, 0, packed.Length);
+        using (var palette = new Bitmap(4, 4, PixelFormat.Format8bppIndexed))
+        using (var archive = new ZipArchive(project, ZipArchiveMode.Update, true))
+        {
+            archive.GetEntry("layers/0.png")!.Delete();
+            using var entry = archive.CreateEntry("layers/0.png").Open();
+            palette.Save(entry, ImageFormat.Png);
+        }
+        Open(Write("palette.draster", project.ToArray()));
+        Call("ClearPixels");
+        Assert.Equal(0, Doc.Layers[0].Pixels.GetPixel(2, 2).A);
+    }
+
+    [Fact]
     public void OpensAnImageAsOneLayer()
     {
         Open(Write("tile.png", Png(5, 4, Color.Teal)));

@@ -104,6 +104,19 @@ public sealed class FireworksTests : IDisposable
     }
 
     [Fact]
+    public void RecoveredOpenLineSurvivesTheBrowserProject()
+    {
+        byte[] source = Png([new("Global Assets and Styles", 320, 300, [new("Layer", [[
+            new Shape("solid", [Box(0, 145, 320, 130)], Fill: 0xFF000000),
+            new Shape("line", [[new(92, 219), new(95, 219)]], Open: true, Stroke: 0xFF000000)]])])]);
+        var png = Open(source);
+        Call("AddFireworksOutlinePage", Read(source));
+        Doc.Layers.Single(layer => layer.Name == "line").Vertices![1] = new(500, 0);
+        using var check = Started();
+        check.VerifyFireworksOpenOutlines(png, Project(1));
+    }
+
+    [Fact]
     public void RecoveredObjectsKeepOrderGroupsShapesAndVisibility()
     {
         Open(Pages);

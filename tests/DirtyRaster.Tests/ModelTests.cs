@@ -90,6 +90,24 @@ public class ModelTests
     }
 
     [Fact]
+    public void PsdPixelBudgetCountsAMaskedLayerOnce()
+    {
+        string path = Path.GetTempFileName();
+        try
+        {
+            // 6000 x 5001 pixels and the 2 x 2 mask stay within the 60-megapixel budget; counting
+            // the layer twice would not.
+            new PsdFile(6000, 5001)
+                .Add("Large", new Rectangle(0, 0, 6000, 5001), BaseColor, alpha: false,
+                    mask: new PsdMask(new Rectangle(0, 0, 2, 2), [255, 0, 0, 255]))
+                .Save(path);
+            var (picture, _) = Psd.Open(path);
+            using (picture) Assert.NotNull(Assert.Single(picture.Layers).Mask);
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
     public void MultiplyDarkensAnOpaqueBaseAndLeavesTransparencyAlone()
     {
         using var picture = Stack();
