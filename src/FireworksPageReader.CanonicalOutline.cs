@@ -585,13 +585,13 @@ internal ref partial struct FireworksPageReader
                     else if (At("YLCf{"u8))
                         y = Number();
                     else if (At("XPCf{"u8))
-                        outgoingX = Number();
-                    else if (At("YPCf{"u8))
-                        outgoingY = Number();
-                    else if (At("XSCf{"u8))
                         incomingX = Number();
-                    else if (At("YSCf{"u8))
+                    else if (At("YPCf{"u8))
                         incomingY = Number();
+                    else if (At("XSCf{"u8))
+                        outgoingX = Number();
+                    else if (At("YSCf{"u8))
+                        outgoingY = Number();
                     else if (At("BZLv{"u8))
                     {
                         position += 5;
@@ -615,7 +615,7 @@ internal ref partial struct FireworksPageReader
                 valid &= smooth && (new[] { x, y, outgoing.X, outgoing.Y,
                     incoming.X, incoming.Y })
                     .All(v => float.IsFinite(v) && Math.Abs(v) <= 262144);
-                knots.Add(new PathKnot(new PointF(x, y), outgoing, incoming));
+                knots.Add(new PathKnot(new PointF(x, y), incoming, outgoing));
             }
             else
             {

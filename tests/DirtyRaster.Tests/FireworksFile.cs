@@ -20,7 +20,7 @@ internal static class FireworksFile
 {
     public sealed record Text(string Name, string Caption, Rectangle Bounds, string Font = "Arial", float Size = 12, uint Ink = 0xFF000000,
         bool Bold = false, bool Italic = false, bool Underline = false, int Alignment = 0, bool Locked = false);
-    /// <summary>An anchor with optional XPC (out) and XSC (in) handle coordinates.</summary>
+    /// <summary>An anchor with optional XSC (out) and XPC (in) handle coordinates.</summary>
     public sealed record Knot(float X, float Y, float? OutX = null, float? OutY = null, float? InX = null, float? InY = null);
     /// <summary>
     /// An outline of one or more paths. Gradient stops make a linear (or radial) fill whose handles
@@ -88,8 +88,8 @@ internal static class FireworksFile
 
     static byte[] Stop((float At, uint Ink) stop) => V("FGIv", [A("FGPf", stop.At), A("FGCi", stop.Ink.ToString("X8"))]);
 
-    static byte[] Anchor(Knot k) => V("PBTv", [A("XLCf", k.X), A("YLCf", k.Y), .. k.OutX is { } ox ? [A("XPCf", ox), A("YPCf", k.OutY!)] : Array.Empty<byte[]>(),
-        .. k.InX is { } ix ? [A("XSCf", ix), A("YSCf", k.InY!)] : Array.Empty<byte[]>(), V("BZLv", [A("BZCi", 1)])]);
+    static byte[] Anchor(Knot k) => V("PBTv", [A("XLCf", k.X), A("YLCf", k.Y), .. k.InX is { } ix ? [A("XPCf", ix), A("YPCf", k.InY!)] : Array.Empty<byte[]>(),
+        .. k.OutX is { } ox ? [A("XSCf", ox), A("YSCf", k.OutY!)] : Array.Empty<byte[]>(), V("BZLv", [A("BZCi", 1)])]);
 
     static byte[] Tagged(string tag, IEnumerable<byte> body) => [.. Encoding.ASCII.GetBytes(tag + "{"), .. body, (byte)'}'];
     static byte[] V(string tag, IEnumerable<byte[]> children) => Tagged(tag, children.SelectMany(child => child));

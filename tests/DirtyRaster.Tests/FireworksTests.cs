@@ -53,7 +53,7 @@ public sealed class FireworksTests : IDisposable
             new Shape("ring", [Box(100, 10, 80, 40), Box(120, 20, 40, 20)], Fill: 0xFF3366CC),
             new Shape("line", [[new(10, 100), new(60, 100)]], Open: true, Stroke: 0xFF000000),
             new Shape("ramp", [Box(120, 70, 40, 30)], Gradient: [(0, 0xFFFFCC00), (1, 0xFFFF9900)], Handles: [140, 70, 140, 100], Locked: true),
-            new Shape("curve", [[new(20, 60, InX: 30, InY: 50), new(50, 60, OutX: 45, OutY: 75), new(35, 80)]], Fill: 0xFF00FF00),
+            new Shape("curve", [[new(20, 60, OutX: 30, OutY: 50), new(50, 60, InX: 45, InY: 75), new(35, 80)]], Fill: 0xFF00FF00),
             new LayerSet("Hidden set", false, Caption("hidden", "Gone", 130, 100))]])]),
         .. Enumerable.Range(3, 4).Select(i => new Page($"p{i}", 20, 10, [new("Layer", [[]])]))],
         [new("Button_03", 4, [new("States", [
