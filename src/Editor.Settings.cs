@@ -7,33 +7,33 @@ internal sealed partial class Editor : Form
 {
 	private sealed partial record Settings
 	{
-		private string qe = Format;
-		private int qf = Quality;
-		private int qg = Ink;
-		private bool qh = WheelZoom;
+		private string format = Format;
+		private int quality = Quality;
+		private int ink = Ink;
+		private bool wheelZoom = WheelZoom;
 
 		public string Format
 		{
-			get => qe;
-			init => qe = value;
+			get => format;
+			init => format = value;
 		}
 
 		public int Quality
 		{
-			get => qf;
-			init => qf = value;
+			get => quality;
+			init => quality = value;
 		}
 
 		public int Ink
 		{
-			get => qg;
-			init => qg = value;
+			get => ink;
+			init => ink = value;
 		}
 
 		public bool WheelZoom
 		{
-			get => qh;
-			init => qh = value;
+			get => wheelZoom;
+			init => wheelZoom = value;
 		}
 
 		/// <summary>
