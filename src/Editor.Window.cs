@@ -2,8 +2,6 @@ using System.Drawing.Drawing2D;
 using System.IO.Compression;
 using System.Text.Json;
 
-using D = System.Drawing.Color;
-
 namespace DirtyRaster;
 
 sealed partial class Editor : Form
@@ -33,7 +31,7 @@ sealed partial class Editor : Form
     private readonly Dictionary<string, Button> toolButtons = new();
     private readonly Dictionary<string, (Bitmap Image, Bitmap Dim)> toolImages = new();
     private string tool = "Move";
-    private Color ink { get; set; } = D.FromArgb(0, 112, 103);
+    private Color ink { get; set; } = Color.FromArgb(0, 112, 103);
     private readonly ToolTip toolTips = new();
     private readonly Brand brand = new();
     private bool wheelZoom = true, showSlices = true;
@@ -182,7 +180,7 @@ sealed partial class Editor : Form
             Height = 30,
             FlatStyle = FlatStyle.Flat,
             Margin = new Padding(2),
-            FlatAppearance = { BorderColor = D.FromArgb(75, 96, 102) }
+            FlatAppearance = { BorderColor = Color.FromArgb(75, 96, 102) }
         };
         button.Click += (_, _) => Run(action);
         return button;
