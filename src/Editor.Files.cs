@@ -171,9 +171,9 @@ sealed partial class Editor : WinForms.Form
     void OpenPngSequence(string path)
     {
         using var stream = File.OpenRead(path);
-        var frames = ReadPngSequence(stream); var page = new PageGroup { Title = Path.GetFileNameWithoutExtension(path) };
-        foreach (var frame in frames) AddSession(frame, page);
-        tabs.SelectedTab = page.Members[0].Page; status.Text = $"Opened {frames.Count} PNG frames as editable raster pages.";
+        var frames = ReadPngSequence(stream); var project = new PageGroup { Title = Path.GetFileNameWithoutExtension(path) };
+        foreach (var frame in frames) AddSession(frame, project);
+        tabs.SelectedTab = project.Members[0].Page; status.Text = $"Opened {frames.Count} PNG frames as editable raster pages.";
     }
     void Open(bool insert = false)
     {
@@ -255,7 +255,7 @@ sealed partial class Editor : WinForms.Form
         if (archive.Entries.Count > MaxPages + 1 || archive.Entries.Sum(entry => entry.Length) > 400_000_000 || archive.Entries.Select(entry => entry.FullName).Distinct(StringComparer.Ordinal).Count() != archive.Entries.Count) throw new InvalidDataException("The PNG sequence archive exceeds the project limits or contains duplicate entries.");
         var manifest = JsonSerializer.Deserialize<SequenceManifest>(ReadSequenceEntry(archive.GetEntry("frames.json") ?? throw new InvalidDataException("Missing PNG sequence frames.json."), 1_000_000),new JsonSerializerOptions{PropertyNameCaseInsensitive=true});
         if (manifest is not {Version:1,Frames:[var _,..] frames and [.. { Length: <= MaxPages }]}) throw new InvalidDataException("Unsupported PNG sequence or too many frames.");
-        var names = new HashSet<string>(StringComparer.Ordinal); var frameNumbers = new HashSet<int>(); var pages = new List<Picture>(); long megapixels = 0;
+        var names = new HashSet<string>(StringComparer.Ordinal); var frameNumbers = new HashSet<int>(); var pages = new List<Picture>(); long totalPixels = 0;
         try
         {
             foreach (var frame in frames)
@@ -271,7 +271,7 @@ sealed partial class Editor : WinForms.Form
                 int width = BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(16)), height = BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(20));
                 // Sizes are checked from the header before decoding. The running total counts
                 // pixels across all frames and may not pass 80,000,000.
-                if (!Raster.ValidSize(width, height) || (megapixels += (long)width * height) > 80_000_000) throw new InvalidDataException("PNG sequence dimensions exceed the image limits.");
+                if (!Raster.ValidSize(width, height) || (totalPixels += (long)width * height) > 80_000_000) throw new InvalidDataException("PNG sequence dimensions exceed the image limits.");
                 // The 3 in the formula is the length of " - ", so the label stays within 255
                 // characters. For "Frame 12" (8 chars), up to 244 name characters fit. A cut
                 // ending on a high surrogate is moved back one so a pair is never split.

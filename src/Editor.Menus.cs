@@ -41,10 +41,10 @@ sealed partial class Editor : Form
     {
         // brushSize and zoomField are shared across rebuilds, so they are removed but not
         // disposed. Every other child is disposed because it is recreated below.
-        Control[] parents = [brushSize, zoomField];
+        Control[] shared = [brushSize, zoomField];
         // ToArray takes a snapshot first, because removing from Controls while enumerating it
         // would change the collection under the loop.
-        foreach (var child in inspector.Controls.Cast<Control>().ToArray()) { inspector.Controls.Remove(child); if (!parents.Contains(child)) child.Dispose(); }
+        foreach (var child in inspector.Controls.Cast<Control>().ToArray()) { inspector.Controls.Remove(child); if (!shared.Contains(child)) child.Dispose(); }
         inspector.Controls.Add(LabelFor(tool, true));
         inspector.Controls.Add(Button("Color", () => { using var dialog = new ColorDialog { Color = ink, FullOpen = true }; if (dialog.ShowDialog(this) == DialogResult.OK) { ink = dialog.Color; RefreshInspector(); } }, 72));
         // Controls[^1] is the Color button just added. Its text turns white on dark inks, below
