@@ -555,7 +555,7 @@ internal sealed partial class Editor : Form
         if (Current is not { } session) return;
         // Zoom is held between 5% and 1600%.
         session.Zoom = Math.Clamp(value, .05f, 16);
-        updating = true; zoomField.Value = (decimal)(int)Math.Round(session.Zoom * 100); updating = false;
+        updating = true; zoomField.Value = (int)Math.Round(session.Zoom * 100); updating = false;
         UpdateCaption();
         session.Surface.Invalidate();
     }
