@@ -60,7 +60,7 @@ internal sealed partial class Editor : Form
     /// <summary>
     /// Rounds to even, so a value of 0.5 with a zero offset gives 128.
     /// </summary>
-    private static int ToChannel(double value, ref ToneOffset a) => (int)Math.Round((value + a.baseValue) * 255);
+    private static int ToChannel(double value, ref ToneOffset offset) => (int)Math.Round((value + offset.baseValue) * 255);
 
     private struct ToneOffset { public double baseValue; }
 
