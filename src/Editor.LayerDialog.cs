@@ -127,7 +127,7 @@ sealed partial class Editor : Form
     /// </summary>
     bool LayerDialog(Layer layer, bool isNew = false)
     {
-        if (Current is not { } s) return false;
+        if (Current is not { } session) return false;
         bool text = layer.Kind == "Text", shape = layer.IsShape;
         using Options options = new(this, isNew ? "New " + layer.Kind.ToLowerInvariant() + " layer" : "Layer properties");
         var state = new LayerOptions { layer = layer, options = options, color = Color.FromArgb(layer.Ink), strokeInk = Color.FromArgb(layer.StrokeInk) };
@@ -185,7 +185,7 @@ sealed partial class Editor : Form
         if (!options.Apply(this)) return false;
         // Parsing runs before the checkpoint, so an invalid outline leaves no undo step.
         PathContour? outline = layer.Kind == "Polygon" ? ParseContour(string.Join("\n", vertices.Lines), layer.OpenPath) : null;
-        if (!isNew) s.Checkpoint(null);
+        if (!isNew) session.Checkpoint(null);
         layer.Name = name.Text;
         layer.Visible = visible.Checked;
         layer.Locked = locked.Checked;
@@ -218,7 +218,7 @@ sealed partial class Editor : Form
     {
         // Rejects when there is no document, no unlocked layer with a closed path, or a layer that
         // is neither a shape nor text; the && binds tighter than the ||.
-        if (Current is not { } s || Active is not { OpenPath: false, Locked: false } layer || !layer.IsShape && layer.Kind != "Text")
+        if (Current is not { } session || Active is not { OpenPath: false, Locked: false } layer || !layer.IsShape && layer.Kind != "Text")
         {
             status.Text = "Select an unlocked text layer or closed shape.";
             return;
@@ -239,7 +239,7 @@ sealed partial class Editor : Form
         if (!options.Apply(this)) return;
         ShapeGradient gradient = ShapeGradient.Parse(points.Text, colors.Text, radial);
         // Parsing runs before the checkpoint, so input that fails to parse leaves no undo step.
-        s.Checkpoint(null);
+        session.Checkpoint(null);
         layer.Gradient = gradient;
         // Fill is enabled so the new gradient is drawn.
         layer.FillEnabled = true;
@@ -261,8 +261,8 @@ sealed partial class Editor : Form
     }
     void ClearGradient()
     {
-        if (Current is not { } s || Active is not { Locked: false, Gradient: { } } layer) return;
-        s.Checkpoint(null);
+        if (Current is not { } session || Active is not { Locked: false, Gradient: { } } layer) return;
+        session.Checkpoint(null);
         layer.Gradient = null;
         layer.Redraw();
         RefreshUI();
