@@ -381,9 +381,9 @@ internal sealed partial class Editor : Form
     private void AlignGroupToExtents(int index, Layer[] members, (long X, long Y, long Right, long Bottom) target,
         int horizontal, int vertical)
     {
-        var (bx, by, bright, bottom) = GroupExtents(members);
-        long dx = AlignmentOffset(bx, bright, target.X, target.Right - target.X, horizontal);
-        long dy = AlignmentOffset(by, bottom, target.Y, target.Bottom - target.Y, vertical);
+        var (left, top, right, bottom) = GroupExtents(members);
+        long dx = AlignmentOffset(left, right, target.X, target.Right - target.X, horizontal);
+        long dy = AlignmentOffset(top, bottom, target.Y, target.Bottom - target.Y, vertical);
         MoveGroupOnCanvas(index, dx, dy);
     }
     private static SD.Rectangle OffsetLayerBounds(SD.Rectangle bounds, long dx, long dy)
