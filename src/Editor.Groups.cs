@@ -645,7 +645,7 @@ internal sealed partial class Editor : Form
         // Coverage is sampled as if the mask were enabled, so a disabled mask still selects its
         // pixels.
         var visible = mask with { Disabled = false };
-        SelectMatchingPixels(area, (x, y) => visible.Coverage(x, y) is var q && q >= minimum && q <= maximum,
+        SelectMatchingPixels(area, (x, y) => visible.Coverage(x, y) is var coverage && coverage >= minimum && coverage <= maximum,
             "No group mask pixels match the selected coverage.");
     }
 }
