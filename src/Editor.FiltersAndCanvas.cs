@@ -362,7 +362,7 @@ internal sealed partial class Editor : Form
         {
             if (vertices.Count < (open ? 2 : 3) || editor.preview.Checked) return;
             // Open paths drop the handles on their two end vertices.
-            var handles = open ? curveHandles.Select((h, i) => i == 0 || i == curveHandles.Count - 1 ? (Point?)null : h).ToArray() : curveHandles.ToArray();
+            var handles = open ? curveHandles.Select((h, i) => i == 0 || i == curveHandles.Count - 1 ? null : h).ToArray() : curveHandles.ToArray();
             var all = vertices.Concat(handles.OfType<Point>()).ToArray();
             var x = all.Min(p => p.X); var y = all.Min(p => p.Y);
             var pad = open ? 1 : 0;
