@@ -584,7 +584,7 @@ internal sealed partial class Editor : Form
 		internal FireworksPage ReadPage(int index)
 		{
 			// Single throws unless exactly one page is read for the index.
-			return FireworksPng.ReadNames(original, null, index).Item3.Single();
+			return FireworksPng.ReadNames(original, null, index).Pages.Single();
 		}
 
 		internal void Verify()

@@ -199,7 +199,7 @@ internal sealed partial class Editor : Form {
 
 	private void ChooseFireworksSymbolFrame() {
 		if (Doc?.FireworksSource is not byte[] source) { status.Text = "Open the retained Fireworks PNG page first."; return; }
-		FireworksPage[] pages = FireworksPng.ReadNames(source, -1).Item3;
+		FireworksPage[] pages = FireworksPng.ReadNames(source, -1).Pages;
 		(FireworksPage page, int index)[] choices = pages.Select((page, index) => (page, index)).Where(entry => entry.page.Frames > 0).ToArray();
 		if (choices.Length == 0) { status.Text = "No supported embedded Fireworks symbols were found."; return; }
 		using Options options = new(this, "Recover Fireworks symbol frame");
@@ -220,7 +220,7 @@ internal sealed partial class Editor : Form {
 
 	private void RecoverFireworksSymbolFrame(byte[] source, int symbolIndex, int frameIndex, int delay) {
 		// ElementAtOrDefault gives null when the symbol index is not present for this frame.
-		FireworksPage? recovered = FireworksPng.ReadNames(source, frameIndex).Item3.ElementAtOrDefault(symbolIndex);
+		FireworksPage? recovered = FireworksPng.ReadNames(source, frameIndex).Pages.ElementAtOrDefault(symbolIndex);
 		// A frame with neither text nor outlines adds no page.
 		if (recovered == null || recovered.Text.Length + recovered.Outlines.Length == 0) { status.Text = "No supported objects were found in this symbol frame."; return; }
 		AddFireworksRecoveryPage(recovered, [.. recovered.Text.Cast<IFireworksObject>(), .. recovered.Outlines], $" - frame {frameIndex + 1}", delay > 0 ? delay : null);
@@ -251,7 +251,7 @@ internal sealed partial class Editor : Form {
 
 	private void ChooseFireworksPages() {
 		if (Doc?.FireworksSource is not byte[] source) { status.Text = "Open the retained Fireworks PNG page first."; return; }
-		FireworksPage[] pages = FireworksPng.ReadNames(source).Item3;
+		FireworksPage[] pages = FireworksPng.ReadNames(source).Pages;
 		if (pages.Length == 0) { status.Text = "No Fireworks pages were found."; return; }
 		using Options options = new(this, "Create blank Fireworks pages");
 		using CheckedListBox list = new() { CheckOnClick = true, Height = 160 };
@@ -300,7 +300,7 @@ internal sealed partial class Editor : Form {
 				lines.AddRange(settings.Select((frame, index) => $"  {FireworksFrameLabel(settings, index)}: {frame.Delay} ms{(frame.Visible ? "" : ", hidden")}"));
 			lines.AddRange(page.Outlines.Where(outline => outline.LinearFill != null).Select(outline => outline.LinearFill!.Describe()));
 		}
-		lines.AddRange(FireworksPng.ReadNames(source, -1).Item3.Select(symbol => $"Symbol {symbol.Name}: {symbol.Frames} frame(s)"));
+		lines.AddRange(FireworksPng.ReadNames(source, -1).Pages.Select(symbol => $"Symbol {symbol.Name}: {symbol.Frames} frame(s)"));
 		using Form window = new() { Text = "Fireworks source", StartPosition = FormStartPosition.CenterParent, ClientSize = new(640, 420), MinimizeBox = false, ShowInTaskbar = false };
 		using TextBox report = new() { Multiline = true, ReadOnly = true, WordWrap = false, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill, Lines = [.. lines] };
 		window.Controls.Add(report);
