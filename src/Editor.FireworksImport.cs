@@ -385,14 +385,14 @@ internal sealed partial class Editor: Form{
         var bitmaps=new List<Bitmap>();
         try{
             foreach(var frame in frames) bitmaps.Add(RenderFireworksPreview(frame));
-            var (targets,pageTitles,holds)=ShowFireworksPreview($"{first.Name} - frames",bitmaps,4,symbols ? null : first.FrameSettings,
+            var (targets,useStateNames,holds)=ShowFireworksPreview($"{first.Name} - frames",bitmaps,4,symbols ? null : first.FrameSettings,
                 first.ExportPlays,[.. frames.Select(frame=>frame.Text.Length+frame.Outlines.Length>0)],
                 (owner,indices,fps,selectedHolds,format,options)=>SaveAnimationExport(owner,first.Name,format,file=>{
                     if(format==FireworksExportFormat.PngSequence) WriteFireworksFrames(frames,indices,fps,selectedHolds,file,
                         options.Percent,options.Trim,options.Padding,options.NameFiles);
                     else WriteFireworksAnimation(frames,indices,fps,selectedHolds,file,format==FireworksExportFormat.Apng,options.Plays,
                         options.Percent,options.Trim,options.Padding,options.OptimizePng);}));
-            if(targets.Length>0) AddFireworksRecoveryFrames(frames,targets,pageTitles,holds);
+            if(targets.Length>0) AddFireworksRecoveryFrames(frames,targets,useStateNames,holds);
         }finally{foreach(var bitmap in bitmaps) bitmap.Dispose();}
     }
 }
