@@ -232,10 +232,9 @@ internal sealed partial class Editor: Form{
     private void ChooseFireworksPageFrame(){
         byte[] source=Doc?.FireworksSource;
         if(source==null){status.Text="Open the retained Fireworks PNG page first."; return;}
-        var names=FireworksPng.ReadNames(source);
         // Each page keeps its position in the unfiltered list, because recovery indexes the full
         // Pages sequence.
-        var choices=names.Pages.Select((page,index)=>(page,index)).Where(item=>item.page.Frames>1).ToArray();
+        var choices=FireworksPng.ReadNames(source).Pages.Select((page,index)=>(page,index)).Where(item=>item.page.Frames>1).ToArray();
         if(choices.Length==0){status.Text="No Fireworks pages with multiple frames were found."; return;}
         using var dialog=new Options(this,"Recover Fireworks page frame");
         using var pages=new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList};
