@@ -424,15 +424,15 @@ partial class Editor
         // shared, while the copies get one new nested mask shared between them.
         DuplicateGroup(1);
         var duplicateTop=session.Doc.Active;
-        var globalMirror=session.Doc.Layers[3];
+        var duplicateBottom=session.Doc.Layers[3];
         var duplicateMask=duplicateTop.GroupMasks![1];
         var duplicateParent=duplicateTop.GroupIds![1];
         Check(session.Doc.Layers.Count==5&&session.Doc.Selected==4
             &&duplicateTop.GroupPath is {Length:2} dup
             &&dup.SequenceEqual(["Renamed artwork","Nested pair copy"])
             &&duplicateTop.GroupIds[0]==groupId&&duplicateParent!=parentId&&duplicateTop.Name==session.Doc.Layers[2].Name
-            &&globalMirror.Name==session.Doc.Layers[1].Name&&ReferenceEquals(duplicateTop.GroupMasks[0],session.Doc.Layers[2].GroupMasks![0])
-            &&ReferenceEquals(duplicateMask,globalMirror.GroupMasks![1])
+            &&duplicateBottom.Name==session.Doc.Layers[1].Name&&ReferenceEquals(duplicateTop.GroupMasks[0],session.Doc.Layers[2].GroupMasks![0])
+            &&ReferenceEquals(duplicateMask,duplicateBottom.GroupMasks![1])
             &&duplicateMask!.Samples!=movedMask.Samples,
             "Duplicating the group lost layer order, shared masks, or independent copied identities.");
         // Changing the copy's samples must leave the mask attached to the originals untouched.
