@@ -164,14 +164,14 @@ sealed partial class Editor : Form
             Check(leftFrame.Size == new Size(11, 8) && rightFrame.Size == leftFrame.Size && leftFrame.GetPixel(1, 1).ToArgb() == Color.Red.ToArgb() &&
                 rightFrame.GetPixel(8, 5).ToArgb() == Color.Blue.ToArgb() && leftFrame.GetPixel(0, 0).A == 0 && rightFrame.GetPixel(1, 1).A == 0,
                 "The cropped project frames lost their shared alignment or transparent padding.");
-        var outerSet = Current;
-        var projectSet = outerSet.Project;
+        var session = Current;
+        var projectSet = session.Project;
         // Moving the first page earlier must be a no-op that leaves the order clean.
         MoveProjectPage(-1);
-        Check(!projectSet.OrderDirty && ReferenceEquals(Current, outerSet), "Moving the first page earlier changed the project.");
+        Check(!projectSet.OrderDirty && ReferenceEquals(Current, session), "Moving the first page earlier changed the project.");
         MoveProjectPage(1);
-        Check(projectSet.OrderDirty && ReferenceEquals(Current, outerSet) && ReferenceEquals(projectSet.Members[1], outerSet) &&
-            tabs.TabPages.IndexOf(outerSet.Page) > tabs.TabPages.IndexOf(projectSet.Members[0].Page),
+        Check(projectSet.OrderDirty && ReferenceEquals(Current, session) && ReferenceEquals(projectSet.Members[1], session) &&
+            tabs.TabPages.IndexOf(session.Page) > tabs.TabPages.IndexOf(projectSet.Members[0].Page),
             "Moving a page did not preserve its active tab or update project order.");
         // The second argument is the active page index, which must come back as 1.
         using var moved = new MemoryStream(PackPages(projectSet.Members.Select(member => member.Doc).ToArray(), 1));
