@@ -23,7 +23,7 @@ partial class Editor
         using(var selection=new Region(new Rectangle(15,25,40,30)))
         {
             selection.Exclude(new Rectangle(20,30,8,8));
-            SetSelection((Region)selection.Clone());
+            SetSelection(selection.Clone());
             // Selection edits must never dirty the document, and the later checks compare against
             // this value.
             var dirty=session.Doc.Dirty;
@@ -73,7 +73,7 @@ partial class Editor
                 "Rotating a selection at the canvas edge did not clip it.");
             using var transformed=new Region(new Rectangle(10,10,24,12));
             transformed.Exclude(new Rectangle(14,12,4,4));
-            SetSelection((Region)transformed.Clone());
+            SetSelection(transformed.Clone());
             // Scaling keeps the center (22,16): 24x12 becomes 12x24 at (16,4). The hole's x offset
             // 4..8 halves to 2..4 and its y offset doubles to 4..12, so (17,9) is selected and
             // (19,9) falls in the hole.
@@ -87,7 +87,7 @@ partial class Editor
             ScaleSelection(200,200);
             Check(CanvasSelectionBounds(session)==new Rectangle(0,0,12,3),
                 "Scaling at the canvas edge did not clip the selection.");
-            SetSelection((Region)transformed.Clone());
+            SetSelection(transformed.Clone());
             var rightX=session.Doc.Width-24;
             var surface=new Rectangle(0,0,session.Doc.Width,session.Doc.Height);
             AlignSelectionToBounds(surface,3,0);
