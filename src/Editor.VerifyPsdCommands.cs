@@ -146,7 +146,7 @@ internal sealed partial class Editor : Form
                 "PSD Multiply mode was not mapped.");
             using var flattened = picture.Flatten();
             Color imported = flattened.GetPixel(6, 3);
-            Check(imported.R >= 30 && imported.R <= MaxPages
+            Check(imported.R >= 30 && imported.R <= 32
                 && imported.G is >= 31 and <= 33
                 && imported.B is >= 95 and <= 97
                 && imported.A == 255,
@@ -196,7 +196,7 @@ internal sealed partial class Editor : Form
                 "The layer panel lost the group path.");
             using var rendered = picture.Flatten();
             // A hidden parent must leave only Base's color at this pixel.
-            Check(rendered.GetPixel(6, 3).ToArgb() == Color.FromArgb(MaxPages, 64, 192).ToArgb(),
+            Check(rendered.GetPixel(6, 3).ToArgb() == Color.FromArgb(32, 64, 192).ToArgb(),
                 "A hidden PSD parent allowed the child to render.");
         }
 
@@ -259,7 +259,7 @@ internal sealed partial class Editor : Form
                 "Partial Pass Through opacity metadata did not import.");
             using var rendered = picture.Flatten();
             Color passed = rendered.GetPixel(6, 3);
-            Check(passed.R >= 30 && passed.R <= MaxPages && passed.G is >= 47 and <= 49
+            Check(passed.R >= 30 && passed.R <= 32 && passed.G is >= 47 and <= 49
                 && passed.B is >= 143 and <= 146 && passed.A == 255,
                 "Pass Through child failed to blend with the backdrop.");
 
@@ -470,7 +470,7 @@ internal sealed partial class Editor : Form
             SetGroupOpacity(1, 0);
             using (var hidden = session.Doc.Flatten())
                 Check(hidden.GetPixel(6, 3).ToArgb()
-                    == Color.FromArgb(MaxPages, 64, 192).ToArgb(),
+                    == Color.FromArgb(32, 64, 192).ToArgb(),
                     "Zero group opacity did not remove the group from the composite.");
             Restore();
             // The imported isolated opacity of 128/255 reads back as 50%.
