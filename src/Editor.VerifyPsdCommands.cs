@@ -73,8 +73,8 @@ internal sealed partial class Editor : Form
                 && mask.Coverage(6, 3) == 127 && mask.Coverage(7, 3) == 191,
                 "PSD group density or underlying samples changed.");
             using var half = picture.Flatten();
-            byte alpha = half.GetPixel(6, 3).G;
-            Check(alpha is >= 55 and <= 57,
+            byte green = half.GetPixel(6, 3).G;
+            Check(green is >= 55 and <= 57,
                 "PSD group density did not reduce mask strength.");
 
             // Density is part of Dirty Raster's layer model, not decorative metadata.
