@@ -100,7 +100,7 @@ internal ref partial struct FireworksPageReader
         int? fillInk = null, strokeInk = null;
         string? fillBehavior = null;
         FireworksGradientStop[]? gradient = null;
-        bool broken = false;
+        bool brush = false;
         var strokeWidth = 0;
         while (!End)
             if (At("FCLi{"u8))
@@ -127,7 +127,7 @@ internal ref partial struct FireworksPageReader
                 position += 5;
                 // Any stroke block marks the path as brushed, even when its width is later
                 // rejected.
-                broken = true;
+                brush = true;
                 string? behavior = null;
                 var width = 0;
                 var straightLine = false;
@@ -171,7 +171,7 @@ internal ref partial struct FireworksPageReader
         return (
             fillBehavior == "fc_Solid" ? fillInk : null,
             strokeWidth > 0 ? strokeInk : null,
-            broken,
+            brush,
             strokeWidth,
             fillBehavior is "fc_Linear" or "fc_Circular" ? gradient : null,
             fillBehavior == "fc_Circular");
@@ -338,7 +338,7 @@ internal ref partial struct FireworksPageReader
         position += 5;
         var name = "Recovered outline";
         var paths = new List<(PathKnot[] Knots, bool Open)>();
-        bool multipleValid = false, simple = true, locked = false;
+        bool pathListRead = false, simple = true, locked = false;
         int? fillInk = null, strokeInk = null;
         var brush = false;
         var sourcedWidth = 0;
@@ -370,8 +370,8 @@ internal ref partial struct FireworksPageReader
                 gradientFocusY = Number();
             else if (At("PBLv{"u8))
             {
-                var firstPathData = !multipleValid;
-                multipleValid = true;
+                var firstPathData = !pathListRead;
+                pathListRead = true;
                 position += 5;
                 while (!End)
                     if (!firstPathData || !At("PBPv{"u8) || paths.Count >= 128)
@@ -511,14 +511,14 @@ internal ref partial struct FireworksPageReader
         if (open)
             fillInk = null;
         var hasStroke = strokeInk is not null;
-        var centeredOpenStroke = !open && hasStroke && sourceWidth > 1;
+        var centeredStroke = !open && hasStroke && sourceWidth > 1;
         // Without stroke ink the width is 0 for a solid fill without a brush, and 1 otherwise.
         var strokeWidth = hasStroke
             ? sourceWidth
             : fillInk is not null && !brush ? 0 : 1;
         // Example: anchors from X 10 to 50 with a width-4 stroke give an inset of 2, X 8 and width
         // 44.
-        var inset = open || centeredOpenStroke ? strokeWidth / 2.0 : 0;
+        var inset = open || centeredStroke ? strokeWidth / 2.0 : 0;
         int x = (int)Math.Floor(points.Min(p => p.X) - inset);
         int y = (int)Math.Floor(points.Min(p => p.Y) - inset);
         int width = (int)Math.Ceiling(points.Max(p => p.X) + inset) - x;
@@ -556,7 +556,7 @@ internal ref partial struct FireworksPageReader
             controls.Any(point => point is not null) ? controls : null,
             secondControls.Any(point => point is not null) ? secondControls : null,
             open, fillInk, hasStroke ? strokeInk!.Value : Color.Black.ToArgb(),
-            strokeWidth, centeredOpenStroke);
+            strokeWidth, centeredStroke);
     }
 
     /// <summary>
