@@ -192,7 +192,7 @@ internal ref partial struct FireworksPageReader
                     if (At("LNMs{"u8))
                         layer = ReadName();
                     else if (At("CLLv{"u8))
-                        ReadTextCells(text, outlines, [], cell);
+                        ReadCells(text, outlines, [], cell);
                     else if (At("VIFv{"u8))
                         displayed &= ReadVisibility(cell);
                     else
@@ -246,7 +246,7 @@ internal ref partial struct FireworksPageReader
     /// <summary>
     /// Reads only the cell-th CELv entry and skips the others.
     /// </summary>
-    private void ReadTextCells(
+    private void ReadCells(
         List<FireworksText> text,
         List<FireworksOutline> outlines,
         List<FireworksTextGroup> groups,
@@ -257,7 +257,7 @@ internal ref partial struct FireworksPageReader
             if (At("CELv{"u8) && cell-- == 0)
             {
                 position += 5;
-                ReadTextElements(text, groups, outlines);
+                ReadElements(text, groups, outlines);
                 position++;
             }
             else
@@ -269,7 +269,7 @@ internal ref partial struct FireworksPageReader
     /// Reads elements into the lists, recursing into groups and layer sets. groups works as a
     /// stack, and each item gets a copy of the groups enclosing it when it is read.
     /// </summary>
-    private void ReadTextElements(
+    private void ReadElements(
         List<FireworksText> text,
         List<FireworksTextGroup> groups,
         List<FireworksOutline> outlines)
@@ -312,7 +312,7 @@ internal ref partial struct FireworksPageReader
                         // Groups nest at most 64 deep. Each is popped after its contents, so later
                         // siblings do not inherit it.
                         groups.Add(new(++groupIndex));
-                        ReadTextElements(text, groups, outlines);
+                        ReadElements(text, groups, outlines);
                         groups.RemoveAt(groups.Count - 1);
                         position++;
                     }
@@ -361,7 +361,7 @@ internal ref partial struct FireworksPageReader
                     group.Name = groupName[..Math.Min(groupName.Length, 255)];
             }
             else if (At("CLLv{"u8))
-                ReadTextCells(text, outlines, groups);
+                ReadCells(text, outlines, groups);
             else if (At("VIFv{"u8))
                 visible &= ReadVisibility();
             else
