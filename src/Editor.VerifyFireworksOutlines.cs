@@ -167,9 +167,9 @@ internal sealed partial class Editor : Form
             var center = layer.Pixels.GetPixel(15, 11);
             // Stops carry alpha 0x80, so 127 to 129 allows for rounding around 128. A radial fill
             // puts the blue stop at both sampled ends and the red stop at the centre.
-            bool alpha = !radial ? start.R > start.B + 70 && end.B > end.R + 70 :
+            bool stopsPlaced = !radial ? start.R > start.B + 70 && end.B > end.R + 70 :
                 start.B > 245 && end.B > 245 && center.R > 220 && center.A is >= 127 and <= 129;
-            Check(start.A is >= 127 and <= 129 && end.A is >= 127 && end.A <= 129 && alpha &&
+            Check(start.A is >= 127 and <= 129 && end.A is >= 127 && end.A <= 129 && stopsPlaced &&
                 border.G >= 240 && border.A >= 240 && layer.Pixels.GetPixel(0, 0).A == 0,
                 "The " + kind + " gradient, border, or transparent corner did not redraw.");
         }

@@ -64,22 +64,22 @@ sealed partial class Editor:Form{
     // The layout reopens on a generated page rather than the preview, so the retained PNG is read
     // from the first member.
     OpenPath(layout);var initial=Current;var originalSource=initial.Project.Members[0].Doc.FireworksSource!;
-    var oldRasters=initial.Doc.Layers.Select(layer=>layer.Name).ToArray();
+    var oldLayerNames=initial.Doc.Layers.Select(layer=>layer.Name).ToArray();
     Check(CanLoadFireworksPage(initial),"Reopened scaffold was not eligible for PSD migration.");
     ReplaceFireworksPreview(psd,true);
-    string[] newRasters=["Base","Accent"];
+    string[] newLayerNames=["Base","Accent"];
     // Once the PSD layers are loaded, the page is no longer eligible, so a second PSD cannot be
     // loaded over it.
-    Check(initial.Doc.Layers.Select(layer=>layer.Name).SequenceEqual(newRasters)&&!CanLoadFireworksPage(initial),"Native PSD page replacement did not load editable layers.");
-    Restore(false);Check(initial.Doc.Layers.Select(layer=>layer.Name).SequenceEqual(oldRasters),"Undo did not restore named layers.");
-    Restore(true);Check(initial.Doc.Layers.Select(layer=>layer.Name).SequenceEqual(newRasters),"Redo did not restore PSD layers.");
+    Check(initial.Doc.Layers.Select(layer=>layer.Name).SequenceEqual(newLayerNames)&&!CanLoadFireworksPage(initial),"Native PSD page replacement did not load editable layers.");
+    Restore(false);Check(initial.Doc.Layers.Select(layer=>layer.Name).SequenceEqual(oldLayerNames),"Undo did not restore named layers.");
+    Restore(true);Check(initial.Doc.Layers.Select(layer=>layer.Name).SequenceEqual(newLayerNames),"Redo did not restore PSD layers.");
     using(var stream=File.OpenRead(browserProject)){
       var (documents,active)=UnpackPages(stream,"Migration");
       try{
         // The opaque pixel at (1,1) on the second layer shows raster content survived, not just
         // the layer names.
         Check(documents.Count==initial.Project.Members.Count&&active==8&&documents[0].FireworksSource?.SequenceEqual(originalSource)==true&&
-          documents[8].Layers.Select(layer=>layer.Name).SequenceEqual(newRasters)&&documents[8].Layers[1].Pixels.GetPixel(1,1).A>0,
+          documents[8].Layers.Select(layer=>layer.Name).SequenceEqual(newLayerNames)&&documents[8].Layers[1].Pixels.GetPixel(1,1).A>0,
           "Browser migration lost the selected page, raster layers or retained Fireworks PNG.");}
       finally{foreach(var picture in documents)picture.Dispose();}
       Console.WriteLine("PASS: native PSD page replacement, undo/redo and browser project reopen.");}
