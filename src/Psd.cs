@@ -108,8 +108,8 @@ internal static partial class Psd
                             // Id -1 goes to the alpha slot at index required, and ids 0 to
                             // required-1 keep their index; grayscale ids 1 and 2 and any other id
                             // are ignored.
-                            int kind = c.Id == -1 ? required : (c.Id >= 0 && c.Id < required ? c.Id : -1);
-                            if (kind >= 0) { if (planes[kind] != null) throw new InvalidDataException("Duplicate PSD channel."); planes[kind] = Decode(channelData, channelData.UShort(), rect.Width, rect.Height); }
+                            int slot = c.Id == -1 ? required : (c.Id >= 0 && c.Id < required ? c.Id : -1);
+                            if (slot >= 0) { if (planes[slot] != null) throw new InvalidDataException("Duplicate PSD channel."); planes[slot] = Decode(channelData, channelData.UShort(), rect.Width, rect.Height); }
                         }
                         // A group mask without a mask channel cannot be rebuilt, so the import is
                         // flagged approximate.
@@ -183,7 +183,7 @@ internal static partial class Psd
         var channels = new Channel[channelCount];
         for (int i = 0; i < channels.Length; i++) channels[i] = new Channel(data.Short(), data.Int());
         if (data.Key() != "8BIM") throw new InvalidDataException("Invalid PSD blend signature.");
-        string key = data.Key(); string? right_blend = BlendModes.FromPsd(key); int opacity = data.Byte(); int clipping = data.Byte();
+        string key = data.Key(); string? blendMode = BlendModes.FromPsd(key); int opacity = data.Byte(); int clipping = data.Byte();
         int flags = data.Byte();
         data.Byte();
         var extra = data.Block();
@@ -198,16 +198,16 @@ internal static partial class Psd
         approximate |= clipping != 0 || channels.Any(channel => channel.Id == -3);
         while (extra.Remaining >= 12)
         {
-            string signature = extra.Key(); string filter = extra.Key(); if (signature is not ("8BIM" or "8B64")) break;
+            string signature = extra.Key(); string infoKey = extra.Key(); if (signature is not ("8BIM" or "8B64")) break;
             // A block of odd length is followed by one pad byte.
             var block = extra.Block(); if (block.Remaining % 2 != 0 && extra.Remaining > 0) extra.Take(1);
             // The Unicode name replaces the Latin-1 one; the unit count is checked against the
             // bytes left before reading.
-            if (filter == "luni" && block.Remaining >= 4) { int units = block.Int(); if (units >= 0 && units <= block.Remaining / 2) name = Encoding.BigEndianUnicode.GetString(block.Take(units * 2).Span).TrimEnd('\0'); }
+            if (infoKey == "luni" && block.Remaining >= 4) { int units = block.Int(); if (units >= 0 && units <= block.Remaining / 2) name = Encoding.BigEndianUnicode.GetString(block.Take(units * 2).Span).TrimEnd('\0'); }
             // A section marker may carry its own blend key, which replaces the layer key for group
             // entries.
-            if (filter is "lsct" or "lsdk" && block.Remaining >= 4) { int section = block.Int(); if (section is 1 or 2 or 3) { marker = section; if (block.Remaining >= 8 && block.Key() == "8BIM") key = block.Key(); } }
-            if (filter is "lfx2" or "lrFX" or "vmsk" or "vsms") approximate = true;
+            if (infoKey is "lsct" or "lsdk" && block.Remaining >= 4) { int section = block.Int(); if (section is 1 or 2 or 3) { marker = section; if (block.Remaining >= 8 && block.Key() == "8BIM") key = block.Key(); } }
+            if (infoKey is "lfx2" or "lrFX" or "vmsk" or "vsms") approximate = true;
         }
         string? mode = marker is 1 or 2 ? BlendModes.FromPsd(key) : null;
         float? isolated = mode == null ? null : opacity / 255f;
@@ -215,9 +215,9 @@ internal static partial class Psd
         float? passThrough = marker is 1 or 2 && key == "pass" && opacity < 255 ? opacity / 255f : null;
         // Plain layers are approximate when their key is unknown; groups are approximate when the
         // key is unknown and not pass.
-        approximate |= marker switch { 0 => right_blend == null, 1 or 2 => isolated == null && key != "pass", _ => false };
+        approximate |= marker switch { 0 => blendMode == null, 1 or 2 => isolated == null && key != "pass", _ => false };
         // Flag bit 2 set means hidden.
-        return new Entry(Rectangle.FromLTRB(left, top, right, bottom), channels, string.IsNullOrWhiteSpace(name) ? "Layer" : name, opacity, (flags & 2) == 0, marker, mask, right_blend ?? "source-over", isolated, mode == "source-over" ? null : mode, passThrough);
+        return new Entry(Rectangle.FromLTRB(left, top, right, bottom), channels, string.IsNullOrWhiteSpace(name) ? "Layer" : name, opacity, (flags & 2) == 0, marker, mask, blendMode ?? "source-over", isolated, mode == "source-over" ? null : mode, passThrough);
     }
 
     private static UserMask? ReadMask(Reader data, ref bool approximate)
