@@ -33,7 +33,7 @@ sealed class Brand : Control
             try{ using Image img=Image.FromFile(path); return new Bitmap(img); }
             catch(ArgumentException){ } catch(IOException){ } catch(OutOfMemoryException){ }
         using Stream?stream=typeof(Brand).Assembly.GetManifestResourceStream(ArtworkResourceName);
-        if(stream is null) return null; using Image img2=Image.FromStream(stream); return new Bitmap(img2);
+        if(stream is null) return null; using Image packaged=Image.FromStream(stream); return new Bitmap(packaged);
     }
     protected override void OnPaint(PaintEventArgs e)
     {

@@ -43,7 +43,7 @@ sealed record GroupRasterMask(int X, int Y, int Width, int Height, int Columns, 
             // Beyond this range the whole feather box lies outside the grid.
             if (fx < -FeatherRadius || fx >= Columns + FeatherRadius ||
                 fy < -FeatherRadius || fy >= Rows + FeatherRadius) return ApplyDensity(Outside);
-            var feather = FeatherCache.GetValue(Samples, _ => new MaskFeather(Columns, Rows, i => _[i]));
+            var feather = FeatherCache.GetValue(Samples, samples => new MaskFeather(Columns, Rows, i => samples[i]));
             return ApplyDensity((byte)feather.Sample((int)fx, (int)fy, FeatherRadius, Outside));
         }
         if (dx < 0 || dy < 0 || dx >= Width || dy >= Height || Samples.Length == 0) return ApplyDensity(Outside);
@@ -152,12 +152,12 @@ sealed class MaskFeather
         int left = Math.Clamp(x - radius, 0, width), top = Math.Clamp(y - radius, 0, height);
         int right = Math.Clamp(x + radius + 1, 0, width), bottom = Math.Clamp(y + radius + 1, 0, height);
         int area = (right - left) * (bottom - top);
-        uint exterior = sums[bottom * stride + right] - sums[top * stride + right] -
+        uint total = sums[bottom * stride + right] - sums[top * stride + right] -
             sums[bottom * stride + left] + sums[top * stride + left];
         int denominator = outside.HasValue ? (2 * radius + 1) * (2 * radius + 1) : area;
-        exterior += (uint)((denominator - area) * (outside ?? 0));
+        total += (uint)((denominator - area) * (outside ?? 0));
         // Rounds the division. Radius 1 with four in-grid 255 cells and outside 0 gives (1020 + 4)
         // / 9 = 113.
-        return denominator > 0 ? (int)((exterior + denominator / 2) / (uint)denominator) : 0;
+        return denominator > 0 ? (int)((total + denominator / 2) / (uint)denominator) : 0;
     }
 }

@@ -81,8 +81,8 @@ static void SavePng(ZipArchive zip,string entry,Bitmap bitmap)
 using var png=new MemoryStream();bitmap.Save(png,ImageFormat.Png);png.WriteTo(stream);}
 public static Picture Unpack(Stream stream)
 {using var zip=new ZipArchive(stream,ZipArchiveMode.Read,true);
-using var info=zip.GetEntry("document.json").Open();
-Info data=JsonSerializer.Deserialize<Info>(info)??throw new InvalidDataException("Missing document.");
+using var document=zip.GetEntry("document.json").Open();
+Info data=JsonSerializer.Deserialize<Info>(document)??throw new InvalidDataException("Missing document.");
 if(data.Version!=1||!Raster.ValidSize(data.Width,data.Height)||data.Layers.Length>1024)throw new InvalidDataException("Unsupported document version, dimensions or layer count.");
 // A frame delay outside 1..655350 is dropped to null rather than failing the load.
 Picture picture=new(){Width=data.Width,Height=data.Height,Selected=data.Selected,FrameDelayMs=data.FrameDelayMs is >=1 and <=655350?data.FrameDelayMs:null};
