@@ -27,7 +27,7 @@ sealed record GroupRasterMask(int X, int Y, int Width, int Height, int Columns, 
         Math.Abs((long)Y) <= 1073741823L && Width >= 0 && Height >= 0 &&
         Columns is >= 0 and <= 16384 &&
         Rows is >= 0 and <= 16384 &&
-        FeatherRadius is >= 0 and <= 256 &&
+        FeatherRadius is >= 0 and <= MaskFeather.Maximum &&
         Samples != null && (long)Columns * Rows == Samples.Length &&
         Samples.Length <= 40000000;
 

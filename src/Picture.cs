@@ -68,7 +68,7 @@ Layers.Select(l=>new LayerInfo(l.Name,l.Bounds,l.Visible,l.Locked,l.Opacity,l.Ki
 Slices.ToArray(),groupMasks.Count==0?null:groupMasks,FrameDelayMs);
 using(var stream=zip.CreateEntry("document.json").Open())JsonSerializer.Serialize(stream,info);
 if(includeSource&&FireworksSource is{}source)
-using(var stream=zip.CreateEntry("source/fireworks.png",CompressionLevel.NoCompression).Open())
+using(var stream=zip.CreateEntry(FireworksPng.Entry,CompressionLevel.NoCompression).Open())
 stream.Write(source);
 // Entry names use the layer's list index, and Unpack reads layers/{i}.png and masks/{i}.png by its
 // position in the JSON layer array. Both orders must stay the same.
@@ -86,8 +86,8 @@ Info data=JsonSerializer.Deserialize<Info>(document)??throw new InvalidDataExcep
 if(data.Version!=1||!Raster.ValidSize(data.Width,data.Height)||data.Layers.Length>1024)throw new InvalidDataException("Unsupported document version, dimensions or layer count.");
 // A frame delay outside 1..655350 is dropped to null rather than failing the load.
 Picture picture=new(){Width=data.Width,Height=data.Height,Selected=data.Selected,FrameDelayMs=data.FrameDelayMs is >=1 and <=655350?data.FrameDelayMs:null};
-if(zip.GetEntry("source/fireworks.png")is{}retainedSource)
-{if(retainedSource.Length>64*1024*1024)throw new InvalidDataException("Retained Fireworks source exceeds 64 MiB.");
+if(zip.GetEntry(FireworksPng.Entry)is{}retainedSource)
+{if(retainedSource.Length>FireworksPng.Limit)throw new InvalidDataException("Retained Fireworks source exceeds 64 MiB.");
 byte[]source=new byte[retainedSource.Length];using var sourceStream=retainedSource.Open();sourceStream.ReadExactly(source);
 if(!FireworksPng.IsEditable(source))throw new InvalidDataException("Invalid retained Fireworks source.");
 picture.FireworksSource=source;}
@@ -134,7 +134,7 @@ FillEnabled=saved.FillEnabled,
 StrokeWidth=Math.Clamp(saved.StrokeWidth,0,4096),StrokeInk=saved.StrokeInk,CornerRadius=Math.Clamp(saved.CornerRadius,0,8192),
 Vertices=saved.Vertices,ExtraContours=saved.ExtraContours,Gradient=saved.Gradient,CurveHandles=saved.CurveHandles,OpenPath=saved.OpenPath,CenteredStroke=saved.CenteredStroke,SecondCurveHandles=saved.SecondCurveHandles,
 Visible=saved.Visible,Locked=saved.Locked,Opacity=saved.Opacity,BlendMode=BlendModes.Normalize(saved.BlendMode),
-GroupPath=saved.GroupPath,GroupIds=saved.GroupIds,IsolatedGroupOpacity=saved.IsolatedGroupOpacity,GroupBlendModes=saved.GroupBlendModes,PassThroughGroupOpacity=saved.PassThroughGroupOpacity,MaskDisabled=saved.HasMask&&saved.MaskDisabled,MaskDensity=saved.MaskDensity,FeatherRadius=Math.Clamp(saved.FeatherRadius,0,256),
+GroupPath=saved.GroupPath,GroupIds=saved.GroupIds,IsolatedGroupOpacity=saved.IsolatedGroupOpacity,GroupBlendModes=saved.GroupBlendModes,PassThroughGroupOpacity=saved.PassThroughGroupOpacity,MaskDisabled=saved.HasMask&&saved.MaskDisabled,MaskDensity=saved.MaskDensity,FeatherRadius=Math.Clamp(saved.FeatherRadius,0,MaskFeather.Maximum),
 Ink=saved.Ink,Brightness=Math.Clamp(saved.Brightness,-255,255),Contrast=Math.Clamp(saved.Contrast,-100,100),Monochrome=saved.Monochrome};
 picture.Layers.Add(layer);
 // The restored array lines up with GroupIds and holds null for ids that have no stored mask. It is

@@ -242,7 +242,7 @@ internal static partial class Psd
                 if (!double.IsFinite(value) || value < 0) { approximate = true; return null; }
                 // Feather rounds half up and is capped at 256; a non-integral value marks the
                 // import approximate.
-                feather = (int)Math.Min(256, Math.Floor(value + 0.5));
+                feather = (int)Math.Min(MaskFeather.Maximum, Math.Floor(value + 0.5));
                 approximate |= value != feather;
             }
             if ((parameters & 4) != 0) data.Take(1);
