@@ -34,7 +34,7 @@ public sealed class FireworksTests : IDisposable
     string Open(byte[] png) { var path = Write("source.png", png); Call("OpenPath", path, false); return path; }
     /// <summary>Saves the open project the way the browser editor stores one, with the given page active.</summary>
     string Project(int active) => Write("browser.draster", Editor.PackPages(Docs, active));
-    static FireworksPage Read(byte[] source, int? symbol = null, int frame = 0, int index = 0) => FireworksPng.ReadNames(source, symbol, frame).Pages[index];
+    static FireworksPage Read(byte[] source, int? symbolFrame = null, int frame = 0, int index = 0) => FireworksPng.ReadNames(source, symbolFrame, frame).Pages[index];
 
     static Text Caption(string name, string caption, int x, int y) => new(name, caption, new(x, y, 60, 16));
 
