@@ -316,9 +316,9 @@ partial class Editor
         }
         // 50% of the 75x45 cropped canvas rounds up to 38x23.
         SetSelection(null);preview.Checked=true;format.SelectedItem="JPEG";exportScale.SelectedItem="50%";
-        using(var previewsurface=new Bitmap(session.Surface.Width,session.Surface.Height))
+        using(var previewSurface=new Bitmap(session.Surface.Width,session.Surface.Height))
         {
-            session.Surface.DrawToBitmap(previewsurface,session.Surface.ClientRectangle);
+            session.Surface.DrawToBitmap(previewSurface,session.Surface.ClientRectangle);
             Check(exportDetails.Text.Contains("38 × 23 px")&&exportDetails.Text.EndsWith(" bytes"),
                 "Encoded preview dimensions or size missing: "+exportDetails.Text);
         }

@@ -117,12 +117,12 @@ sealed partial class Editor : Form
             using var output = new MemoryStream();
             WriteFireworksAnimation([frame1, frame2], [0, 1], 4, [0, 0], output, false, play, 100);
             var bytes = output.ToArray().AsSpan();
-            var play_index = bytes.IndexOf("NETSCAPE2.0"u8);
+            var playIndex = bytes.IndexOf("NETSCAPE2.0"u8);
             // The loop count sits 13 bytes past "NETSCAPE2.0": the 11-byte identifier, a sub-block
             // size byte, then a sub-block id byte. Play 1 writes no extension. Play 3 stores 2
             // repeats, and play 0 stores 0 for endless looping.
-            Check(play == 1 ? play_index < 0 :
-                      play_index >= 0 && BinaryPrimitives.ReadUInt16LittleEndian(bytes[(play_index + 13)..]) == Math.Max(0, play - 1),
+            Check(play == 1 ? playIndex < 0 :
+                      playIndex >= 0 && BinaryPrimitives.ReadUInt16LittleEndian(bytes[(playIndex + 13)..]) == Math.Max(0, play - 1),
                 "GIF play count did not match the export setting.");
 
             using (var frames = new MemoryStream())
@@ -146,9 +146,9 @@ sealed partial class Editor : Form
                 Check(opened.Size == new Size(285, 57), "The first animated PNG frame could not be opened as a PNG.");
             if (Environment.GetEnvironmentVariable("DIRTY_RASTER_APNG_NATIVE_OUTPUT") is { } path)
                 File.WriteAllBytes(path, output.ToArray());
-            if (Environment.GetEnvironmentVariable("DIRTY_RASTER_APNG_FAST_OUTPUT") is { } fast_path)
+            if (Environment.GetEnvironmentVariable("DIRTY_RASTER_APNG_FAST_OUTPUT") is { } fastPath)
             {
-                using var fast = File.Create(fast_path);
+                using var fast = File.Create(fastPath);
                 WriteFireworksAnimation([frame4, frame1, frame2], [0, 1, 2], 4, [73, 370, 0], fast, true, 0, 50, optimize: false);
             }
         }
@@ -157,11 +157,11 @@ sealed partial class Editor : Form
         // pixels from empty and opaque ones.
         var small = new FireworksOutline("Tile", new Rectangle(3, 2, 2, 2), [new(0, 0), new(10_000, 0),
             new(10_000, 10_000), new(0, 10_000)], [], null, null, false, 0x60336699, 0, 0, false, null, null, null, 0, true);
-        var first_frame = frame1 with { Width = 20, Height = 12, Outlines = [small] };
-        var second_frame = first_frame with { Outlines = [small with { Bounds = new(10, 7, 2, 2) }] };
+        var firstFrame = frame1 with { Width = 20, Height = 12, Outlines = [small] };
+        var secondFrame = firstFrame with { Outlines = [small with { Bounds = new(10, 7, 2, 2) }] };
         using (var output = new MemoryStream())
         {
-            WriteFireworksFrames([first_frame, second_frame], [0, 1], 4, [0, 0], output, 100, true, 3);
+            WriteFireworksFrames([firstFrame, secondFrame], [0, 1], 4, [0, 0], output, 100, true, 3);
             output.Position = 0;
             using var archive = new ZipArchive(output);
             using var manifestStream = archive.GetEntry("frames.json")!.Open();
@@ -171,23 +171,23 @@ sealed partial class Editor : Form
             using var secondStream = archive.Entries[1].Open();
             using var first = new Bitmap(firstStream);
             using var second = new Bitmap(secondStream);
-            using var rendered = RenderFireworksPreview(second_frame, 100);
-            var exported_alpha = rendered.GetPixel(10, 7).A;
+            using var rendered = RenderFireworksPreview(secondFrame, 100);
+            var exportedAlpha = rendered.GetPixel(10, 7).A;
             // Tiles at (3,2) and (10,7), each 2x2, span 9x7. Three pixels of padding per side give
             // 15x13. Pixels move by padding minus crop, so (10,7) lands at (10,8).
             Check(first.Size == new Size(15, 13) && second.Size == first.Size &&
                   manifest.RootElement.GetProperty("padding").GetInt32() == 3 &&
                   crop.GetProperty("x").GetInt32() == 3 && crop.GetProperty("y").GetInt32() == 2 &&
-                  exported_alpha is > 0 and < 0xFF &&
-                  first.GetPixel(0, 0).A == 0 && first.GetPixel(3, 3).A == exported_alpha &&
-                  second.GetPixel(0, 0).A == 0 && second.GetPixel(10, 8).A == exported_alpha,
+                  exportedAlpha is > 0 and < 0xFF &&
+                  first.GetPixel(0, 0).A == 0 && first.GetPixel(3, 3).A == exportedAlpha &&
+                  second.GetPixel(0, 0).A == 0 && second.GetPixel(10, 8).A == exportedAlpha,
                 $"Export trim mismatch: {first.Size}, {second.Size}, {crop}, alpha {first.GetPixel(0, 0).A}/{second.GetPixel(0, 0).A}/{second.GetPixel(7, 5).A}.");
         }
 
         foreach (var shared in new[] { false, true })
         {
             using var output = new MemoryStream();
-            WriteFireworksAnimation([first_frame, second_frame], [0, 1], 4, [0, 0], output, shared, 0, 100, true, 3);
+            WriteFireworksAnimation([firstFrame, secondFrame], [0, 1], 4, [0, 0], output, shared, 0, 100, true, 3);
             output.Position = 0;
             using var opened = new Bitmap(output);
             // GIF and APNG must both use the 15x13 trimmed canvas.
