@@ -152,11 +152,11 @@ internal static class Smoke
             // Pixel 0 must stay empty, which keeps the gradient inside the glyph coverage.
             Require(!gradientPixels.SequenceEqual(normal)&&Colored(false)&&Colored(true)&&gradientPixels[3]==0&&gradientPixels.Where((_,index)=>index%4==3).Max()<=128,
                 "Windows did not redraw the gradient within the text coverage and fill opacity.");
-            var horizontal=text.Gradient with{Radial=true,StartX=.5f,StartY=.75f,EndX=.875f,EndY=.625f,SideX=.25f,SideY=.875f};
-            text.Gradient=horizontal.Flip(true).Flip(false);
+            var radial=text.Gradient with{Radial=true,StartX=.5f,StartY=.75f,EndX=.875f,EndY=.625f,SideX=.25f,SideY=.875f};
+            text.Gradient=radial.Flip(true).Flip(false);
             // Flipping on both axes maps every handle v to 1-v: .75 becomes .25, .875 becomes
             // .125, .625 becomes .375, while .5 stays put. The stops must come through unchanged.
-            Require(text.Gradient is{StartX:.5f,StartY:.25f,EndX:.125f,EndY:.375f,SideX:.75f,SideY:.125f}&&text.Gradient.Stops.SequenceEqual(horizontal.Stops),
+            Require(text.Gradient is{StartX:.5f,StartY:.25f,EndX:.125f,EndY:.375f,SideX:.75f,SideY:.125f}&&text.Gradient.Stops.SequenceEqual(radial.Stops),
                 "Flipping did not preserve all radial handles and stops.");
             text.Redraw();
             Require(!gradientPixels.SequenceEqual(Raster.Read(text.Pixels))&&text.Pixels.GetPixel(0,0).A==0,
