@@ -321,7 +321,7 @@ internal sealed partial class Editor : Form
                 {
                     using var path = new System.Drawing.Drawing2D.GraphicsPath();
                     for (var i = 0; i < vertices.Count; i++)
-                        Layer.AddPathEdge(path, vertices[i], i + 1 < vertices.Count ? vertices[i + 1] : polygonCursor, curveHandles[i] is { } h ? h : null, null);
+                        Layer.AddPathEdge(path, vertices[i], i + 1 < vertices.Count ? vertices[i + 1] : polygonCursor, curveHandles[i], null);
                     g.DrawPath(shadow, path); g.DrawPath(pen, path);
                     if (curveHandles[^1] is { } preview) g.DrawLine(pen, vertices[^1], preview);
                 }

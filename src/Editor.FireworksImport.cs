@@ -10,7 +10,7 @@ namespace DirtyRaster;
 
 internal sealed partial class Editor: Form{
     private void ChooseFireworksPsd(bool blankPage){
-        if((blankPage ? Current is not {} page || !CanLoadFireworksPage(page) : !CanReplaceFireworksPreview)){
+        if(blankPage ? Current is not {} page || !CanLoadFireworksPage(page) : !CanReplaceFireworksPreview){
             status.Text=blankPage ? "Select a blank page in a project with a retained Fireworks PNG."
                 : "Open a Fireworks PNG with its single preview layer first."; return;}
         using var dialog=new OpenFileDialog{Filter="Photoshop document|*.psd"};

@@ -12,7 +12,7 @@ internal sealed partial class Editor : Form {
 	/// the dialog is closed without a recover button), whether state names go into page titles, and
 	/// a copy of the per-frame holds.
 	/// </summary>
-	private ValueTuple<int[], bool, int[]> ShowFireworksPreview(string title, List<Bitmap> frames, int rate, FireworksFrameSettings[]? settings, int? sourcePlays, bool[] recoverable, Action<Form, int[], int, int[], FireworksExportFormat, FireworksExportOptions> exportFrames, bool projectPreview = false) {
+	private (int[], bool, int[]) ShowFireworksPreview(string title, List<Bitmap> frames, int rate, FireworksFrameSettings[]? settings, int? sourcePlays, bool[] recoverable, Action<Form, int[], int, int[], FireworksExportFormat, FireworksExportOptions> exportFrames, bool projectPreview = false) {
 		using Form window = new() {
 			Text = title, StartPosition = FormStartPosition.CenterParent,
 			ClientSize = new(Math.Max(640, frames[0].Width), frames[0].Height + (projectPreview ? 72 : 138)),
