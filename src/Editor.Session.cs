@@ -239,14 +239,14 @@ internal sealed partial class Editor : Form
         }
         /// <summary>
         /// Drops the oldest states until the total is at most 160,000,000 bytes and the count is
-        /// within MaxPages. The newest is always kept. For example, three 70 MB states make 210 MB,
+        /// at most 32. The newest is always kept. For example, three 70 MB states make 210 MB,
         /// so the first is dropped, leaving 140 MB.
         /// </summary>
         public static void Push(List<byte[]> history, byte[] state)
         {
             history.Add(state);
             long total = history.Sum(x => (long)x.Length);
-            while (history.Count > 1 && (total > 160_000_000 || history.Count > MaxPages))
+            while (history.Count > 1 && (total > 160_000_000 || history.Count > 32))
             {
                 total -= history[0].Length;
                 history.RemoveAt(0);

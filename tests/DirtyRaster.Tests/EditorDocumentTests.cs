@@ -276,7 +276,7 @@ public sealed class EditorDocumentTests : IDisposable
     }
 
     [Fact]
-    public void UndoHistoryKeepsMaxPagesStatesAndEmptyListsChangeNothing()
+    public void UndoHistoryKeeps32StatesAndEmptyListsChangeNothing()
     {
         var doc = Doc;
         Restore(); Restore(true);
