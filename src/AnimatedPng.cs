@@ -35,19 +35,19 @@ internal static class AnimatedPng
         {
             var (image, delay) = frame(index);
             byte[] pixels;
-            int stride;
+            int frameWidth;
             using (image)
             {
                 pixels = Raster.Read(image);
-                stride = image.Width;
+                frameWidth = image.Width;
             }
             // BGRA to RGBA.
             for (int i = 0; i < pixels.Length; i += 4) (pixels[i], pixels[i + 2]) = (pixels[i + 2], pixels[i]);
-            var area = new Rectangle(0, 0, stride, pixels.Length / 4 / stride);
-            var data = Compress(pixels, stride, area, optimize);
-            if (optimize && previous?.Length == pixels.Length && Changed(previous, pixels, stride) is var changed && changed != area)
+            var area = new Rectangle(0, 0, frameWidth, pixels.Length / 4 / frameWidth);
+            var data = Compress(pixels, frameWidth, area, optimize);
+            if (optimize && previous?.Length == pixels.Length && Changed(previous, pixels, frameWidth) is var changed && changed != area)
             {
-                var part = Compress(pixels, stride, changed, true);
+                var part = Compress(pixels, frameWidth, changed, true);
                 if (part.Length < data.Length) (data, area) = (part, changed);
             }
             previous = pixels;
@@ -93,13 +93,13 @@ internal static class AnimatedPng
     }
 
     /// <summary>The box of pixels that differ between two frames, or the first pixel when none does.</summary>
-    private static Rectangle Changed(byte[] before, byte[] after, int stride)
+    private static Rectangle Changed(byte[] before, byte[] after, int width)
     {
-        int left = stride, top = -1, right = -1, bottom = -1;
+        int left = width, top = -1, right = -1, bottom = -1;
         for (int i = 0; i < after.Length; i += 4)
         {
             if (BitConverter.ToInt32(before, i) == BitConverter.ToInt32(after, i)) continue;
-            int x = i / 4 % stride, y = i / 4 / stride;
+            int x = i / 4 % width, y = i / 4 / width;
             if (top < 0) top = y;
             left = Math.Min(left, x); right = Math.Max(right, x); bottom = y;
         }
