@@ -723,7 +723,7 @@ internal sealed partial class Editor : Form
 	/// <summary>Picks the stroke color in the layer options dialog.</summary>
 	private sealed class StrokeColorPicker
 	{
-		public Button strokeColor;
+		public Button pick;
 		public LayerOptions owner;
 
 		internal void OnClick(object sender, EventArgs e)
@@ -731,7 +731,7 @@ internal sealed partial class Editor : Form
 			using ColorDialog dialog = new() { Color = owner.strokeInk, FullOpen = true };
 			if (dialog.ShowDialog(owner.options) == DialogResult.OK)
 			{
-				strokeColor.BackColor = owner.strokeInk = dialog.Color;
+				pick.BackColor = owner.strokeInk = dialog.Color;
 			}
 		}
 	}

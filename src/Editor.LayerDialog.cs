@@ -146,7 +146,7 @@ sealed partial class Editor : Form
         using Button fill = new() { Text = "Choose…", BackColor = Color.FromArgb(255, state.color), ForeColor = Color.Gray, FlatStyle = FlatStyle.Flat };
         fill.Click += new FillColorPicker { pick = fill, owner = state }.OnClick;
         using Button stroke = new() { Text = "Choose…", BackColor = Color.FromArgb(255, state.strokeInk), ForeColor = Color.Gray, FlatStyle = FlatStyle.Flat };
-        stroke.Click += new StrokeColorPicker { strokeColor = stroke, owner = state }.OnClick;
+        stroke.Click += new StrokeColorPicker { pick = stroke, owner = state }.OnClick;
         using CheckBox filled = new() { Text = "Fill", Checked = layer.FillEnabled, AutoSize = true };
         using TextBox caption = new() { Multiline = true, AcceptsReturn = true, Height = 80, ScrollBars = ScrollBars.Vertical, Lines = layer.Caption.Split('\n') };
         using ComboBox direction = new() { DropDownStyle = ComboBoxStyle.DropDownList };
