@@ -142,9 +142,12 @@ internal sealed partial class Editor : Form
         if (Current is not { } session) return;
         var inverted = new Region(new Rectangle(0, 0, session.Doc.Width, session.Doc.Height));
         // With no selection, the inverse is the whole canvas. Mono's Region.Exclude is wrong for a
-        // region that isn't a plain rectangle, so the selection's scans are excluded one by one.
+        // region that isn't a plain rectangle, and slow when the scans are excluded one by one, so
+        // they are collected into one path and excluded at once.
         using var identity = new Matrix();
-        if (session.Selection is not null) foreach (var scan in session.Selection.GetRegionScans(identity)) inverted.Exclude(scan);
+        using var path = new GraphicsPath(FillMode.Winding);
+        if (session.Selection is not null) foreach (var scan in session.Selection.GetRegionScans(identity)) path.AddRectangle(scan);
+        inverted.Exclude(path);
         SetSelection(inverted);
     }
 

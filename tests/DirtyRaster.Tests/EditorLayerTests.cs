@@ -139,6 +139,16 @@ public class EditorLayerTests
         Call(editor, "InvertSelection");
         Assert.Equal(2300, Area(Selection(editor)!));
         Assert.Equal(new RectangleF(20, 30, 50, 70), Bounds(Selection(editor)!));
+        // The Wand on a one-pixel checker gives a selection of 120 × 200 = 24,000 scans.
+        var checker = Filled("Checker", new Rectangle(0, 0, 240, 200), Color.White);
+        for (int y = 0; y < 200; y++) for (int x = y % 2; x < 240; x += 2) checker.Pixels.SetPixel(x, y, Color.Black);
+        Stack(editor, checker);
+        Call(Get<object>(Session(editor), "Surface"), "Wand", 0, 0);
+        Call(editor, "InvertSelection");
+        Assert.Equal(1200 * 800 - 24000, Area(Selection(editor)!));
+        Call(editor, "InvertSelection");
+        Assert.Equal(24000, Area(Selection(editor)!));
+        Assert.Equal(new RectangleF(0, 0, 240, 200), Bounds(Selection(editor)!));
     }
 
     [Fact]
